@@ -1,0 +1,5 @@
+namespace ObjectManager.Outliner;
+
+using ObjectManager.Analysis;
+using Rhino.DocObjects;
+using System.Runtime.CompilerServices;

@@ -1,0 +1,6 @@
+namespace ObjectManager.Outliner;
+
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using ObjectManager.Analysis;
