@@ -66,7 +66,7 @@ namespace ObjectManager
       var undoSerial = doc.BeginUndoRecord(OutlinerStrings.UndoReorderGroups);
       try
       {
-        return _groupOrderStore.SetSequence(doc, layerId, reordered, planDocumentSync: true);
+        return _groupOrderStore.SetSequence(doc, layerId, reordered, registerUndo: true);
       }
       finally
       {
@@ -83,6 +83,42 @@ namespace ObjectManager
       Guid targetLayerId)
     {
       return MoveGroupSlicesToLayer(doc, new[] { source }, targetLayerId);
+    }
+
+    private bool MoveGroupSlicesToLayer(
+      RhinoDoc doc,
+      IList<OutlinerNodeReference> sources,
+      Guid targetLayerId)
+    {
+      // As in CanDropGroup, slices already on the target layer are ignored, and every other slice
+      // must still have live members on its own layer.
+      var memberIdsBySlice = sources
+        .Where(source => source.OwnerId != targetLayerId)
+        .Select(source => GetGroupSliceMemberIds(doc, source))
+        .ToList();
+      var targetLayer = doc.Layers.FindId(targetLayerId);
+      if (targetLayer == null
+        || memberIdsBySlice.Count == 0
+        || memberIdsBySlice.Any(memberIds => memberIds.Count == 0))
+      {
+        return false;
+      }
+
+      return ModifyDocument(doc, OutlinerStrings.UndoMoveGroupToLayer, () =>
+      {
+        // The members go after the objects already on the target layer, slice by slice, each slice
+        // keeping the order its members had on their own layer.
+        var finalOrder = GetOrderedObjectIds(doc, targetLayer.Index);
+        finalOrder.AddRange(memberIdsBySlice
+          .SelectMany(memberIds => GetOrderedObjectIds(doc, doc.Objects.FindId(memberIds[0]).Attributes.LayerIndex)
+            .Intersect(memberIds))
+          .Distinct()
+          .ToList());
+        return ApplyObjectLayerOrders(doc, new Dictionary<int, List<Guid>>
+        {
+          [targetLayer.Index] = finalOrder
+        });
+      });
     }
 
     private IList<Guid> GetGroupAncestorIds(Guid groupId)
@@ -104,6 +140,41 @@ namespace ObjectManager
     {
       // Empty when there is no snapshot or the object has no container group.
       return _snapshot?.GroupHierarchy.GetCanonicalContainerId(objectId) ?? Guid.Empty;
+    }
+
+    private bool MoveDraggedObjects(RhinoDoc doc, OutlinerDropTarget target)
+    {
+      if (target.TargetNode.Kind == OutlinerNodeKind.GroupSlice)
+      {
+        return MoveDraggedObjectsToGroup(doc, target.TargetNode);
+      }
+
+      var isLayerTarget = target.TargetNode.Kind == OutlinerNodeKind.Layer;
+      var targetLayer = isLayerTarget
+        ? doc.Layers.FindId(target.TargetNode.Id)
+        : doc.Layers[doc.Objects.FindId(target.TargetNode.Id).Attributes.LayerIndex];
+      // Objects dropped onto the layer they already sit on leave their innermost group, as a group
+      // slice dropped onto its own layer leaves its parent group.
+      if (isLayerTarget
+        && _draggedNodeIds.All(id => doc.Objects.FindId(id).Attributes.LayerIndex == targetLayer.Index))
+      {
+        return RemoveDraggedObjectsFromImmediateGroups(doc);
+      }
+
+      // The dragged objects keep their relative order: those on the target layer in its order, then
+      // the rest in drag order. Over a layer they go after its objects; Before or After an object
+      // they go next to it, which keeps them in its presentation group.
+      var layerOrder = GetOrderedObjectIds(doc, targetLayer.Index);
+      var movingIds = layerOrder.Intersect(_draggedNodeIds).Concat(_draggedNodeIds).Distinct().ToList();
+      var finalOrder = layerOrder.Except(movingIds).ToList();
+      finalOrder.InsertRange(
+        isLayerTarget
+          ? finalOrder.Count
+          : finalOrder.IndexOf(target.TargetNode.Id) + (target.Placement == OutlinerDropPlacement.After ? 1 : 0),
+        movingIds);
+      return ModifyDocument(doc, OutlinerStrings.UndoMoveOrReorderObjects, () => ApplyObjectLayerOrders(
+        doc,
+        new Dictionary<int, List<Guid>> { [targetLayer.Index] = finalOrder }));
     }
 
     private bool MoveDraggedObjectsToGroup(RhinoDoc doc, OutlinerNodeReference groupNode)
@@ -279,7 +350,7 @@ namespace ObjectManager
           }
         }
         return modified;
-      }, refreshOutliner: false);
+      }, queueFullRefresh: false);
       if (changed) RestoreSelectableDocumentSelection(doc, selectedBefore);
       return changed;
     }
@@ -429,7 +500,7 @@ namespace ObjectManager
       {
         return false;
       }
-      if (target.Placement == OutlinerDropPlacement.Into)
+      if (target.Placement == OutlinerDropPlacement.Over)
       {
         parentId = targetLayer.Id;
         return true;

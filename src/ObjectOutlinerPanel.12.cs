@@ -644,7 +644,7 @@ namespace ObjectManager
                 // selected member is marked through its layer or group slice instead.
                 if (!_snapshot.GroupSliceItemsByGroupId.TryGetValue(groupId, out IList<TreeGridItem> groupSliceItems))
                 {
-                    if (_viewState.DisplayMode != OutlinerDisplayMode.List)
+                    if (_viewState.DisplayMode != OutlinerDisplayMode.All)
                     {
                         foreach (Guid objectId in GetGroupMemberIds(groupId))
                         {
@@ -695,7 +695,7 @@ namespace ObjectManager
         {
             if (_snapshot == null ||
                 _documentModel == null ||
-                _viewState.DisplayMode == OutlinerDisplayMode.List ||
+                _viewState.DisplayMode == OutlinerDisplayMode.All ||
                 !_documentModel.ObjectsById.TryGetValue(objectId, out OutlinerObjectModel objectModel))
                 return;
 

@@ -395,12 +395,12 @@ public sealed partial class ObjectOutlinerPanel
 
   private void OnAddLayerClicked(object? sender, EventArgs e)
   {
-    CreateLayerAtCurrentHierarchy(makeCurrent: false);
+    CreateLayerAtCurrentHierarchy(randomColor: false);
   }
 
   private void OnAddSublayerClicked(object? sender, EventArgs e)
   {
-    CreateSublayerFromSelection(makeCurrent: false);
+    CreateSublayerFromSelection(randomColor: false);
   }
 
   private void ClearSearchForLayerCreation()

@@ -96,7 +96,7 @@ namespace ObjectManager
         bool isOn = currentTree.Checked == true;
         ApplyDiscoveryFilterChange(() =>
         {
-          filter.Scope = isOn ? OutlinerLayerScopeMode.CurrentLayerTree : OutlinerLayerScopeMode.AllLayers;
+          filter.Scope = isOn ? OutlinerLayerScopeMode.CurrentLayerTree : OutlinerLayerScopeMode.All;
           filter.SelectedLayerIds.Clear();
         }, wasOn && !isOn);
         updateChecks();
@@ -118,7 +118,7 @@ namespace ObjectManager
         bool isOn = selectedTrees.Checked == true;
         ApplyDiscoveryFilterChange(() =>
         {
-          filter.Scope = isOn ? OutlinerLayerScopeMode.SelectedLayerTrees : OutlinerLayerScopeMode.AllLayers;
+          filter.Scope = isOn ? OutlinerLayerScopeMode.SelectedLayerTrees : OutlinerLayerScopeMode.All;
           filter.SelectedLayerIds.Clear();
           // The layer set is copied when the popup opens, so later selection changes do not alter
           // an already-open popup.
@@ -221,7 +221,7 @@ namespace ObjectManager
         }
 
         ApplyDiscoveryFilterChange(
-          () => filter.Visibility = isOn ? value : OutlinerLayerVisibilityFilter.None,
+          () => filter.Visibility = isOn ? value : OutlinerLayerVisibilityFilter.All,
           wasOn && !isOn);
         updateChecks();
       };
@@ -249,7 +249,7 @@ namespace ObjectManager
         }
 
         ApplyDiscoveryFilterChange(
-          () => filter.Lock = isOn ? value : OutlinerLockFilter.None,
+          () => filter.Lock = isOn ? value : OutlinerLockFilter.All,
           wasOn && !isOn);
         updateChecks();
       };
@@ -277,7 +277,7 @@ namespace ObjectManager
         }
 
         ApplyDiscoveryFilterChange(
-          () => filter.Occupancy = isOn ? value : OutlinerLayerOccupancyFilter.None,
+          () => filter.Occupancy = isOn ? value : OutlinerLayerOccupancyFilter.All,
           wasOn && !isOn);
         updateChecks();
       };

@@ -107,7 +107,7 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
 
         // Outside the AllObjects display mode, objects are not listed under their layer. An object
         // whose layer row is shown is therefore not hidden by a filter.
-        if (_viewState.DisplayMode != OutlinerObjectDisplayMode.AllObjects &&
+        if (_viewState.DisplayMode != OutlinerDisplayMode.All &&
           _snapshot.LayerItems.ContainsKey(objectModel.LayerId))
           continue;
 
@@ -182,8 +182,8 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
       return true;
     // Visibility or lock filters depend on layer state. Layer changes, object changes and
     // isolation changes can therefore move items in or out of the filtered view.
-    if (_viewState.LayerFilter.Visibility != OutlinerBooleanFilterMode.Any ||
-      _viewState.LayerFilter.Lock != OutlinerBooleanFilterMode.Any)
+    if (_viewState.LayerFilter.Visibility != OutlinerLayerVisibilityFilter.All ||
+      _viewState.LayerFilter.Lock != OutlinerLockFilter.All)
     {
       if (change.LayerStateChanged || change.ObjectIds.Count > 0 || change.IsolateChanged)
         return true;
@@ -623,6 +623,20 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
         else
           targetLayer.Color = color;
       });
+  }
+
+  void ChooseLayerMaterialForTargets(RhinoDoc doc, IList<Guid> layerIds)
+  {
+    // The host's layer material dialog edits the material of every target layer itself.
+    // Cancelling changes nothing.
+    var layerIndices = (layerIds ?? Array.Empty<Guid>())
+      .Select(layerId => doc?.Layers.FindId(layerId))
+      .Where(layer => layer != null && !layer.IsReference)
+      .Select(layer => layer.Index)
+      .ToList();
+    if (doc == null || layerIndices.Count == 0)
+      return;
+    Rhino.UI.Dialogs.ShowLayerMaterialDialog(doc, layerIndices);
   }
 
   void ChooseLayerLinetypeForTargets(

@@ -45,6 +45,26 @@ public sealed partial class ObjectOutlinerPanel
         });
     }
 
+    void MoveSelectedObjectsToLayer(RhinoDoc doc, Guid targetLayerId)
+    {
+        var targetLayer = doc?.Layers.FindId(targetLayerId);
+        var sourceIds = GetEditableSelectedObjectIds(doc);
+        if (targetLayer == null || targetLayer.IsReference || sourceIds.Count == 0)
+            return;
+
+        ModifyDocument(doc, OutlinerStrings.UndoChangeObjectLayer, () =>
+        {
+            // Moved objects are appended after the objects already on the target layer; selected
+            // objects that are already there keep their place.
+            var finalOrder = GetOrderedObjectIds(doc, targetLayer.Index);
+            finalOrder.AddRange(sourceIds.Except(finalOrder).ToList());
+            return ApplyObjectLayerOrders(doc, new Dictionary<int, List<Guid>>
+            {
+                [targetLayer.Index] = finalOrder
+            });
+        });
+    }
+
     void CopySelectedObjectsToLayer(RhinoDoc doc, Guid targetLayerId)
     {
         var targetLayer = doc?.Layers.FindId(targetLayerId);
@@ -111,6 +131,34 @@ public sealed partial class ObjectOutlinerPanel
     void RestoreObjectSelection(RhinoDoc doc, IEnumerable<Guid> objectIds)
     {
         ApplyDocumentSelection(doc, objectIds);
+    }
+
+    void DuplicateContextLayers(RhinoDoc doc, IList<Guid> layerIds, bool includeObjects)
+    {
+        // Each layer is copied with its sublayers; a layer inside another chosen layer's tree is
+        // copied once, as part of that tree.
+        var sourceLayers = GetSortedActiveLayers(doc)
+            .Where(layer => layerIds.Any(layerId => IsLayerDescendantOf(doc, layer.Id, layerId)))
+            .ToList();
+        var copiedLayerBySourceId = new Dictionary<Guid, Guid>();
+        ModifyDocument(doc, includeObjects ? OutlinerStrings.UndoDuplicateLayersAndObjects : OutlinerStrings.UndoDuplicateLayers, () =>
+        {
+            // Sorted order puts a parent before its sublayers, so a sublayer's copy goes under the
+            // parent's copy; a chosen layer's copy goes beside it, under the same parent.
+            foreach (var source in sourceLayers)
+            {
+                var parentId = copiedLayerBySourceId.TryGetValue(source.ParentLayerId, out var parentCopyId)
+                    ? parentCopyId
+                    : source.ParentLayerId;
+                var index = doc.Layers.Add(CreateLayerCopy(doc, source, parentId));
+                if (index >= 0)
+                    copiedLayerBySourceId[source.Id] = doc.Layers[index].Id;
+            }
+
+            if (includeObjects)
+                DuplicateObjectsForLayerCopies(doc, sourceLayers, copiedLayerBySourceId);
+            return copiedLayerBySourceId.Count > 0;
+        });
     }
 
     static Layer CreateLayerCopy(RhinoDoc doc, Layer source, Guid parentId)
@@ -314,7 +362,7 @@ public sealed partial class ObjectOutlinerPanel
                     doc,
                     createdGroup.Id,
                     groupName,
-                    wasNamed ? OutlinerNameOwnership.ManagedNamed : OutlinerNameOwnership.ManagedUnnamed,
+                    wasNamed ? OutlinerNameOwnership.UserDerivedNative : OutlinerNameOwnership.ManagedAlias,
                     "Copy",
                     0,
                     string.Empty,
@@ -479,19 +527,16 @@ public sealed partial class ObjectOutlinerPanel
         if (!ModifyDocument(doc, OutlinerStrings.UndoMoveToNewSublayer, () =>
         {
             // The new sublayer copies the parent's properties under the parent, with a
-            // sibling-unique name. Every object gets order 0, leaving the final order to the
-            // transfer executor.
-            createdLayerId = CreateLayerCopy(doc, parentLayer, parentLayer.Id).Id;
-            var created = doc.Layers.FindId(createdLayerId);
-            createdLayerIndex = created?.Index ?? -1;
-            var operations = movingIds.Select(id => new LayerTransferOperation
+            // sibling-unique name, and is added to the document. The objects move to it in the
+            // order they are shown.
+            createdLayerIndex = doc.Layers.Add(CreateLayerCopy(doc, parentLayer, parentLayer.Id));
+            if (createdLayerIndex < 0)
+                return false;
+            createdLayerId = doc.Layers[createdLayerIndex].Id;
+            return ApplyObjectLayerOrders(doc, new Dictionary<int, List<Guid>>
             {
-                SourceObjectId = id,
-                TargetLayerIndex = createdLayerIndex,
-                FinalOrder = 0
+                [createdLayerIndex] = movingIds.ToList()
             });
-
-            return OutlinerRhinoTransferExecutor.Execute(doc, operations).Succeeded;
         }, false) || createdLayerId == Guid.Empty)
             return;
 

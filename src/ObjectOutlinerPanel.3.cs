@@ -327,7 +327,7 @@ namespace ObjectManager
 
         private void CreateContextSublayer(RhinoDoc? doc, Guid parentLayerId)
         {
-            CreateSublayer(doc, parentLayerId, copyColor: false);
+            CreateSublayer(doc, parentLayerId, randomColor: false);
         }
 
         private void OneLayerOn(RhinoDoc? doc, Guid layerId)

@@ -68,7 +68,7 @@ namespace ObjectManager
                         // Cached visible selection rows refer to the old snapshot and must be
                         // dropped before the new roots are shown.
                         InvalidateVisibleSelectionRows();
-                        RunProgrammaticTreeMutation(() => _tree.DataStore = snapshot.Roots, force: true);
+                        RunProgrammaticTreeMutation(() => _tree.DataStore = snapshot.Roots, reconcileAfterCompletion: true);
                     }
                     finally
                     {
@@ -234,7 +234,7 @@ namespace ObjectManager
             // into a failed snapshot.
             RunProgrammaticTreeMutation(
                 () => _tree.DataStore = new TreeGridItemCollection(),
-                force: true);
+                reconcileAfterCompletion: true);
             _snapshot = null;
             InvalidateVisibleSelectionRows();
             _status.Text = OutlinerStrings.RefreshError;
@@ -608,7 +608,7 @@ namespace ObjectManager
                 _missingSelectedObjectIds.Clear();
                 _pendingStructureChange.Clear();
                 _treeRefreshRequestCount = 0;
-                CancelHistoryInspection(invalidateCache: true);
+                CancelHistoryInspection(clearCache: true);
                 ResetIsolateTracking();
                 CancelRevealNavigation();
             }
@@ -761,8 +761,7 @@ namespace ObjectManager
                     OutlinerStructureChangeKind.ObjectAttributes,
                     objectId,
                     new[] { docObject.Attributes.LayerIndex },
-                    docObject.Attributes.GetGroupList(),
-                    limitObjectValuesToChangedIdentities: false);
+                    docObject.Attributes.GetGroupList());
             }
             if (!change.IsEmpty)
             {

@@ -516,12 +516,12 @@ namespace ObjectManager
                                 _groupExpansionState,
                                 _historyExpansionState,
                                 _isolateState,
-                                filterModel: null,
-                                parentProvenance: null,
-                                discoveryContext: null,
+                                includedObjectIds: null,
+                                includedGroupIds: null,
+                                temporaryExpandedGroupIds: null,
                                 historyStackPlan: historyStackPlan,
-                                includeEmptyRows: _viewState.DisplayMode == Outliner.OutlinerDisplayMode.All,
-                                sliceOrders: projectionGroupOrders)));
+                                includeObjectRows: _viewState.DisplayMode == Outliner.OutlinerDisplayMode.All,
+                                groupOrders: projectionGroupOrders)));
 
                 _snapshot.SetGroupHierarchy(_documentModel.GroupHierarchy);
                 var replacedAllLayers = true;

@@ -5,7 +5,6 @@ using Rhino;
 using Rhino.UI;
 namespace ObjectManager;
 
-[Guid("bf807f70-e7fd-4f67-9717-38ff35d3b406")]
 public sealed partial class ObjectOutlinerPanel : Panel, IPanel
 {
   private void OnTreeSelectionChanged(object sender, EventArgs e)

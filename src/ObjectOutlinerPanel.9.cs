@@ -296,19 +296,18 @@ namespace ObjectManager
                     .Select(item => item.Tag as OutlinerNodeReference)
                     .Where(node => node != null && node.Kind == sourceNode.Kind)
                     .ToList();
+                // Dragging an unselected row moves only that row and leaves out the current
+                // selection, matching the group-slice rule above.
+                if (!selectedNodes.Any(node => node.Id == sourceNode.Id))
+                {
+                    selectedNodes = new List<OutlinerNodeReference> { sourceNode };
+                }
                 if (selectedNodes.Any(node => !IsDraggableNode(doc, node)))
                 {
                     _dragSourceNode = null;
                     return;
                 }
                 nodeIds = selectedNodes.Select(node => node.Id).Distinct().ToList();
-                // Dragging an unselected row moves only that row and leaves out the current
-                // selection, matching the group-slice rule above.
-                if (!nodeIds.Contains(sourceNode.Id))
-                {
-                    nodeIds.Clear();
-                    nodeIds.Add(sourceNode.Id);
-                }
             }
             if (sourceNode.Kind == OutlinerNodeKind.Layer)
             {

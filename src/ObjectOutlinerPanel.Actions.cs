@@ -156,7 +156,7 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
             // Layers go last, after their objects have been removed in this same undo step.
             flag |= DeleteLayersCore(doc, targets.Layers) > 0;
             return flag;
-        }, refreshTree: true);
+        }, queueFullRefresh: true);
 
         // When nothing changed, the panel selection state and the delete button are left as they
         // were.
@@ -180,6 +180,18 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
             // When the primary layer is deleted, it falls back to Guid.Empty.
             _primaryLayerId = Guid.Empty;
         }
+    }
+
+    private void DeleteContextLayers(RhinoDoc doc, IList<Guid> layerIds)
+    {
+        // Deepest layers come first, as in ResolveDeleteSelection, so a child layer is queued before
+        // its parent. DeleteLayersCore skips the current, reference and deleted layers.
+        var layers = layerIds
+            .Select(id => doc.Layers.FindId(id))
+            .Where(layer => layer != null)
+            .OrderByDescending(layer => GetLayerDepth(doc, layer))
+            .ToList();
+        ModifyDocument(doc, OutlinerStrings.UndoDeleteLayers, () => DeleteLayersCore(doc, layers) > 0);
     }
 
     /// <summary>
@@ -282,7 +294,7 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
 
         var name = GetUniqueDefaultGroupName(doc);
         // The change counts only when Groups.Add returns a non-negative index.
-        ModifyDocument(doc, OutlinerStrings.UndoGroupSelectedObjects, () => doc.Groups.Add(name, objectIds) >= 0, refreshTree: true);
+        ModifyDocument(doc, OutlinerStrings.UndoGroupSelectedObjects, () => doc.Groups.Add(name, objectIds) >= 0, queueFullRefresh: true);
     }
 
     /// <summary>

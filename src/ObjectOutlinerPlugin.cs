@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using Eto.Forms;
 using Rhino;
 using Rhino.Commands;
+using Command = Rhino.Commands.Command;
 using Rhino.Display;
 using Rhino.UI;
 using Rhino.DocObjects;

@@ -4,6 +4,7 @@ using System.Linq;
 using Eto.Forms;
 using Rhino;
 using Rhino.Commands;
+using Command = Rhino.Commands.Command;
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
 using Rhino.FileIO;
@@ -1538,6 +1539,43 @@ internal sealed partial class ObjectNamingCoordinator : IDisposable
                 return candidate;
             }
         }
+    }
+
+    private static void NameSemanticOutputs(NamingCommandSession session, RhinoDoc doc)
+    {
+        List<RhinoObject> outputs = session.OutputIds
+            .Select(id => doc.Objects.FindId(id))
+            .Where(item => item != null)
+            .ToList();
+        // Base name and number are fixed at the first output, so outputs added later in the same
+        // command share one operation number.
+        if (session.OperationNumber == 0)
+        {
+            session.OperationBaseName = GetOperationBaseName(session, doc, outputs);
+            session.OperationNumber = ObjectNamingService.NextOperationNumber(doc, session.OperationBaseName, session.ReservedNames);
+        }
+
+        // Every output of the operation gets the same name, e.g. "Box.001" or "Part ExtrudeCrv.001".
+        string name = ObjectNamingService.FormatOperationPrefix(session.OperationBaseName, session.OperationNumber);
+        foreach (RhinoObject output in outputs)
+        {
+            if (ObjectNamingService.TryApplyManagedName(
+                doc,
+                output.Id,
+                name,
+                session.CommandName,
+                session.OperationNumber,
+                string.Empty,
+                false,
+                true,
+                session.OperationRootName))
+            {
+                session.ReservedNames.Add(name);
+            }
+        }
+
+        // Inputs that cannot be resolved yet are tried again when the next output arrives.
+        session.InputsNamed = session.InputsNamed || TryNameInputs(session, doc, outputs, name);
     }
 
     private static string GetOperationBaseName(NamingCommandSession session, RhinoDoc doc, IEnumerable<RhinoObject> outputs)

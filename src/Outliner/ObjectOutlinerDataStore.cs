@@ -1,5 +1,4 @@
 namespace ObjectManager.Outliner;
 
-using ObjectManager.Analysis;
 using Rhino.DocObjects;
 using System.Runtime.CompilerServices;

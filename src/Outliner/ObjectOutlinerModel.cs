@@ -3,4 +3,3 @@ namespace ObjectManager.Outliner;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using ObjectManager.Analysis;

@@ -296,11 +296,12 @@ internal static class OutlinerDocumentReader
                 RuntimeSerialNumber = rhinoObject.RuntimeSerialNumber,
                 LayerIndex = layerModel.Index,
                 LayerId = layerModel.Id,
+                BlockDefinitionId = (rhinoObject as InstanceObject)?.InstanceDefinition?.Id ?? Guid.Empty,
                 SortOrder = hasManualOrder ? manualOrder : null,
                 DisplayName = displayName,
                 NameKind = hasResolvedName
                     ? resolvedName.Kind
-                    : OutlinerResolvedNameKind.Generated,
+                    : OutlinerResolvedNameKind.Ephemeral,
                 IsProvisional = isProvisional,
                 IsUserNamed = hasResolvedName && resolvedName.IsUserNamed,
                 IconKind = presentation.IconKind,
@@ -653,7 +654,7 @@ internal static class OutlinerDocumentReader
                 BlockDefinitionId = (rhinoObject as InstanceObject)?.InstanceDefinition?.Id ?? Guid.Empty,
                 SortOrder = hasManualOrder ? manualOrder : null,
                 DisplayName = displayName,
-                NameKind = hasResolvedName ? resolvedName.Kind : OutlinerResolvedNameKind.Generated,
+                NameKind = hasResolvedName ? resolvedName.Kind : OutlinerResolvedNameKind.Ephemeral,
                 IsProvisional = isProvisional,
                 IsUserNamed = hasResolvedName && resolvedName.IsUserNamed,
                 IconKind = presentation.IconKind,

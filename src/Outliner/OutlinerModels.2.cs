@@ -2,19 +2,6 @@ namespace ObjectManager.Outliner;
 
 using Eto.Drawing;
 
-internal enum BatchRenameMode
-{
-    Format = 0,
-    Replace = 1,
-    Add = 2,
-}
-
-internal enum BatchRenamePlacement
-{
-    Before = 0,
-    After = 1,
-}
-
 internal enum DerivedNamingRelationshipKind
 {
     Difference = 0,
@@ -200,6 +187,8 @@ internal enum OutlinerStructureChangeKind
     /// </summary>
     ExplicitFull = 1024,
     Unknown = 2048,
+    FilterChanged = 4096,
+    SortChanged = 8192,
 }
 
 /// <summary>
