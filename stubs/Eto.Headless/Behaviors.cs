@@ -165,7 +165,7 @@ public class TimerBehavior : Behavior
 
 public class DataObjectBehavior : Behavior
 {
-    readonly Dictionary<string, object> data = new();
+    internal Dictionary<string, object> data = new();
     public void SetString(string value, string type) => data[type] = value;
     public string GetString(string type) => data.GetValueOrDefault(type) as string ?? (data.GetValueOrDefault(type) is byte[] b ? Encoding.UTF8.GetString(b) : null);
     public void SetData(byte[] value, string type) => data[type] = value;
@@ -186,6 +186,13 @@ public class DataObjectBehavior : Behavior
     public bool ContainsHtml => Contains(DataFormats.Html);
     public bool ContainsImage => Contains("image");
     public bool ContainsUris => Contains("uris");
+}
+
+/// <summary>The clipboard: one store that every Clipboard instance shares.</summary>
+public class ClipboardBehavior : DataObjectBehavior
+{
+    static readonly Dictionary<string, object> Shared = new();
+    public ClipboardBehavior() => data = Shared;
 }
 
 public class DataFormatsBehavior : Behavior

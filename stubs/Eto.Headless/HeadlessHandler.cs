@@ -86,7 +86,7 @@ public class Behavior
         [typeof(Application.IHandler)] = typeof(ApplicationBehavior),
         [typeof(UITimer.IHandler)] = typeof(TimerBehavior),
         [typeof(DataObject.IHandler)] = typeof(DataObjectBehavior),
-        [typeof(Clipboard.IHandler)] = typeof(DataObjectBehavior),
+        [typeof(Clipboard.IHandler)] = typeof(ClipboardBehavior),
         [typeof(DataFormats.IHandler)] = typeof(DataFormatsBehavior),
         [typeof(Screen.IHandler)] = typeof(ScreenBehavior),
         [typeof(Screen.IScreensHandler)] = typeof(ScreensBehavior),

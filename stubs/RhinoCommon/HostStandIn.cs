@@ -19,7 +19,7 @@ namespace Rhino.Runtime;
 public static class HostStandIn
 {
     public const string PlugInDataSuffix = ".plugin";
-    const uint PlugInChunk = 0x40008000;   // an anonymous 3dm chunk
+    public const uint PlugInChunk = 0x40008000;   // an anonymous 3dm chunk holding one plug-in's data
     static readonly List<PlugIn> s_plugIns = new();
 
     static TextWriter s_output;

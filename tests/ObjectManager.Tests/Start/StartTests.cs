@@ -1,0 +1,123 @@
+using ObjectManager.Outliner;
+using Eto.Headless;
+using Rhino;
+using Rhino.FileIO;
+using Rhino.Runtime;
+using Xunit;
+
+namespace ObjectManager.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public void LoadingRegistersTheFiveCommands()
+    {
+        using var host = new PluginHost();
+        HostStandIn.NewDocument();
+        foreach (var command in new[] { "ObjectOutlinerPerfReport", "ObjectOutlinerSelectGroup", "ObjectOutlinerCommandInputDebug", "ObjectOutlinerCommandInputDebug", "ObjectOutlinerDebugMode", "ObjectOutlinerDebugMode", "ObjectOutliner" })
+            Assert.True(host.Run(command), command);
+        Assert.False(host.Run("NoSuchCommand"));
+    }
+
+    [Fact]
+    public void ObjectOutlinerShowsLayersGroupsAndObjectsUnderGenericNames()
+    {
+        using var host = new PluginHost();
+        var doc = host.Open(Models.Sample());
+        var panel = host.OpenPanel(doc);
+        Assert.Equal(
+            new[]
+            {
+                "Parts", "  Group 01", "    Circle.001", "    Circle.002", "  Details", "    Rectangle.001",
+                "Frame", "  Housing", "  Polysurface.001", "  Bolt.001"
+            },
+            PluginHost.Rows(panel));
+    }
+
+    [Fact]
+    public void DebugCommandsToggleAndSaySo()
+    {
+        using var host = new PluginHost();
+        HostStandIn.NewDocument();
+        var wasEnabled = OutlinerDiagnosticMode.IsEnabled;
+        host.Run("ObjectOutlinerDebugMode");
+        Assert.NotEqual(wasEnabled, OutlinerPerformanceRecorder.VerboseDiagnosticsEnabled);
+        host.Run("ObjectOutlinerDebugMode");
+        Assert.Equal(wasEnabled, OutlinerPerformanceRecorder.VerboseDiagnosticsEnabled);
+        Assert.Contains(OutlinerStrings.DebugModeEnabled, host.Output.ToString());
+        Assert.Contains(OutlinerStrings.DebugModeDisabled, host.Output.ToString());
+
+        host.Run("ObjectOutlinerCommandInputDebug");
+        host.Run("ObjectOutlinerCommandInputDebug");
+        Assert.Contains("Object Outliner command input diagnostics: enabled", host.Output.ToString());
+        Assert.Contains("Object Outliner command input diagnostics: disabled", host.Output.ToString());
+    }
+
+    [Fact]
+    public void PerfReportSummarisesTheRefreshesThatRan()
+    {
+        using var host = new PluginHost();
+        host.OpenPanel(host.Open(Models.Sample()));
+        host.Run("ObjectOutlinerPerfReport");
+        Assert.Matches(@"Object Outliner perf summary: [1-9]\d* refreshes", host.Output.ToString());
+    }
+
+    [Fact]
+    public void SavingAndReopeningRestoresTheOutlinersData()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("outliner-saved").FullName, "saved.3dm");
+        Guid groupId, layerId;
+        using (var host = new PluginHost())
+        {
+            var doc = host.Open(Models.Sample());
+            var panel = host.OpenPanel(doc);
+            PluginHost.Tree(panel).Collapse(PluginHost.Row(panel, "Frame"));
+            host.Run("Box");
+            groupId = doc.Groups.FindIndex(0).Id;
+            layerId = ((OutlinerNodeReference)PluginHost.Row(panel, "Parts").Tag).Id;
+            Assert.True(host.Plugin.FavoriteStore.SetFavorites(doc, new[] { groupId }, true));
+            Assert.True(host.Plugin.GroupOrderStore.SetSequence(doc, layerId, new[] { groupId }));
+            Assert.True(HostStandIn.SaveDocument(doc, path));
+        }
+
+        using (var host = new PluginHost())
+        {
+            var doc = HostStandIn.OpenDocument(path);
+            var panel = host.OpenPanel(doc);
+            Assert.True(host.Plugin.FavoriteStore.IsFavorite(doc.RuntimeSerialNumber, groupId));
+            Assert.Equal(0, host.Plugin.GroupOrderStore.GetOrders(doc.RuntimeSerialNumber)[new OutlinerGroupSliceKey(groupId, layerId)]);
+            var rows = PluginHost.Rows(panel);
+            // The collapsed layer stays collapsed and the box keeps its automatic name, which only the
+            // outliner's alias store holds.
+            Assert.Contains("Frame", rows);
+            Assert.DoesNotContain("  Housing", rows);
+            Assert.Contains("  Box.001", rows);
+        }
+        Directory.Delete(Path.GetDirectoryName(path), true);
+    }
+
+    [Fact]
+    public void InvalidWorkspaceDataIsSkippedWithAMessage()
+    {
+        using var host = new PluginHost();
+        var path = host.NewPath();
+        var groupId = Guid.NewGuid();
+        Assert.True(Models.Sample().Write(path, 8));
+        var archive = new BinaryArchiveFile(path + HostStandIn.PlugInDataSuffix, BinaryArchiveMode.Write3dm);
+        Assert.True(archive.Open());
+        archive.Writer.WriteInt(1);
+        archive.Writer.WriteGuid(host.Plugin.Id);
+        archive.Writer.BeginWrite3dmChunk(HostStandIn.PlugInChunk, 1, 0);
+        archive.Writer.Write3dmChunkVersion(2, 0);
+        archive.Writer.WriteInt(1);
+        archive.Writer.WriteGuid(groupId);
+        archive.Writer.WriteInt(99);
+        archive.Writer.EndWrite3dmChunk();
+        archive.Close();
+
+        var doc = HostStandIn.OpenDocument(path);
+        Assert.Contains("Object Outliner ignored invalid workspace data: Unsupported Object Outliner workspace format.", host.Output.ToString());
+        // The favourites read before the bad workspace data are kept.
+        Assert.True(host.Plugin.FavoriteStore.IsFavorite(doc.RuntimeSerialNumber, groupId));
+    }
+}
