@@ -1,0 +1,31 @@
+using ObjectManager.Outliner;
+using Eto.Forms;
+using Eto.Headless;
+using Rhino;
+using Rhino.DocObjects;
+
+namespace ObjectManager.Tests;
+
+/// <summary>Helpers for the view tests: finding the document's objects and layers behind the rows.</summary>
+internal static class View
+{
+    public static RhinoObject Find(RhinoDoc doc, string name) => doc.Objects.First(o => o.Attributes.Name == name);
+
+    public static OutlinerNodeReference Node(ObjectOutlinerPanel panel, string row) => (OutlinerNodeReference)PluginHost.Row(panel, row).Tag;
+
+    public static Layer Layer(RhinoDoc doc, ObjectOutlinerPanel panel, string row) => doc.Layers.FindId(Node(panel, row).Id);
+
+    /// <summary>Clicks a row's name cell as a user does (press and release), with the host pumped after.</summary>
+    public static void Click(PluginHost host, ObjectOutlinerPanel panel, string row, Keys modifiers = Keys.None)
+    {
+        var tree = PluginHost.Tree(panel);
+        var point = tree.CellPoint(tree.RowOf(PluginHost.Row(panel, row)), tree.Columns[0]);
+        tree.ClickAt(point, MouseButtons.Primary, modifiers);
+        host.Pump();
+    }
+
+    public static List<string> SelectedRows(ObjectOutlinerPanel panel) =>
+        PluginHost.Tree(panel).SelectedItems.OfType<TreeGridItem>().Select(row => (string)row.Values[1]).ToList();
+
+    public static List<Guid> SelectedIds(RhinoDoc doc) => doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id).ToList();
+}
