@@ -732,6 +732,7 @@ namespace ObjectManager
                 metrics.ProjectedRowCount = _snapshot.Items.Count;
                 InvalidateVisibleSelectionRows();
                 UpdateStatusText();
+                SynchronizeSelectionFromDocument(metrics);
                 BeginPendingLayerEdit();
                 UpdateToolbarButtonState();
                 return true;

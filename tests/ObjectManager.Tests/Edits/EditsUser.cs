@@ -1,0 +1,78 @@
+using Eto.Drawing;
+using Eto.Forms;
+using Eto.Headless;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.FileIO;
+
+namespace ObjectManager.Tests;
+
+/// <summary>A panel open on a document opened from a .3dm, and the gestures the edit tests play on it.</summary>
+internal sealed class EditsUser : IDisposable
+{
+    public EditsUser(File3dm model = null)
+    {
+        Doc = Host.Open(model ?? Models.Sample());
+        Panel = Host.OpenPanel(Doc);
+        Tree = PluginHost.Tree(Panel);
+    }
+
+    public PluginHost Host { get; } = new();
+    public RhinoDoc Doc { get; }
+    public ObjectOutlinerPanel Panel { get; }
+    public TreeGridView Tree { get; }
+
+    public List<string> Rows => PluginHost.Rows(Panel);
+    public TreeGridItem Row(string name) => PluginHost.Row(Panel, name);
+    public int RowIndex(string name) => Tree.RowOf(Row(name));
+    public GridColumn Column(string header) => Tree.Columns.First(column => column.HeaderText == header);
+    public GridColumn NameColumn => Tree.Columns[0];
+
+    public Button ToolButton(string toolTip) => Panel.Find<Button>(button => button.ToolTip == toolTip);
+
+    public void Click(Control control)
+    {
+        control.UserClick();
+        Host.Pump();
+    }
+
+    /// <summary>Clicks a row's name; with Ctrl held it joins the selection.</summary>
+    public void Select(params string[] names)
+    {
+        for (var i = 0; i < names.Length; i++)
+            Tree.ClickCell(RowIndex(names[i]), NameColumn, MouseButtons.Primary, i == 0 ? Keys.None : Keys.Control);
+        Host.Pump();
+    }
+
+    public void ClickCell(string name, GridColumn column, MouseButtons buttons = MouseButtons.Primary)
+    {
+        Tree.ClickCell(RowIndex(name), column, buttons);
+        Host.Pump();
+    }
+
+    /// <summary>Right-clicks a row's name (or the blank area under the rows) and clicks an item of the menu shown.</summary>
+    public void Menu(string name, string item)
+    {
+        var point = name == null
+            ? new PointF(10, Tree.RowHeight * (Tree.VisibleRows().Count + 2) + 5)
+            : Tree.CellPoint(RowIndex(name), NameColumn);
+        Tree.ClickAt(point, MouseButtons.Alternate);
+        HeadlessUser.ClickMenuItem(item);
+        Host.Pump();
+    }
+
+    /// <summary>Types a name into the open inline editor and commits it.</summary>
+    public void Type(string text)
+    {
+        Tree.CommitEdit(text);
+        Host.Pump();
+    }
+
+    public Layer Layer(string name) =>
+        Enumerable.Range(0, Doc.Layers.Count).Select(i => Doc.Layers[i]).FirstOrDefault(layer => layer?.Name == name);
+
+    public RhinoObject Object(string rowName) =>
+        Doc.Objects.FindId(((ObjectManager.Outliner.OutlinerNodeReference)Row(rowName).Tag).Id);
+
+    public void Dispose() => Host.Dispose();
+}
