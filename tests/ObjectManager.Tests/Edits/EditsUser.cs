@@ -4,6 +4,7 @@ using Eto.Headless;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.FileIO;
+using Rhino.Geometry;
 
 namespace ObjectManager.Tests;
 
@@ -75,4 +76,35 @@ internal sealed class EditsUser : IDisposable
         Doc.Objects.FindId(((ObjectManager.Outliner.OutlinerNodeReference)Row(rowName).Tag).Id);
 
     public void Dispose() => Host.Dispose();
+}
+
+/// <summary>Models for the edit tests, written with Rhino3dm.</summary>
+internal static class EditModels
+{
+    /// <summary>
+    /// Layers Default (current, first), Old with the empty sublayer Older, and Kept. On Default two unnamed
+    /// circles in one group and a box "Scrap"; on Kept a box "Crate".
+    /// </summary>
+    public static File3dm Workshop()
+    {
+        var model = new File3dm();
+        var defaultLayer = AddLayer(model, "Default", Guid.Empty);
+        var old = AddLayer(model, "Old", Guid.Empty);
+        AddLayer(model, "Older", old.Id);
+        var kept = AddLayer(model, "Kept", Guid.Empty);
+        model.AllGroups.AddGroup();
+        var grouped = new ObjectAttributes { LayerIndex = defaultLayer.Index };
+        grouped.AddToGroup(0);
+        model.Objects.AddCircle(new Circle(Plane.WorldXY, 5), grouped);
+        model.Objects.AddCircle(new Circle(new Point3d(20, 0, 0), 3), grouped);
+        model.Objects.AddBrep(Models.Box(0), new ObjectAttributes { LayerIndex = defaultLayer.Index, Name = "Scrap" });
+        model.Objects.AddBrep(Models.Box(10), new ObjectAttributes { LayerIndex = kept.Index, Name = "Crate" });
+        return model;
+    }
+
+    public static Layer AddLayer(File3dm model, string name, Guid parentId)
+    {
+        model.AllLayers.Add(new Layer { Name = name, ParentLayerId = parentId });
+        return model.AllLayers.FindName(name, parentId);
+    }
 }
