@@ -107,7 +107,7 @@ public static class HeadlessUser
     }
 
     /// <summary>Two clicks; after the second press MouseDoubleClick, and on a tree CellDoubleClick and, when not
-    /// handled, Activated.</summary>
+    /// handled, the platform's cell editor on an editable column, else Activated.</summary>
     public static void DoubleClickAt(this Control control, PointF location, Keys modifiers = Keys.None)
     {
         control.ClickAt(location, MouseButtons.Primary, modifiers);
@@ -118,7 +118,9 @@ public static class HeadlessUser
         {
             var cellArgs = new GridCellMouseEventArgs(cell.Column, tree.RowOf((ITreeGridItem)cell.Item), cell.ColumnIndex, cell.Item, MouseButtons.Primary, modifiers, location);
             HeadlessPlatform.Callback<Grid.ICallback>(tree).OnCellDoubleClick(tree, cellArgs);
-            if (!cellArgs.Handled)
+            if (!cellArgs.Handled && cell.Column.Editable)
+                Tree(tree).BeginEdit(cellArgs.Row, cell.ColumnIndex);
+            else if (!cellArgs.Handled)
                 HeadlessPlatform.Callback<TreeGridView.ICallback>(tree).OnActivated(tree, new TreeGridViewItemEventArgs((ITreeGridItem)cell.Item));
         }
         control.Release(location, MouseButtons.Primary, modifiers);

@@ -62,6 +62,13 @@ internal sealed class EditsUser : IDisposable
         Host.Pump();
     }
 
+    /// <summary>Double-clicks a row's name to open the inline editor.</summary>
+    public void DoubleClick(string name)
+    {
+        Tree.DoubleClickCell(RowIndex(name), NameColumn);
+        Host.Pump();
+    }
+
     /// <summary>Types a name into the open inline editor and commits it.</summary>
     public void Type(string text)
     {
@@ -99,6 +106,18 @@ internal static class EditModels
         model.Objects.AddCircle(new Circle(new Point3d(20, 0, 0), 3), grouped);
         model.Objects.AddBrep(Models.Box(0), new ObjectAttributes { LayerIndex = defaultLayer.Index, Name = "Scrap" });
         model.Objects.AddBrep(Models.Box(10), new ObjectAttributes { LayerIndex = kept.Index, Name = "Crate" });
+        return model;
+    }
+
+    /// <summary>The sample model with a second group, of two lines on Frame.</summary>
+    public static File3dm SampleWithTwoGroups()
+    {
+        var model = Models.Sample();
+        model.AllGroups.AddGroup();
+        var grouped = new ObjectAttributes { LayerIndex = model.AllLayers.FindName("Frame", Guid.Empty).Index };
+        grouped.AddToGroup(1);
+        model.Objects.AddLine(new Point3d(0, 10, 0), new Point3d(5, 10, 0), grouped);
+        model.Objects.AddLine(new Point3d(0, 12, 0), new Point3d(5, 12, 0), grouped);
         return model;
     }
 
