@@ -1,0 +1,48 @@
+using Eto.Forms;
+using Eto.Headless;
+using ObjectManager.Outliner;
+using Rhino;
+using Xunit;
+using static ObjectManager.Tests.Properties.PanelUser;
+
+namespace ObjectManager.Tests.Properties;
+
+public class LayerMenuTests
+{
+    static string[] Selected(RhinoDoc doc) =>
+        doc.Objects.GetSelectedObjects(false, false).Select(o => doc.Layers[o.Attributes.LayerIndex].Name).Order().ToArray();
+
+    [Fact]
+    public void OneLayerOnShowsOnlyTheLayerAndItsParentsAndTheSelectItemsSelectTheLayersObjects()
+    {
+        using var host = new PluginHost();
+        var doc = host.Open(SampleWithLinetypes());
+        var panel = host.OpenPanel(doc);
+
+        Menu(host, panel, "Details", OutlinerStrings.OneLayerOn);
+        Assert.Equal("Details", doc.Layers.CurrentLayer.Name);
+        Assert.Equal((true, true, false), (Layer(doc, "Parts").IsVisible, Layer(doc, "Details").IsVisible, Layer(doc, "Frame").IsVisible));
+        host.Run("Undo");
+        Assert.True(Layer(doc, "Frame").IsVisible);
+
+        Menu(host, panel, "Parts", OutlinerStrings.SelectObjectsOnThisLayer);
+        Assert.Equal(new[] { "Parts", "Parts" }, Selected(doc));
+        Menu(host, panel, "Parts", OutlinerStrings.SelectObjectsInLayerTree);
+        Assert.Equal(new[] { "Details", "Parts", "Parts" }, Selected(doc));
+        // The panel follows: the selected objects' rows are selected.
+        Assert.Subset(PluginHost.Tree(panel).SelectedItems.OfType<TreeGridItem>().Select(row => row.Values[1]).ToHashSet(), new HashSet<object> { "Circle.001", "Circle.002", "Rectangle.001" });
+    }
+
+    [Fact]
+    public void TheObjectsOfALayerThatIsOffCannotBeSelected()
+    {
+        using var host = new PluginHost();
+        var doc = host.Open(SampleWithLinetypes());
+        var panel = host.OpenPanel(doc);
+        Menu(host, panel, "Parts", OutlinerStrings.OneLayerOn);
+
+        ShowMenu(host, panel, "Frame");
+        Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.SelectObjectsOnThisLayer).Enabled);
+        Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.SelectObjectsInLayerTree).Enabled);
+    }
+}
