@@ -45,4 +45,39 @@ public class LayerMenuTests
         Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.SelectObjectsOnThisLayer).Enabled);
         Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.SelectObjectsInLayerTree).Enabled);
     }
+
+    [Fact]
+    public void CopyAndMoveSelectedObjectsToALayer()
+    {
+        using var host = new PluginHost();
+        var doc = host.Open(SampleWithLinetypes());
+        var panel = host.OpenPanel(doc);
+        Click(host, panel, "Circle.001");
+        Click(host, panel, "Housing", modifiers: Keys.Control);
+        Menu(host, panel, "Details", OutlinerStrings.CopySelectedObjectsToThisLayer);
+        // The copy of a grouped circle gets the next generic name in a copy of its group; the named
+        // box's copy is named after it. The originals stay where they were.
+        Assert.Equal(
+            new[] { "  Details", "    Group 01 Copy.001", "      Circle.003", "    Rectangle.001", "    Housing Copy.001", "Frame", "  Housing" },
+            PluginHost.Rows(panel).Skip(4).Take(7));
+        Assert.Equal(3, ObjectsOn(doc, "Details").Length);
+        host.Run("Undo");
+        Assert.Single(ObjectsOn(doc, "Details"));
+
+        Click(host, panel, "Rectangle.001");
+        Menu(host, panel, "Frame", OutlinerStrings.MoveSelectedObjectsToThisLayer);
+        Assert.Equal(new[] { "Frame", "  Housing", "  Polysurface.001", "  Bolt.001", "  Rectangle.001" }, PluginHost.Rows(panel).Skip(5));
+        host.Run("Undo");
+        Assert.Single(ObjectsOn(doc, "Details"));
+    }
+
+    [Fact]
+    public void WithNothingSelectedNothingIsOfferedToCopyOrMove()
+    {
+        using var host = new PluginHost();
+        var panel = host.OpenPanel(host.Open(SampleWithLinetypes()));
+        ShowMenu(host, panel, "Details");
+        Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.CopySelectedObjectsToThisLayer).Enabled);
+        Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.MoveSelectedObjectsToThisLayer).Enabled);
+    }
 }
