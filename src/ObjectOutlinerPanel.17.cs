@@ -433,7 +433,7 @@ public sealed partial class ObjectOutlinerPanel
                 else
                     target.SetCustomSectionStyle(new SectionStyle(sectionStyle));
 
-                modified |= doc.Layers.Modify(target, target.Id, true);
+                modified |= doc.Layers.Modify(target, layerId, true);
             }
             return modified;
         }, true);

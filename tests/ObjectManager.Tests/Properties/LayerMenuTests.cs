@@ -2,6 +2,7 @@ using Eto.Forms;
 using Eto.Headless;
 using ObjectManager.Outliner;
 using Rhino;
+using Rhino.Runtime;
 using Xunit;
 using static ObjectManager.Tests.Properties.PanelUser;
 
@@ -79,5 +80,61 @@ public class LayerMenuTests
         ShowMenu(host, panel, "Details");
         Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.CopySelectedObjectsToThisLayer).Enabled);
         Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.MoveSelectedObjectsToThisLayer).Enabled);
+    }
+
+    [Fact]
+    public void DuplicateDeleteAndMatchLayers()
+    {
+        using var host = new PluginHost();
+        var doc = host.Open(SampleWithLinetypes());
+        var panel = host.OpenPanel(doc);
+        var parts = Layer(doc, "Parts");
+
+        Menu(host, panel, "Details", OutlinerStrings.DuplicateLayer);
+        Assert.Equal(parts.Id, Layer(doc, "Details Copy").ParentLayerId);
+        Assert.Empty(ObjectsOn(doc, "Details Copy"));
+        Menu(host, panel, "Frame", OutlinerStrings.DuplicateLayerAndObjects);
+        Assert.Equal(new[] { "Frame Copy", "  Housing Copy.001", "  Polysurface.002", "  Bolt.002" }, PluginHost.Rows(panel).TakeLast(4));
+        Menu(host, panel, "Details Copy", OutlinerStrings.Delete);
+        Assert.DoesNotContain("  Details Copy", PluginHost.Rows(panel));
+
+        // Details takes Frame's print width (set in its cell) and keeps its own name and parent.
+        HostStandIn.NextPrintWidthAnswer = 0.35;
+        Click(host, panel, "Frame", Column(panel, OutlinerStrings.PrintWidth));
+        HostStandIn.NextSelectLayerDialogAnswer = Layer(doc, "Frame").Index;
+        Menu(host, panel, "Details", OutlinerStrings.MatchProperties);
+        Assert.Equal((0.35, parts.Id), (Layer(doc, "Details").PlotWeight, Layer(doc, "Details").ParentLayerId));
+
+        host.Run("Undo");
+        Assert.NotEqual(0.35, Layer(doc, "Details").PlotWeight);
+        host.Run("Undo");
+        host.Run("Undo");
+        Assert.Contains("  Details Copy", PluginHost.Rows(panel));
+        host.Run("Undo");
+        Assert.Equal(6, doc.Objects.Count);
+        Assert.DoesNotContain("Frame Copy", PluginHost.Rows(panel));
+    }
+
+    [Fact]
+    public void TheCurrentLayerAndALayerWithObjectsAreNotDeletedAndTheCurrentLayerStaysOnWhenMatched()
+    {
+        using var host = new PluginHost();
+        var doc = host.Open(SampleWithLinetypes());
+        var panel = host.OpenPanel(doc);
+        Assert.Equal("Parts", doc.Layers.CurrentLayer.Name);
+        ShowMenu(host, panel, "Parts");
+        Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.Delete).Enabled);
+        HeadlessPlatform.CloseMenu();
+
+        Menu(host, panel, "Frame", OutlinerStrings.Delete);
+        Assert.Equal(3, ObjectsOn(doc, "Frame").Length);
+
+        HostStandIn.NextPrintWidthAnswer = 0.35;
+        Click(host, panel, "Frame", Column(panel, OutlinerStrings.PrintWidth));
+        Click(host, panel, "Frame", Column(panel, OutlinerStrings.Visibility));
+        Assert.False(Layer(doc, "Frame").IsVisible);
+        HostStandIn.NextSelectLayerDialogAnswer = Layer(doc, "Frame").Index;
+        Menu(host, panel, "Parts", OutlinerStrings.MatchProperties);
+        Assert.Equal((0.35, true), (Layer(doc, "Parts").PlotWeight, Layer(doc, "Parts").IsVisible));
     }
 }
