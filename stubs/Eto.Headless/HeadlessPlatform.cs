@@ -23,6 +23,8 @@ public sealed class HeadlessDrag
     public Control Target { get; internal set; }
     public DragEffects Effects { get; internal set; }
     internal bool Dropping;
+    internal PointF Location;
+    internal Keys Modifiers;
 }
 
 public sealed class HeadlessPlatform : Platform
@@ -64,7 +66,8 @@ public sealed class HeadlessPlatform : Platform
     /// Returns how many work items and timer ticks ran.</summary>
     public static int Pump(int maxRounds = 100)
     {
-        var done = 0;
+        // A drag resting over a target gets DragOver again, as platforms repeat it while the pointer is held still.
+        var done = HeadlessUser.RepeatDragOver() ? 1 : 0;
         for (var round = 0; round < maxRounds; round++)
         {
             var before = done;

@@ -216,10 +216,18 @@ public static class HeadlessUser
             drag.Target = target;
             if (target.AllowDrop) Events(target).OnDragEnter(target, DragArgs(drag, location, modifiers));
         }
+        (drag.Location, drag.Modifiers) = (location, modifiers);
         if (!target.AllowDrop) return drag.Effects = DragEffects.None;
         var args = DragArgs(drag, location, modifiers);
         Events(target).OnDragOver(target, args);
         return drag.Effects = args.Effects & drag.AllowedEffects;
+    }
+
+    internal static bool RepeatDragOver()
+    {
+        if (HeadlessPlatform.Drag is not { Target: { AllowDrop: true } target, Dropping: false } drag) return false;
+        target.DragTo(drag.Location, drag.Modifiers);
+        return true;
     }
 
     /// <summary>Drops on <paramref name="target"/>: DragOver there, then DragDrop if it accepted an effect (DragLeave if
