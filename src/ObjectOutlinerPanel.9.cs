@@ -683,7 +683,11 @@ namespace ObjectManager
                 {
                     return;
                 }
-                QueueSelectionRefresh();
+                // A refused pick changed no selection; a refresh would rebuild the status over its reason.
+                if (result.Status == OutlinerCommandInputStatus.Dispatched)
+                {
+                    QueueSelectionRefresh();
+                }
                 var outlinerDoc = RhinoDoc.FromRuntimeSerialNumber(_documentSerialNumber);
                 if (outlinerDoc != null)
                 {
