@@ -683,7 +683,8 @@ namespace ObjectManager
                 {
                     return;
                 }
-                // A refused pick changed no selection; a refresh would rebuild the status over its reason.
+                // A refused pick changed no selection, and a refresh would rebuild the status over
+                // its reason.
                 if (result.Status == OutlinerCommandInputStatus.Dispatched)
                 {
                     QueueSelectionRefresh();
