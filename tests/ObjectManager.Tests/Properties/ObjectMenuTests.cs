@@ -2,6 +2,7 @@ using Eto.Forms;
 using Eto.Headless;
 using ObjectManager.Outliner;
 using Rhino;
+using Rhino.Geometry;
 using Rhino.Runtime;
 using Xunit;
 using static ObjectManager.Tests.Properties.PanelUser;
@@ -44,5 +45,38 @@ public class ObjectMenuTests
         host.Pump();
         Assert.Equal(new[] { "Housing" }, ObjectsOn(doc, "Casing").Select(o => o.Attributes.Name));
         Assert.Equal(2, ObjectsOn(doc, "Parts").Length);
+    }
+
+    [Fact]
+    public void ZoomShowsTheObjectsTheGroupsMembersOrTheOriginalOfAReference()
+    {
+        using var host = new PluginHost();
+        var doc = host.Open(SampleWithLinetypes());
+        var panel = host.OpenPanel(doc);
+        Menu(host, panel, "Housing", OutlinerStrings.Zoom);
+        Assert.Equal(new BoundingBox(0, 0, 0, 4, 4, 4), HostStandIn.LastZoomBoundingBox(doc));
+        Menu(host, panel, "Group 01", OutlinerStrings.ZoomMembers);
+        Assert.Equal(new BoundingBox(-5, -5, 0, 23, 5, 0), HostStandIn.LastZoomBoundingBox(doc));
+        Menu(host, panel, "Details", OutlinerStrings.ZoomObjects);
+        Assert.Equal(new BoundingBox(0, 0, 0, 10, 5, 0), HostStandIn.LastZoomBoundingBox(doc));
+
+        // The extrusion's History input is listed under it as a reference to the rectangle.
+        Menu(host, panel, "Frame", OutlinerStrings.ZoomObjects);
+        Click(host, panel, "Rectangle.001");
+        host.Run("ExtrudeCrv");
+        PluginHost.Tree(panel).Expand(PluginHost.Row(panel, "ExtrudeCrv.001"));
+        host.Pump();
+        Menu(host, panel, ReferenceRowIndex(panel, "Rectangle.001"), OutlinerStrings.ZoomOriginal);
+        Assert.Equal(new BoundingBox(0, 0, 0, 10, 5, 0), HostStandIn.LastZoomBoundingBox(doc));
+    }
+
+    [Fact]
+    public void AnEmptyLayerHasNothingToZoomTo()
+    {
+        using var host = new PluginHost();
+        var panel = host.OpenPanel(host.Open(SampleWithLinetypes()));
+        Menu(host, panel, "Details", OutlinerStrings.DuplicateLayer);
+        ShowMenu(host, panel, "Details Copy");
+        Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.ZoomObjects).Enabled);
     }
 }

@@ -32,6 +32,11 @@ internal static class PanelUser
     public static int RowIndex(ObjectOutlinerPanel panel, string name) =>
         PluginHost.Tree(panel).RowOf(PluginHost.Row(panel, name));
 
+    /// <summary>The first row that refers to the named object from elsewhere ("name  [layer]").</summary>
+    public static int ReferenceRowIndex(ObjectOutlinerPanel panel, string name) =>
+        PluginHost.Tree(panel).VisibleRows().OfType<TreeGridItem>().ToList().FindIndex(row =>
+            row.Tag is OutlinerNodeReference { IsObjectReference: true } && ((string)row.Values[1]).StartsWith(name + "  ["));
+
     /// <summary>Clicks a row's cell (the name cell unless told), with Ctrl or Shift when told.</summary>
     public static void Click(PluginHost host, ObjectOutlinerPanel panel, string row, GridColumn column = null, Keys modifiers = Keys.None)
     {
@@ -40,16 +45,20 @@ internal static class PanelUser
     }
 
     /// <summary>Right-clicks a row's name cell and clicks the item of the menu the panel showed.</summary>
-    public static void Menu(PluginHost host, ObjectOutlinerPanel panel, string row, string item)
+    public static void Menu(PluginHost host, ObjectOutlinerPanel panel, string row, string item) => Menu(host, panel, RowIndex(panel, row), item);
+
+    public static void Menu(PluginHost host, ObjectOutlinerPanel panel, int row, string item)
     {
         ShowMenu(host, panel, row);
         HeadlessUser.ClickMenuItem(item);
         host.Pump();
     }
 
-    public static ContextMenu ShowMenu(PluginHost host, ObjectOutlinerPanel panel, string row)
+    public static ContextMenu ShowMenu(PluginHost host, ObjectOutlinerPanel panel, string row) => ShowMenu(host, panel, RowIndex(panel, row));
+
+    public static ContextMenu ShowMenu(PluginHost host, ObjectOutlinerPanel panel, int row)
     {
-        PluginHost.Tree(panel).ClickCell(RowIndex(panel, row), NameColumn(panel), MouseButtons.Alternate);
+        PluginHost.Tree(panel).ClickCell(row, NameColumn(panel), MouseButtons.Alternate);
         host.Pump();
         return HeadlessPlatform.ShownMenu ?? throw new InvalidOperationException($"no menu for {row}");
     }
