@@ -79,4 +79,39 @@ public class ObjectMenuTests
         ShowMenu(host, panel, "Details Copy");
         Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.ZoomObjects).Enabled);
     }
+
+    static RhinoDoc Extruded(PluginHost host, out ObjectOutlinerPanel panel)
+    {
+        var doc = host.Open(SampleWithLinetypes());
+        panel = host.OpenPanel(doc);
+        Click(host, panel, "Rectangle.001");
+        host.Run("ExtrudeCrv");
+        return doc;
+    }
+
+    [Fact]
+    public void HideAndShowHistoryInputs()
+    {
+        using var host = new PluginHost();
+        var doc = Extruded(host, out var panel);
+        var rectangle = ObjectsOn(doc, "Details")[0].Id;
+        Menu(host, panel, "ExtrudeCrv.001", OutlinerStrings.HideHistoryInputs);
+        Assert.True(doc.Objects.FindId(rectangle).IsHidden);
+        Menu(host, panel, "ExtrudeCrv.001", OutlinerStrings.ShowHistoryInputs);
+        Assert.False(doc.Objects.FindId(rectangle).IsHidden);
+        host.Run("Undo");
+        Assert.True(doc.Objects.FindId(rectangle).IsHidden);
+    }
+
+    [Fact]
+    public void VisibleInputsCannotBeShownAndAnObjectWithoutHistoryOffersNeither()
+    {
+        using var host = new PluginHost();
+        Extruded(host, out var panel);
+        ShowMenu(host, panel, "ExtrudeCrv.001");
+        Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.ShowHistoryInputs).Enabled);
+        HeadlessPlatform.CloseMenu();
+        ShowMenu(host, panel, "Housing");
+        Assert.Null(HeadlessUser.FindMenuItem(OutlinerStrings.HideHistoryInputs));
+    }
 }
