@@ -346,12 +346,22 @@ public sealed class LayerTable
             _doc.EndUndoRecord(record);
     }
 
-    /// <summary>Refuses the current layer, a layer with objects and a layer with sublayers (list children before parents).</summary>
+    /// <summary>Refuses the current layer, a layer with objects and a layer with sublayers (list children before parents); unless quiet, the host says why.</summary>
     public bool Delete(int layerIndex, bool quiet)
     {
         var layer = Live(layerIndex);
-        if (layer == null || layerIndex == _current || _doc.Objects.AnyOnLayer(layerIndex) || Enumerable.Range(0, Count).Any(i => Live(i)?.ParentLayerId == layer.Id))
+        if (layer == null)
             return false;
+        var refusal = layerIndex == _current ? "it is the current layer"
+            : _doc.Objects.AnyOnLayer(layerIndex) ? "it contains objects"
+            : Enumerable.Range(0, Count).Any(i => Live(i)?.ParentLayerId == layer.Id) ? "it has sublayers"
+            : null;
+        if (refusal != null)
+        {
+            if (!quiet)
+                RhinoApp.WriteLine($"Layer \"{layer.Name}\" cannot be deleted because {refusal}.");
+            return false;
+        }
         SetDeleted(layerIndex, true);
         return true;
     }

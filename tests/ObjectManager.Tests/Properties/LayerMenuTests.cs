@@ -126,8 +126,10 @@ public class LayerMenuTests
         Assert.False(HeadlessUser.FindMenuItem(OutlinerStrings.Delete).Enabled);
         HeadlessPlatform.CloseMenu();
 
+        // The host refuses a layer that holds objects, and says so.
         Menu(host, panel, "Frame", OutlinerStrings.Delete);
         Assert.Equal(3, ObjectsOn(doc, "Frame").Length);
+        Assert.Contains("Layer \"Frame\" cannot be deleted because it contains objects.", host.Output.ToString());
 
         HostStandIn.NextPrintWidthAnswer = 0.35;
         Click(host, panel, "Frame", Column(panel, OutlinerStrings.PrintWidth));
