@@ -26,7 +26,7 @@ internal sealed class EditsUser : IDisposable
     public List<string> Rows => PluginHost.Rows(Panel);
     public TreeGridItem Row(string name) => PluginHost.Row(Panel, name);
     public int RowIndex(string name) => Tree.RowOf(Row(name));
-    public GridColumn Column(string header) => Tree.Columns.First(column => column.HeaderText == header);
+    public GridColumn Column(string toolTip) => Tree.Columns.First(column => column.HeaderToolTip == toolTip);
     public GridColumn NameColumn => Tree.Columns[0];
 
     public Button ToolButton(string toolTip) => Panel.Find<Button>(button => button.ToolTip == toolTip);
