@@ -23,8 +23,8 @@ public class CopyGroupMatcherTests
         var expectations = new[]
         {
             Expect("batch1", 1, true, 0, A, B),
-            Expect("source1", 0, false, 1, B, A),
             Expect("source2", 0, false, 2, A, B, A),
+            Expect("source1", 0, false, 1, B, A),
             Expect("preserved", 0, true, 3, A, B),
         };
         var candidates = new[] { Candidate(7, A, B), Candidate(5, B, A), Candidate(9, A, B), Candidate(8, A, B) };
