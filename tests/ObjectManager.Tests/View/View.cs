@@ -28,4 +28,18 @@ internal static class View
         PluginHost.Tree(panel).SelectedItems.OfType<TreeGridItem>().Select(row => (string)row.Values[1]).ToList();
 
     public static List<Guid> SelectedIds(RhinoDoc doc) => doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id).ToList();
+
+    /// <summary>Clicks the toolbar button with that tooltip and returns the popup it opened.</summary>
+    public static Form OpenPopup(PluginHost host, ObjectOutlinerPanel panel, string toolTip)
+    {
+        panel.FindAll<Button>().Single(button => button.ToolTip == toolTip).UserClick();
+        host.Pump();
+        return HeadlessPlatform.OpenForms.Last();
+    }
+
+    public static void Tick(PluginHost host, Control popup, string text)
+    {
+        popup.FindAll<CheckBox>().Single(box => box.Text == text).UserClick();
+        host.Pump();
+    }
 }

@@ -1,0 +1,55 @@
+using Eto.Forms;
+using Eto.Headless;
+using Rhino.DocObjects;
+using Rhino.FileIO;
+using Rhino.Geometry;
+using Xunit;
+
+namespace ObjectManager.Tests;
+
+public class ViewDisplayTests
+{
+    [Fact]
+    public void DisplayModeShowsStructureOrLayersOnly()
+    {
+        using var host = new PluginHost();
+        var panel = host.OpenPanel(host.Open(Models.Sample()));
+        var popup = View.OpenPopup(host, panel, "Displayed contents: All");
+        View.Tick(host, popup, "Structure (layers and groups)");
+        Assert.Equal(new[] { "Parts", "  Group 01", "  Details", "Frame" }, PluginHost.Rows(panel));
+        View.Tick(host, popup, "Layers only");
+        Assert.Equal(new[] { "Parts", "  Details", "Frame" }, PluginHost.Rows(panel));
+        Assert.False(popup.FindAll<CheckBox>().Single(box => box.Text == "Structure (layers and groups)").Checked);
+    }
+
+    [Fact]
+    public void UncheckingTheActiveModeKeepsIt()
+    {
+        using var host = new PluginHost();
+        var panel = host.OpenPanel(host.Open(Models.Sample()));
+        var rows = PluginHost.Rows(panel);
+        var popup = View.OpenPopup(host, panel, "Displayed contents: All");
+        View.Tick(host, popup, "All");
+        Assert.True(popup.FindAll<CheckBox>().Single(box => box.Text == "All").Checked);
+        Assert.Equal(rows, PluginHost.Rows(panel));
+    }
+
+    [Fact]
+    public void CompactHistoryStacksAnInputInsideItsResult()
+    {
+        using var host = new PluginHost();
+        var model = new File3dm();
+        model.AllLayers.Add(new Layer { Name = "Sketch" });
+        model.Objects.AddCircle(new Circle(Plane.WorldXY, 5));
+        var panel = host.OpenPanel(host.Open(model));
+        View.Click(host, panel, "Circle.001");
+        host.Run("ExtrudeCrv");
+        Assert.Equal(new[] { "Sketch", "  ExtrudeCrv.001" }, PluginHost.Rows(panel));
+        PluginHost.Tree(panel).Expand(PluginHost.Row(panel, "ExtrudeCrv.001"));
+        Assert.Contains("    Circle.001", PluginHost.Rows(panel));
+
+        panel.Find<ToggleButton>().UserClick();
+        host.Pump();
+        Assert.Equal(new[] { "Sketch", "  Circle.001", "  ExtrudeCrv.001", "    Parents (1)", "      Circle.001  [Sketch]" }, PluginHost.Rows(panel));
+    }
+}
