@@ -32,7 +32,7 @@ internal static class View
     /// <summary>Clicks the toolbar button with that tooltip and returns the popup it opened.</summary>
     public static Form OpenPopup(PluginHost host, ObjectOutlinerPanel panel, string toolTip)
     {
-        panel.FindAll<Button>().Single(button => button.ToolTip == toolTip).UserClick();
+        panel.FindAll<Button>().Single(button => button.ToolTip?.StartsWith(toolTip) == true).UserClick();
         host.Pump();
         return HeadlessPlatform.OpenForms.Last();
     }
