@@ -20,6 +20,8 @@ public static class HeadlessUser
     public static IReadOnlyList<GridColumn> DisplayedColumns(this TreeGridView tree) => Tree(tree).DisplayColumns.ToList();
     public static RectangleF CellBounds(this TreeGridView tree, int row, GridColumn column) => Tree(tree).CellBounds(row, column);
     public static PointF CellPoint(this TreeGridView tree, int row, GridColumn column) => CellBounds(tree, row, column).Center;
+    /// <summary>The row the tree was last scrolled to (ScrollToRow), if any.</summary>
+    public static int? ScrolledToRow(this TreeGridView tree) => Tree(tree).Handler.Values.TryGetValue("ScrolledToRow", out var row) ? (int)row : null;
     /// <summary>The cell being edited (BeginEdit), if any.</summary>
     public static (int Row, int Column, object Item)? EditingCell(this TreeGridView tree) => Tree(tree).Editing;
 
