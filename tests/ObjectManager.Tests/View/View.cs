@@ -42,4 +42,23 @@ internal static class View
         popup.FindAll<CheckBox>().Single(box => box.Text == text).UserClick();
         host.Pump();
     }
+
+    /// <summary>Right-clicks a row's name cell (or, with no row, below the last row): the panel shows its menu.</summary>
+    public static void ShowMenu(PluginHost host, ObjectOutlinerPanel panel, string row)
+    {
+        var tree = PluginHost.Tree(panel);
+        var index = row == null ? tree.VisibleRows().Count + 2 : tree.RowOf(PluginHost.Row(panel, row));
+        var point = tree.CellPoint(index, tree.Columns[0]);
+        tree.Press(point, MouseButtons.Alternate);
+        tree.Release(point, MouseButtons.Alternate);
+        host.Pump();
+    }
+
+    /// <summary>Right-clicks a row (or the blank space) and clicks an item of the menu shown.</summary>
+    public static void Menu(PluginHost host, ObjectOutlinerPanel panel, string row, string item)
+    {
+        ShowMenu(host, panel, row);
+        HeadlessUser.ClickMenuItem(item);
+        host.Pump();
+    }
 }
