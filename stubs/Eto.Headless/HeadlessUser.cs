@@ -30,6 +30,9 @@ public static class HeadlessUser
     public static void DoubleClickCell(this TreeGridView tree, int row, GridColumn column, Keys modifiers = Keys.None) =>
         tree.DoubleClickAt(tree.CellPoint(row, column), modifiers);
 
+    /// <summary>Drags a column's header to another display position (the grid raises ColumnOrderChanged).</summary>
+    public static void DragHeader(this TreeGridView tree, GridColumn column, int displayIndex) => Tree(tree).Move(column, displayIndex);
+
     /// <summary>Clicks an item's expander.</summary>
     public static bool Expand(this TreeGridView tree, ITreeGridItem item) => Tree(tree).SetExpanded(item, true);
     public static bool Collapse(this TreeGridView tree, ITreeGridItem item) => Tree(tree).SetExpanded(item, false);
