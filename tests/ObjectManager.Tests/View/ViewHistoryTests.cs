@@ -1,0 +1,53 @@
+using Eto.Forms;
+using Eto.Headless;
+using Xunit;
+
+namespace ObjectManager.Tests;
+
+public class ViewHistoryTests
+{
+    /// <summary>Sample model, compact History off, Rectangle.001 extruded (ExtrudeCrv.001 on Parts), the selection cleared.</summary>
+    internal static ObjectOutlinerPanel Extruded(PluginHost host, out Rhino.RhinoDoc doc)
+    {
+        doc = host.Open(Models.Sample());
+        var panel = host.OpenPanel(doc);
+        panel.Find<ToggleButton>().UserClick();
+        View.Click(host, panel, "Rectangle.001");
+        Assert.True(host.Run("ExtrudeCrv"));
+        doc.Objects.UnselectAll();
+        host.Pump();
+        return panel;
+    }
+
+    [Fact]
+    public void SelectedObjectShowsItsHistoryParentsAndChildren()
+    {
+        using var host = new PluginHost();
+        var panel = Extruded(host, out _);
+        var tree = PluginHost.Tree(panel);
+        View.Click(host, panel, "ExtrudeCrv.001");
+        tree.Expand(PluginHost.Row(panel, "ExtrudeCrv.001"));
+        Assert.Equal(new[] { "  ExtrudeCrv.001", "    Parents (1)", "      Rectangle.001  [Details]", "  Details" }, PluginHost.Rows(panel).Skip(4).Take(4));
+
+        View.Click(host, panel, "Rectangle.001");
+        tree.Expand(PluginHost.Row(panel, "Rectangle.001"));
+        Assert.Equal(new[] { "    Rectangle.001", "      Children (1)", "        ExtrudeCrv.001  [Parts]", "Frame" }, PluginHost.Rows(panel).Skip(8).Take(4));
+    }
+
+    [Fact]
+    public void HistoryIsReadOnlyForASingleSelectedObject()
+    {
+        using var host = new PluginHost();
+        var doc = host.Open(Models.Sample());
+        var panel = host.OpenPanel(doc);
+        panel.Find<ToggleButton>().UserClick();
+        View.Click(host, panel, "Rectangle.001");
+        View.Click(host, panel, "Circle.001", Keys.Control);
+        Assert.True(host.Run("ExtrudeCrv"));
+        Assert.Equal(2, View.SelectedIds(doc).Count);
+        Assert.False(PluginHost.Row(panel, "Rectangle.001").Expandable);
+
+        View.Click(host, panel, "Rectangle.001");
+        Assert.True(PluginHost.Row(panel, "Rectangle.001").Expandable);
+    }
+}
