@@ -17,10 +17,10 @@ public class ViewColumnTests
         {
             var panel = host.OpenPanel(host.Open(Models.Sample()));
             defaults = Headers(panel);
-            var popup = View.OpenPopup(host, panel, "Choose columns");
+            var popup = ViewUser.OpenPopup(host, panel, "Choose columns");
             // The name column can't be hidden, so the chooser doesn't offer it.
             Assert.DoesNotContain(popup.FindAll<CheckBox>(), box => box.Text == "Name");
-            View.Tick(host, popup, "Linetype");
+            ViewUser.Tick(host, popup, "Linetype");
             var tree = PluginHost.Tree(panel);
             tree.DragHeader(tree.Columns.Single(column => column.HeaderText == "Count"), 3);
             host.Pump();
@@ -32,7 +32,7 @@ public class ViewColumnTests
         {
             var panel = host.OpenPanel(host.Open(Models.Sample()));
             Assert.Equal(chosen, Headers(panel));
-            var popup = View.OpenPopup(host, panel, "Choose columns");
+            var popup = ViewUser.OpenPopup(host, panel, "Choose columns");
             popup.FindAll<Button>().Single(button => button.Text == "Reset column layout").UserClick();
             host.Pump();
             Assert.Equal(defaults, Headers(panel));

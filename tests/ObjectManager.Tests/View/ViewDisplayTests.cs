@@ -14,10 +14,10 @@ public class ViewDisplayTests
     {
         using var host = new PluginHost();
         var panel = host.OpenPanel(host.Open(Models.Sample()));
-        var popup = View.OpenPopup(host, panel, "Displayed contents: All");
-        View.Tick(host, popup, "Structure (layers and groups)");
+        var popup = ViewUser.OpenPopup(host, panel, "Displayed contents: All");
+        ViewUser.Tick(host, popup, "Structure (layers and groups)");
         Assert.Equal(new[] { "Parts", "  Group 01", "  Details", "Frame" }, PluginHost.Rows(panel));
-        View.Tick(host, popup, "Layers only");
+        ViewUser.Tick(host, popup, "Layers only");
         Assert.Equal(new[] { "Parts", "  Details", "Frame" }, PluginHost.Rows(panel));
         Assert.False(popup.FindAll<CheckBox>().Single(box => box.Text == "Structure (layers and groups)").Checked);
     }
@@ -28,8 +28,8 @@ public class ViewDisplayTests
         using var host = new PluginHost();
         var panel = host.OpenPanel(host.Open(Models.Sample()));
         var rows = PluginHost.Rows(panel);
-        var popup = View.OpenPopup(host, panel, "Displayed contents: All");
-        View.Tick(host, popup, "All");
+        var popup = ViewUser.OpenPopup(host, panel, "Displayed contents: All");
+        ViewUser.Tick(host, popup, "All");
         Assert.True(popup.FindAll<CheckBox>().Single(box => box.Text == "All").Checked);
         Assert.Equal(rows, PluginHost.Rows(panel));
     }
@@ -42,7 +42,7 @@ public class ViewDisplayTests
         model.AllLayers.Add(new Layer { Name = "Sketch" });
         model.Objects.AddCircle(new Circle(Plane.WorldXY, 5));
         var panel = host.OpenPanel(host.Open(model));
-        View.Click(host, panel, "Circle.001");
+        ViewUser.Click(host, panel, "Circle.001");
         host.Run("ExtrudeCrv");
         Assert.Equal(new[] { "Sketch", "  ExtrudeCrv.001" }, PluginHost.Rows(panel));
         PluginHost.Tree(panel).Expand(PluginHost.Row(panel, "ExtrudeCrv.001"));

@@ -15,13 +15,13 @@ public class ViewExpandTests
         {
             var doc = host.Open(Models.Sample());
             var panel = host.OpenPanel(doc);
-            View.Menu(host, panel, "Parts", "Collapse Children");
+            ViewUser.Menu(host, panel, "Parts", "Collapse Children");
             Assert.Equal(new[] { "Parts", "  Group 01", "  Details", "Frame" }, PluginHost.Rows(panel).Take(4));
-            View.Menu(host, panel, null, "Collapse All");
+            ViewUser.Menu(host, panel, null, "Collapse All");
             Assert.Equal(new[] { "Parts", "Frame" }, PluginHost.Rows(panel));
-            View.Menu(host, panel, null, "Expand All");
+            ViewUser.Menu(host, panel, null, "Expand All");
             Assert.Equal("    Line.001  [Parts]", PluginHost.Rows(panel).Last());
-            View.Menu(host, panel, "Frame", "Collapse Children");
+            ViewUser.Menu(host, panel, "Frame", "Collapse Children");
             PluginHost.Tree(panel).Collapse(PluginHost.Row(panel, "Details"));
             host.Pump();
             Assert.True(HostStandIn.SaveDocument(doc, path));
@@ -43,7 +43,7 @@ public class ViewExpandTests
         var model = Models.Sample();
         model.AllLayers.Add(new Rhino.DocObjects.Layer { Name = "Empty" });
         var panel = host.OpenPanel(host.Open(model));
-        View.ShowMenu(host, panel, "Empty");
+        ViewUser.ShowMenu(host, panel, "Empty");
         Assert.False(HeadlessUser.FindMenuItem("Expand Children").Enabled);
         Assert.False(HeadlessUser.FindMenuItem("Collapse Children").Enabled);
     }

@@ -13,25 +13,25 @@ public class ViewFilterTests
         using var host = new PluginHost();
         var doc = host.Open(Models.Sample());
         var panel = host.OpenPanel(doc);
-        var frame = View.Layer(doc, panel, "Frame");
+        var frame = ViewUser.Layer(doc, panel, "Frame");
         frame.IsVisible = false;
         doc.Layers.Modify(frame, frame.Index, true);
-        var details = View.Layer(doc, panel, "Details");
+        var details = ViewUser.Layer(doc, panel, "Details");
         details.IsLocked = true;
         doc.Layers.Modify(details, details.Index, true);
         host.Pump();
 
-        var popup = View.OpenPopup(host, panel, "Filter layers");
-        View.Tick(host, popup, "Off layers");
+        var popup = ViewUser.OpenPopup(host, panel, "Filter layers");
+        ViewUser.Tick(host, popup, "Off layers");
         Assert.Equal(new[] { "Frame", "  Housing", "  Polysurface.001", "  Bolt.001" }, PluginHost.Rows(panel));
         Assert.Equal("3 / 6 objects  |  1 / 3 layers", panel.Find<Label>().Text);
-        View.Tick(host, popup, "Locked layers");
+        ViewUser.Tick(host, popup, "Locked layers");
         Assert.Empty(PluginHost.Rows(panel));
-        View.Tick(host, popup, "All layers");
-        View.Tick(host, popup, "Current layer tree");
+        ViewUser.Tick(host, popup, "All layers");
+        ViewUser.Tick(host, popup, "Current layer tree");
         Assert.Equal("Parts", PluginHost.Rows(panel)[0]);
         Assert.DoesNotContain("Frame", PluginHost.Rows(panel));
-        View.Tick(host, popup, "Empty layers");
+        ViewUser.Tick(host, popup, "Empty layers");
         Assert.Empty(PluginHost.Rows(panel));
     }
 
@@ -45,20 +45,20 @@ public class ViewFilterTests
         var doc = host.Open(model);
         var panel = host.OpenPanel(doc);
 
-        var popup = View.OpenPopup(host, panel, "Filter objects");
-        View.Tick(host, popup, "Curve");
+        var popup = ViewUser.OpenPopup(host, panel, "Filter objects");
+        ViewUser.Tick(host, popup, "Curve");
         Assert.Equal(new[] { "Parts", "  Group 01", "    Circle.001", "    Circle.002", "  Details", "    Rectangle.001", "Frame" }, PluginHost.Rows(panel));
-        View.Tick(host, popup, "All object types");
-        View.Tick(host, popup, "User-named objects only");
+        ViewUser.Tick(host, popup, "All object types");
+        ViewUser.Tick(host, popup, "User-named objects only");
         Assert.Equal(new[] { "Parts", "  Details", "Frame", "  Housing" }, PluginHost.Rows(panel));
-        View.Tick(host, popup, "User-named objects only");
-        View.Tick(host, popup, "Favorites only");
+        ViewUser.Tick(host, popup, "User-named objects only");
+        ViewUser.Tick(host, popup, "Favorites only");
         Assert.Equal(new[] { "Frame", "  Polysurface.001" }, PluginHost.Rows(panel));
-        View.Tick(host, popup, "Favorites only");
+        ViewUser.Tick(host, popup, "Favorites only");
 
-        View.Click(host, panel, "Rectangle.001");
+        ViewUser.Click(host, panel, "Rectangle.001");
         Assert.DoesNotContain(popup, HeadlessPlatform.OpenForms);
-        View.Tick(host, View.OpenPopup(host, panel, "Filter objects"), "Selected objects only");
+        ViewUser.Tick(host, ViewUser.OpenPopup(host, panel, "Filter objects"), "Selected objects only");
         Assert.Equal(new[] { "Parts", "  Details", "    Rectangle.001", "Frame" }, PluginHost.Rows(panel));
     }
 
@@ -70,8 +70,8 @@ public class ViewFilterTests
         var rows = PluginHost.Rows(panel);
         foreach (var (button, box) in new[] { ("Filter layers", "All layers"), ("Filter objects", "All object types") })
         {
-            var popup = View.OpenPopup(host, panel, button);
-            View.Tick(host, popup, box);
+            var popup = ViewUser.OpenPopup(host, panel, button);
+            ViewUser.Tick(host, popup, box);
             Assert.True(popup.FindAll<CheckBox>().Single(check => check.Text == box).Checked);
             Assert.Equal(rows, PluginHost.Rows(panel));
         }

@@ -16,15 +16,15 @@ public class ViewReferenceTests
         using var host = new PluginHost();
         var panel = ViewHistoryTests.Extruded(host, out var doc);
         PluginHost.Tree(panel).Collapse(PluginHost.Row(panel, "Details"));
-        View.Click(host, panel, "ExtrudeCrv.001");
+        ViewUser.Click(host, panel, "ExtrudeCrv.001");
         PluginHost.Tree(panel).Expand(PluginHost.Row(panel, "ExtrudeCrv.001"));
         host.Pump();
         Assert.DoesNotContain("    Rectangle.001", PluginHost.Rows(panel));
 
-        View.Click(host, panel, "Rectangle.001  [Details]");
+        ViewUser.Click(host, panel, "Rectangle.001  [Details]");
         Assert.Contains("    Rectangle.001", PluginHost.Rows(panel));
-        Assert.Equal(new[] { "Rectangle.001" }, View.SelectedRows(panel));
-        Assert.Equal(new[] { View.Node(panel, "Rectangle.001").Id }, View.SelectedIds(doc));
+        Assert.Equal(new[] { "Rectangle.001" }, ViewUser.SelectedRows(panel));
+        Assert.Equal(new[] { ViewUser.Node(panel, "Rectangle.001").Id }, ViewUser.SelectedIds(doc));
     }
 
     /// <summary>Layer Parts: a circle in groups 01 and 02 (its row sits on the layer, a reference in each group), one more circle in 01, a point in 02.</summary>
@@ -60,7 +60,7 @@ public class ViewReferenceTests
         tree.ClickAt(tree.CellPoint(tree.RowOf(reference[1]), tree.Columns[0]));
         host.Pump();
         Assert.Equal(new[] { PluginHost.Rows(panel).IndexOf("  Circle.001") }, tree.SelectedRows);
-        Assert.Equal(new[] { ((ObjectManager.Outliner.OutlinerNodeReference)reference[2].Tag).Id }, View.SelectedIds(doc));
+        Assert.Equal(new[] { ((ObjectManager.Outliner.OutlinerNodeReference)reference[2].Tag).Id }, ViewUser.SelectedIds(doc));
     }
 
     [Fact]
@@ -75,6 +75,6 @@ public class ViewReferenceTests
         tree.Move(point + new SizeF(0, 10), MouseButtons.Primary);
         tree.Release(point + new SizeF(0, 10));
         host.Pump();
-        Assert.Empty(View.SelectedIds(doc));
+        Assert.Empty(ViewUser.SelectedIds(doc));
     }
 }

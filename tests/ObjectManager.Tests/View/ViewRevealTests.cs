@@ -14,7 +14,7 @@ public class ViewRevealTests
         var panel = host.OpenPanel(doc);
         panel.Find<SearchBox>().Text = "circle";
         host.Pump();
-        doc.Objects.Select(View.Find(doc, "Housing").Id);
+        doc.Objects.Select(ViewUser.Find(doc, "Housing").Id);
         host.Pump();
         var show = panel.FindAll<Button>().Single(button => button.Text == "Show selection");
         Assert.True(show.Visible);
@@ -23,7 +23,7 @@ public class ViewRevealTests
         show.UserClick();
         host.Pump();
         Assert.Equal(new[] { "Parts", "  Group 01", "    Circle.001", "    Circle.002", "Frame", "  Housing" }, PluginHost.Rows(panel));
-        Assert.Equal(new[] { "Housing" }, View.SelectedRows(panel));
+        Assert.Equal(new[] { "Housing" }, ViewUser.SelectedRows(panel));
         Assert.False(show.Visible);
     }
 
@@ -35,13 +35,13 @@ public class ViewRevealTests
         var panel = host.OpenPanel(doc);
         PluginHost.Tree(panel).Collapse(PluginHost.Row(panel, "Frame"));
         host.Pump();
-        var popup = View.OpenPopup(host, panel, "Filter objects");
-        View.Tick(host, popup, "Polysurface");
-        doc.Objects.Select(View.Find(doc, "Housing").Id);
+        var popup = ViewUser.OpenPopup(host, panel, "Filter objects");
+        ViewUser.Tick(host, popup, "Polysurface");
+        doc.Objects.Select(ViewUser.Find(doc, "Housing").Id);
         host.Pump();
 
-        View.Tick(host, popup, "All object types");
+        ViewUser.Tick(host, popup, "All object types");
         Assert.Equal(PluginHost.Rows(panel).IndexOf("  Housing"), PluginHost.Tree(panel).ScrolledToRow());
-        Assert.Equal(new[] { "Housing" }, View.SelectedRows(panel));
+        Assert.Equal(new[] { "Housing" }, ViewUser.SelectedRows(panel));
     }
 }

@@ -22,12 +22,12 @@ public class ViewTreeTests
         Assert.Equal("2", PluginHost.Row(panel, "Parts").Values[17]?.ToString());
 
         host.Run("Box");
-        doc.Objects.Delete(View.Find(doc, "Housing"), true);
+        doc.Objects.Delete(ViewUser.Find(doc, "Housing"), true);
         var rect = doc.Objects.First(o => o.ObjectType == ObjectType.Curve && o.Attributes.GroupCount == 0);
         var attributes = rect.Attributes.Duplicate();
-        attributes.LayerIndex = View.Layer(doc, panel, "Frame").Index;
+        attributes.LayerIndex = ViewUser.Layer(doc, panel, "Frame").Index;
         doc.Objects.ModifyAttributes(rect, attributes, true);
-        var parts = View.Layer(doc, panel, "Parts");
+        var parts = ViewUser.Layer(doc, panel, "Parts");
         parts.Name = "Pieces";
         doc.Layers.Modify(parts, parts.Index, true);
         Assert.Contains("  Housing", PluginHost.Rows(panel));

@@ -7,7 +7,7 @@ using Rhino.DocObjects;
 namespace ObjectManager.Tests;
 
 /// <summary>Helpers for the view tests: finding the document's objects and layers behind the rows.</summary>
-internal static class View
+internal static class ViewUser
 {
     public static RhinoObject Find(RhinoDoc doc, string name) => doc.Objects.First(o => o.Attributes.Name == name);
 
