@@ -508,7 +508,7 @@ namespace ObjectManager
                     () => dirtyLayers.ToDictionary(
                         layer => layer.Id,
                         layer => _viewState.DisplayMode == Outliner.OutlinerDisplayMode.LayersOnly
-                            ? new Outliner.OutlinerLayerProjection()
+                            ? new Outliner.OutlinerLayerProjection { VisibleObjectCount = layer.TopLevelObjectCount }
                             : Outliner.OutlinerTreeProjector.ProjectLayerContent(
                                 _documentModel,
                                 layer,

@@ -145,6 +145,7 @@ namespace ObjectManager.Outliner
                 })
                 .ToList();
 
+            var previousCount = layerItem.Values[CountColumnIndex] is int count ? count : 0;
             // Removed items must be unregistered before Clear, or the indexes would keep stale
             // items.
             foreach (var child in layerItem.Children.OfType<TreeGridItem>().Except(retainedLayers).ToList())
@@ -164,8 +165,9 @@ namespace ObjectManager.Outliner
                 layerItem.Children.Add(child);
 
             layerItem.SetValue(CountColumnIndex, projection.VisibleObjectCount);
-            // The count is the number of indexed objects in the whole tree, not in this layer.
-            ObjectCount = ObjectItems.Count;
+            // The count is the number of objects in the whole tree, not in this layer, so only
+            // this layer's change is applied to it; display modes without object rows count too.
+            ObjectCount += projection.VisibleObjectCount - previousCount;
             return true;
         }
 

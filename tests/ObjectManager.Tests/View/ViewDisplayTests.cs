@@ -22,6 +22,19 @@ public class ViewDisplayTests
         Assert.False(popup.FindAll<CheckBox>().Single(box => box.Text == "Structure (layers and groups)").Checked);
     }
 
+    [Theory]
+    [InlineData("Structure (layers and groups)")]
+    [InlineData("Layers only")]
+    public void CountsFollowDocumentEditsInEveryMode(string mode)
+    {
+        using var host = new PluginHost();
+        var panel = host.OpenPanel(host.Open(Models.Sample()));
+        ViewUser.Tick(host, ViewUser.OpenPopup(host, panel, "Displayed contents: All"), mode);
+        host.Run("Box");
+        Assert.Equal(3, PluginHost.Row(panel, "Parts").Values[17]);
+        Assert.Equal("7 objects  |  3 layers", panel.Find<Label>().Text);
+    }
+
     [Fact]
     public void UncheckingTheActiveModeKeepsIt()
     {
