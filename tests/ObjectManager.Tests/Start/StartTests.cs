@@ -96,28 +96,60 @@ public class StartTests
         Directory.Delete(Path.GetDirectoryName(path), true);
     }
 
-    [Fact]
-    public void InvalidWorkspaceDataIsSkippedWithAMessage()
+    /// <summary>Writes the plug-in's data beside the model as the host keeps it, then opens the model.</summary>
+    private static RhinoDoc OpenWithPlugInData(PluginHost host, Action<BinaryArchiveWriter> write)
     {
-        using var host = new PluginHost();
         var path = host.NewPath();
-        var groupId = Guid.NewGuid();
         Assert.True(Models.Sample().Write(path, 8));
         var archive = new BinaryArchiveFile(path + HostStandIn.PlugInDataSuffix, BinaryArchiveMode.Write3dm);
         Assert.True(archive.Open());
         archive.Writer.WriteInt(1);
         archive.Writer.WriteGuid(host.Plugin.Id);
         archive.Writer.BeginWrite3dmChunk(HostStandIn.PlugInChunk, 1, 0);
-        archive.Writer.Write3dmChunkVersion(2, 0);
-        archive.Writer.WriteInt(1);
-        archive.Writer.WriteGuid(groupId);
-        archive.Writer.WriteInt(99);
+        write(archive.Writer);
         archive.Writer.EndWrite3dmChunk();
         archive.Close();
+        return HostStandIn.OpenDocument(path);
+    }
 
-        var doc = HostStandIn.OpenDocument(path);
-        Assert.Contains("Object Outliner ignored invalid workspace data: Unsupported Object Outliner workspace format.", host.Output.ToString());
-        // The favourites read before the bad workspace data are kept.
+    [Fact]
+    public void OlderVersionsAreReadAndBadDataIsSkippedWithAMessage()
+    {
+        using var host = new PluginHost();
+        var groupId = Guid.NewGuid();
+        void WriteFavourite(BinaryArchiveWriter writer)
+        {
+            writer.WriteInt(1);
+            writer.WriteGuid(groupId);
+        }
+
+        // Version 1 holds the favourites alone.
+        var doc = OpenWithPlugInData(host, writer =>
+        {
+            writer.Write3dmChunkVersion(1, 0);
+            WriteFavourite(writer);
+        });
         Assert.True(host.Plugin.FavoriteStore.IsFavorite(doc.RuntimeSerialNumber, groupId));
+
+        // Bad workspace data (version 2) and bad naming data (version 3) are reported and skipped;
+        // the favourites read before them are kept.
+        doc = OpenWithPlugInData(host, writer =>
+        {
+            writer.Write3dmChunkVersion(2, 0);
+            WriteFavourite(writer);
+            writer.WriteInt(99);
+        });
+        Assert.True(host.Plugin.FavoriteStore.IsFavorite(doc.RuntimeSerialNumber, groupId));
+        doc = OpenWithPlugInData(host, writer =>
+        {
+            writer.Write3dmChunkVersion(3, 0);
+            WriteFavourite(writer);
+            OutlinerWorkspaceCodec.Write(writer, null);
+            writer.WriteInt(99);
+        });
+        Assert.True(host.Plugin.FavoriteStore.IsFavorite(doc.RuntimeSerialNumber, groupId));
+        Assert.Contains("Object Outliner ignored invalid workspace data: Unsupported Object Outliner workspace format.", host.Output.ToString());
+        Assert.Contains("Object Outliner ignored invalid naming data: Unsupported Object Outliner naming format.", host.Output.ToString());
+        Assert.DoesNotContain("damaged", host.Output.ToString());
     }
 }
