@@ -1,23 +1,15 @@
 using Eto.Forms;
 using Eto.Headless;
-using ObjectManager.Outliner;
 using Rhino;
 using Rhino.Input.Custom;
 using Xunit;
+using static ObjectManager.Tests.PanelGestures;
 
 namespace ObjectManager.Tests;
 
 public class CommandInputTests
 {
-    static Guid Id(ObjectOutlinerPanel panel, string name) => ((OutlinerNodeReference)PluginHost.Row(panel, name).Tag).Id;
-
     static string Status(ObjectOutlinerPanel panel) => string.Join("|", panel.FindAll<Label>().Select(label => label.Text));
-
-    static void Click(PluginHost host, ObjectOutlinerPanel panel, string name)
-    {
-        PluginHost.Tree(panel).ClickAt(DragUser.At(panel, name));
-        host.Pump();
-    }
 
     [Fact]
     public void ClickingRowsWhileACommandWaitsHandsItTheObjectAndTheGroupsMembers()

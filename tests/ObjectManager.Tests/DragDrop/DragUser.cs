@@ -1,7 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
 using Eto.Headless;
-using ObjectManager.Outliner;
 using Xunit;
 
 namespace ObjectManager.Tests;
@@ -12,13 +11,10 @@ internal static class DragUser
 {
     public const float Before = 0.1f, Over = 0.5f, After = 0.9f;
 
-    public static GridColumn NameColumn(TreeGridView tree) =>
-        tree.DisplayedColumns().First(column => column.HeaderText == OutlinerStrings.Name);
-
     public static PointF At(ObjectOutlinerPanel panel, string name, float where = Over)
     {
         var tree = PluginHost.Tree(panel);
-        var bounds = tree.CellBounds(tree.RowOf(PluginHost.Row(panel, name)), NameColumn(tree));
+        var bounds = tree.CellBounds(PanelGestures.RowIndex(panel, name), PanelGestures.NameColumn(panel));
         return new PointF(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height * where);
     }
 
@@ -46,7 +42,7 @@ internal static class DragUser
     {
         Assert.True(Start(panel, name), "no drag started from " + name);
         var tree = PluginHost.Tree(panel);
-        var last = tree.CellBounds(tree.VisibleRows().Count - 1, NameColumn(tree));
+        var last = tree.CellBounds(tree.VisibleRows().Count - 1, PanelGestures.NameColumn(panel));
         var effects = tree.Drop(new PointF(last.X + 5, last.Bottom + 3 * last.Height));
         host.Pump();
         return effects;

@@ -1,14 +1,12 @@
 using Eto.Forms;
-using ObjectManager.Outliner;
 using Rhino;
 using Xunit;
+using static ObjectManager.Tests.PanelGestures;
 
 namespace ObjectManager.Tests;
 
 public class LayerDragTests
 {
-    static Guid Id(ObjectOutlinerPanel panel, string name) => ((OutlinerNodeReference)PluginHost.Row(panel, name).Tag).Id;
-
     [Fact]
     public void DraggingALayerNestsReparentsAndReordersIt()
     {

@@ -3,13 +3,12 @@ using Eto.Headless;
 using ObjectManager.Outliner;
 using Rhino;
 using Xunit;
+using static ObjectManager.Tests.PanelGestures;
 
 namespace ObjectManager.Tests;
 
 public class ObjectDragTests
 {
-    static Guid Id(ObjectOutlinerPanel panel, string name) => ((OutlinerNodeReference)PluginHost.Row(panel, name).Tag).Id;
-
     [Fact]
     public void DraggingObjectsMovesThemToALayerReordersThemAndJoinsThemToAGroup()
     {
@@ -57,9 +56,7 @@ public class ObjectDragTests
             tree.ClickAt(DragUser.At(panel, name), MouseButtons.Primary, Keys.Control);
         host.Pump();
         var frame = doc.Layers.FindId(Id(panel, "Frame"));
-        var lockColumn = tree.DisplayedColumns().First(column => column.HeaderToolTip == OutlinerStrings.Lock);
-        tree.ClickAt(tree.CellPoint(tree.RowOf(PluginHost.Row(panel, "Frame")), lockColumn));
-        host.Pump();
+        Click(host, panel, "Frame", Column(panel, OutlinerStrings.Lock));
         Assert.True(doc.Layers.FindId(frame.Id).IsLocked);
         Assert.Contains(PluginHost.Row(panel, "Housing"), tree.SelectedItems);
 

@@ -25,9 +25,9 @@ internal sealed class EditsUser : IDisposable
 
     public List<string> Rows => PluginHost.Rows(Panel);
     public TreeGridItem Row(string name) => PluginHost.Row(Panel, name);
-    public int RowIndex(string name) => Tree.RowOf(Row(name));
-    public GridColumn Column(string toolTip) => Tree.Columns.First(column => column.HeaderToolTip == toolTip);
-    public GridColumn NameColumn => Tree.Columns[0];
+    public int RowIndex(string name) => PanelGestures.RowIndex(Panel, name);
+    public GridColumn Column(string toolTip) => PanelGestures.Column(Panel, toolTip);
+    public GridColumn NameColumn => PanelGestures.NameColumn(Panel);
 
     public Button ToolButton(string toolTip) => Panel.Find<Button>(button => button.ToolTip == toolTip);
 
@@ -37,7 +37,8 @@ internal sealed class EditsUser : IDisposable
         Host.Pump();
     }
 
-    /// <summary>Clicks a row's name; with Ctrl held it joins the selection.</summary>
+    /// <summary>Clicks the rows' names, the first alone and the others with Ctrl held so that they join the selection;
+    /// the host is pumped once, after the last.</summary>
     public void Select(params string[] names)
     {
         for (var i = 0; i < names.Length; i++)
@@ -45,13 +46,10 @@ internal sealed class EditsUser : IDisposable
         Host.Pump();
     }
 
-    public void ClickCell(string name, GridColumn column, MouseButtons buttons = MouseButtons.Primary)
-    {
-        Tree.ClickCell(RowIndex(name), column, buttons);
-        Host.Pump();
-    }
+    public void ClickCell(string name, GridColumn column) => PanelGestures.Click(Host, Panel, name, column);
 
-    /// <summary>Right-clicks a row's name (or the blank area under the rows) and clicks an item of the menu shown.</summary>
+    /// <summary>Right-clicks a row's name (or the blank area under the rows) and clicks an item of the menu shown, with
+    /// no pump between the right-click and the item (unlike PanelUser.Menu).</summary>
     public void Menu(string name, string item)
     {
         var point = name == null
@@ -76,11 +74,9 @@ internal sealed class EditsUser : IDisposable
         Host.Pump();
     }
 
-    public Layer Layer(string name) =>
-        Enumerable.Range(0, Doc.Layers.Count).Select(i => Doc.Layers[i]).FirstOrDefault(layer => layer?.Name == name);
+    public Layer Layer(string name) => PanelGestures.Layer(Doc, name);
 
-    public RhinoObject Object(string rowName) =>
-        Doc.Objects.FindId(((ObjectManager.Outliner.OutlinerNodeReference)Row(rowName).Tag).Id);
+    public RhinoObject Object(string rowName) => Doc.Objects.FindId(PanelGestures.Id(Panel, rowName));
 
     public void Dispose() => Host.Dispose();
 }

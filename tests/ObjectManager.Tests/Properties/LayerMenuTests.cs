@@ -4,6 +4,7 @@ using ObjectManager.Outliner;
 using Rhino;
 using Rhino.Runtime;
 using Xunit;
+using static ObjectManager.Tests.PanelGestures;
 using static ObjectManager.Tests.Properties.PanelUser;
 
 namespace ObjectManager.Tests.Properties;

@@ -6,6 +6,7 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.Runtime;
 using Xunit;
+using static ObjectManager.Tests.PanelGestures;
 using static ObjectManager.Tests.Properties.PanelUser;
 
 namespace ObjectManager.Tests.Properties;

@@ -5,6 +5,7 @@ using Rhino;
 using Rhino.Geometry;
 using Rhino.Runtime;
 using Xunit;
+using static ObjectManager.Tests.PanelGestures;
 using static ObjectManager.Tests.Properties.PanelUser;
 
 namespace ObjectManager.Tests.Properties;

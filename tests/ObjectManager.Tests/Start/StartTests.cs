@@ -74,7 +74,7 @@ public class StartTests
             PluginHost.Tree(panel).Collapse(PluginHost.Row(panel, "Frame"));
             host.Run("Box");
             groupId = doc.Groups.FindIndex(0).Id;
-            layerId = ((OutlinerNodeReference)PluginHost.Row(panel, "Parts").Tag).Id;
+            layerId = PanelGestures.Id(panel, "Parts");
             Assert.True(host.Plugin.FavoriteStore.SetFavorites(doc, new[] { groupId }, true));
             Assert.True(host.Plugin.GroupOrderStore.SetSequence(doc, layerId, new[] { groupId }));
             Assert.True(HostStandIn.SaveDocument(doc, path));

@@ -55,7 +55,7 @@ public class ViewDisplayTests
         model.AllLayers.Add(new Layer { Name = "Sketch" });
         model.Objects.AddCircle(new Circle(Plane.WorldXY, 5));
         var panel = host.OpenPanel(host.Open(model));
-        ViewUser.Click(host, panel, "Circle.001");
+        PanelGestures.Click(host, panel, "Circle.001");
         host.Run("ExtrudeCrv");
         Assert.Equal(new[] { "Sketch", "  ExtrudeCrv.001" }, PluginHost.Rows(panel));
         PluginHost.Tree(panel).Expand(PluginHost.Row(panel, "ExtrudeCrv.001"));

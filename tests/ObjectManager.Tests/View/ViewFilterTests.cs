@@ -56,7 +56,7 @@ public class ViewFilterTests
         Assert.Equal(new[] { "Frame", "  Polysurface.001" }, PluginHost.Rows(panel));
         ViewUser.Tick(host, popup, "Favorites only");
 
-        ViewUser.Click(host, panel, "Rectangle.001");
+        PanelGestures.Click(host, panel, "Rectangle.001");
         Assert.DoesNotContain(popup, HeadlessPlatform.OpenForms);
         ViewUser.Tick(host, ViewUser.OpenPopup(host, panel, "Filter objects"), "Selected objects only");
         Assert.Equal(new[] { "Parts", "  Details", "    Rectangle.001", "Frame" }, PluginHost.Rows(panel));

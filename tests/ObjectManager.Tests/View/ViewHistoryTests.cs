@@ -12,7 +12,7 @@ public class ViewHistoryTests
         doc = host.Open(Models.Sample());
         var panel = host.OpenPanel(doc);
         panel.Find<ToggleButton>().UserClick();
-        ViewUser.Click(host, panel, "Rectangle.001");
+        PanelGestures.Click(host, panel, "Rectangle.001");
         Assert.True(host.Run("ExtrudeCrv"));
         doc.Objects.UnselectAll();
         host.Pump();
@@ -25,11 +25,11 @@ public class ViewHistoryTests
         using var host = new PluginHost();
         var panel = Extruded(host, out _);
         var tree = PluginHost.Tree(panel);
-        ViewUser.Click(host, panel, "ExtrudeCrv.001");
+        PanelGestures.Click(host, panel, "ExtrudeCrv.001");
         tree.Expand(PluginHost.Row(panel, "ExtrudeCrv.001"));
         Assert.Equal(new[] { "  ExtrudeCrv.001", "    Parents (1)", "      Rectangle.001  [Details]", "  Details" }, PluginHost.Rows(panel).Skip(4).Take(4));
 
-        ViewUser.Click(host, panel, "Rectangle.001");
+        PanelGestures.Click(host, panel, "Rectangle.001");
         tree.Expand(PluginHost.Row(panel, "Rectangle.001"));
         Assert.Equal(new[] { "    Rectangle.001", "      Children (1)", "        ExtrudeCrv.001  [Parts]", "Frame" }, PluginHost.Rows(panel).Skip(8).Take(4));
     }
@@ -41,13 +41,13 @@ public class ViewHistoryTests
         var doc = host.Open(Models.Sample());
         var panel = host.OpenPanel(doc);
         panel.Find<ToggleButton>().UserClick();
-        ViewUser.Click(host, panel, "Rectangle.001");
-        ViewUser.Click(host, panel, "Circle.001", Keys.Control);
+        PanelGestures.Click(host, panel, "Rectangle.001");
+        PanelGestures.Click(host, panel, "Circle.001", modifiers: Keys.Control);
         Assert.True(host.Run("ExtrudeCrv"));
         Assert.Equal(2, ViewUser.SelectedIds(doc).Count);
         Assert.False(PluginHost.Row(panel, "Rectangle.001").Expandable);
 
-        ViewUser.Click(host, panel, "Rectangle.001");
+        PanelGestures.Click(host, panel, "Rectangle.001");
         Assert.True(PluginHost.Row(panel, "Rectangle.001").Expandable);
     }
 }

@@ -16,15 +16,15 @@ public class ViewReferenceTests
         using var host = new PluginHost();
         var panel = ViewHistoryTests.Extruded(host, out var doc);
         PluginHost.Tree(panel).Collapse(PluginHost.Row(panel, "Details"));
-        ViewUser.Click(host, panel, "ExtrudeCrv.001");
+        PanelGestures.Click(host, panel, "ExtrudeCrv.001");
         PluginHost.Tree(panel).Expand(PluginHost.Row(panel, "ExtrudeCrv.001"));
         host.Pump();
         Assert.DoesNotContain("    Rectangle.001", PluginHost.Rows(panel));
 
-        ViewUser.Click(host, panel, "Rectangle.001  [Details]");
+        PanelGestures.Click(host, panel, "Rectangle.001  [Details]");
         Assert.Contains("    Rectangle.001", PluginHost.Rows(panel));
         Assert.Equal(new[] { "Rectangle.001" }, ViewUser.SelectedRows(panel));
-        Assert.Equal(new[] { ViewUser.Node(panel, "Rectangle.001").Id }, ViewUser.SelectedIds(doc));
+        Assert.Equal(new[] { PanelGestures.Node(panel, "Rectangle.001").Id }, ViewUser.SelectedIds(doc));
     }
 
     /// <summary>Layer Parts: a circle in groups 01 and 02 (its row sits on the layer, a reference in each group), one more circle in 01, a point in 02.</summary>

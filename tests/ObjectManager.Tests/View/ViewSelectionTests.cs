@@ -13,11 +13,11 @@ public class ViewSelectionTests
         var panel = host.OpenPanel(doc);
         var housing = ViewUser.Find(doc, "Housing").Id;
 
-        ViewUser.Click(host, panel, "Housing");
+        PanelGestures.Click(host, panel, "Housing");
         Assert.Equal(new[] { housing }, ViewUser.SelectedIds(doc));
 
         // A group slice selects its members.
-        ViewUser.Click(host, panel, "Group 01");
+        PanelGestures.Click(host, panel, "Group 01");
         Assert.Equal(doc.Groups.GroupMembers(0).Select(o => o.Id).OrderBy(id => id), ViewUser.SelectedIds(doc).OrderBy(id => id));
 
         doc.Objects.UnselectAll();
@@ -38,7 +38,7 @@ public class ViewSelectionTests
 
         foreach (var row in new[] { "Housing", "Polysurface.001" })
         {
-            ViewUser.Click(host, panel, row);
+            PanelGestures.Click(host, panel, row);
             Assert.Empty(ViewUser.SelectedRows(panel));
             Assert.Empty(ViewUser.SelectedIds(doc));
         }

@@ -1,4 +1,3 @@
-using ObjectManager.Outliner;
 using Eto.Forms;
 using Eto.Headless;
 using Rhino;
@@ -11,18 +10,8 @@ internal static class ViewUser
 {
     public static RhinoObject Find(RhinoDoc doc, string name) => doc.Objects.First(o => o.Attributes.Name == name);
 
-    public static OutlinerNodeReference Node(ObjectOutlinerPanel panel, string row) => (OutlinerNodeReference)PluginHost.Row(panel, row).Tag;
-
-    public static Layer Layer(RhinoDoc doc, ObjectOutlinerPanel panel, string row) => doc.Layers.FindId(Node(panel, row).Id);
-
-    /// <summary>Clicks a row's name cell as a user does (press and release), with the host pumped after.</summary>
-    public static void Click(PluginHost host, ObjectOutlinerPanel panel, string row, Keys modifiers = Keys.None)
-    {
-        var tree = PluginHost.Tree(panel);
-        var point = tree.CellPoint(tree.RowOf(PluginHost.Row(panel, row)), tree.Columns[0]);
-        tree.ClickAt(point, MouseButtons.Primary, modifiers);
-        host.Pump();
-    }
+    /// <summary>The layer behind a row.</summary>
+    public static Layer Layer(RhinoDoc doc, ObjectOutlinerPanel panel, string row) => doc.Layers.FindId(PanelGestures.Id(panel, row));
 
     public static List<string> SelectedRows(ObjectOutlinerPanel panel) =>
         PluginHost.Tree(panel).SelectedItems.OfType<TreeGridItem>().Select(row => (string)row.Values[1]).ToList();
@@ -43,12 +32,13 @@ internal static class ViewUser
         host.Pump();
     }
 
-    /// <summary>Right-clicks a row's name cell (or, with no row, below the last row): the panel shows its menu.</summary>
+    /// <summary>Right-clicks a row's name cell (or, with no row, below the last row): the panel shows its menu. The
+    /// button is pressed and released without the tree being focused first, unlike a click.</summary>
     public static void ShowMenu(PluginHost host, ObjectOutlinerPanel panel, string row)
     {
         var tree = PluginHost.Tree(panel);
-        var index = row == null ? tree.VisibleRows().Count + 2 : tree.RowOf(PluginHost.Row(panel, row));
-        var point = tree.CellPoint(index, tree.Columns[0]);
+        var index = row == null ? tree.VisibleRows().Count + 2 : PanelGestures.RowIndex(panel, row);
+        var point = tree.CellPoint(index, PanelGestures.NameColumn(panel));
         tree.Press(point, MouseButtons.Alternate);
         tree.Release(point, MouseButtons.Alternate);
         host.Pump();
