@@ -229,6 +229,7 @@ public static class HostStandIn
         DialogsShown.Clear();
         Errors.Clear();
         FocusedDocument = null;
+        Busy = false;
     }
 
     // ---- the user's answers to the host's dialogs: each is used by the next call of its dialog; null means the user cancels ----
@@ -264,6 +265,9 @@ public static class HostStandIn
     public static int RedrawCount(RhinoDoc doc) => doc?.Views.Sum(v => v.RedrawCount) ?? 0;
     /// <summary>The document whose main window was last given the focus (RhinoApp.SetFocusToMainWindow).</summary>
     public static RhinoDoc FocusedDocument { get; internal set; }
+
+    /// <summary>While true the host is busy (as with another script or a modal window of its own) and RhinoApp.RunScript runs nothing and answers false.</summary>
+    public static bool Busy { get; set; }
 
     // ---- calling plug-in code ----
     internal static void Invoke<T>(EventHandler<T> handler, object sender, T e)

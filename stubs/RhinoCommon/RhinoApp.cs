@@ -109,7 +109,7 @@ internal static class HostCommands
 
     internal static bool RunScript(RhinoDoc doc, string script, bool echo)
     {
-        if (doc == null || script == null)
+        if (doc == null || script == null || HostStandIn.Busy)
             return false;
         if (echo)
             RhinoApp.WriteLine(script);

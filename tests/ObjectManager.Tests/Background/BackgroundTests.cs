@@ -42,6 +42,13 @@ public class BackgroundTests
         Assert.Contains("  Group 01 Copy.001", rows);
         // The copied group holds copies of both circles.
         Assert.Equal(2, doc.Groups.GroupMembers(doc.Groups.FindName("Group 01 Copy.001").Index).Length);
+
+        // A copy of one member alone belongs to no group: the group the host made for it is deleted.
+        doc.Objects.UnselectAll();
+        doc.Objects.First(o => o.Attributes.GetGroupList()?.Length > 0).Select(true);
+        host.Run("Copy");
+        Assert.Equal(2, doc.Groups.ActiveCount);
+        Assert.Contains("  Circle.005", PluginHost.Rows(panel));
     }
 
     [Fact]
@@ -87,6 +94,7 @@ public class BackgroundTests
         var groupId = doc.Groups.FindIndex(0).Id;
         var layerId = doc.Layers.CurrentLayer.Id;
 
+        doc.Modified = false;
         var record = doc.BeginUndoRecord("favourite and order");
         Assert.True(host.Plugin.FavoriteStore.SetFavorites(doc, new[] { groupId }, true));
         Assert.True(host.Plugin.GroupOrderStore.SetSequence(doc, layerId, new[] { groupId }));
@@ -98,6 +106,12 @@ public class BackgroundTests
         host.Run("_Redo");
         Assert.True(host.Plugin.FavoriteStore.IsFavorite(doc.RuntimeSerialNumber, groupId));
         Assert.Single(host.Plugin.GroupOrderStore.GetOrders(doc.RuntimeSerialNumber));
+        Assert.True(doc.Modified);
+
+        // Closing the document drops what the stores kept for it.
+        HostStandIn.CloseDocument(doc);
+        Assert.False(host.Plugin.FavoriteStore.IsFavorite(doc.RuntimeSerialNumber, groupId));
+        Assert.Empty(host.Plugin.GroupOrderStore.GetOrders(doc.RuntimeSerialNumber));
     }
 
     [Fact]
