@@ -13,13 +13,6 @@ namespace ObjectManager.Tests;
 
 public class IsolateTests
 {
-    /// <summary>Right-clicks the row's glyph in the column with that tooltip.</summary>
-    private static void RightClick(PluginHost host, ObjectOutlinerPanel panel, string row, string column)
-    {
-        PluginHost.Tree(panel).ClickCell(RowIndex(panel, row), Column(panel, column), MouseButtons.Alternate);
-        host.Pump();
-    }
-
     /// <summary>The names of the objects that are still shown (or unlocked), unnamed ones by their kind.</summary>
     private static string[] Free(RhinoDoc doc, bool locks = false) =>
         doc.Objects.Where(o => locks ? !o.IsLocked : !o.IsHidden).Select(o => string.IsNullOrEmpty(o.Attributes.Name) ? o.ObjectType.ToString() : o.Attributes.Name).Order().ToArray();
@@ -30,12 +23,12 @@ public class IsolateTests
         using var host = new PluginHost();
         var doc = host.Open(Models.Sample());
         var panel = host.OpenPanel(doc);
-        RightClick(host, panel, "Housing", OutlinerStrings.Visibility);
+        Click(host, panel, "Housing", Column(panel, OutlinerStrings.Visibility), button: MouseButtons.Alternate);
         Assert.Equal(new[] { "Housing" }, Free(doc));
         // Isolating another row ends the first isolation before it starts.
-        RightClick(host, panel, "Group 01", OutlinerStrings.Visibility);
+        Click(host, panel, "Group 01", Column(panel, OutlinerStrings.Visibility), button: MouseButtons.Alternate);
         Assert.Equal(new[] { "Curve", "Curve" }, Free(doc));
-        RightClick(host, panel, "Group 01", OutlinerStrings.Visibility);
+        Click(host, panel, "Group 01", Column(panel, OutlinerStrings.Visibility), button: MouseButtons.Alternate);
         Assert.Equal(6, Free(doc).Length);
         Assert.Null(HeadlessPlatform.ShownMenu);
     }
@@ -73,7 +66,7 @@ public class IsolateTests
         using var host = new PluginHost();
         var doc = host.Open(Models.Sample());
         var panel = host.OpenPanel(doc);
-        RightClick(host, panel, "Housing", OutlinerStrings.Visibility);
+        Click(host, panel, "Housing", Column(panel, OutlinerStrings.Visibility), button: MouseButtons.Alternate);
         var path = host.NewPath();
         Assert.True(HostStandIn.SaveDocument(doc, path));
         Assert.DoesNotContain(File3dm.Read(path).Objects, o => o.Attributes.Mode == ObjectMode.Hidden);
@@ -89,7 +82,7 @@ public class IsolateTests
         var panel = host.OpenPanel(doc);
         Click(host, panel, "Circle.001");
         HostStandIn.Busy = true;
-        RightClick(host, panel, "Housing", OutlinerStrings.Visibility);
+        Click(host, panel, "Housing", Column(panel, OutlinerStrings.Visibility), button: MouseButtons.Alternate);
         HostStandIn.Busy = false;
         Assert.Equal(6, Free(doc).Length);
         Assert.Equal(new[] { Id(panel, "Circle.001") }, doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id));

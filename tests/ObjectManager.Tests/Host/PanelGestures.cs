@@ -34,11 +34,11 @@ internal static class PanelGestures
     public static Layer Layer(RhinoDoc doc, string name) =>
         Enumerable.Range(0, doc.Layers.Count).Select(i => doc.Layers[i]).FirstOrDefault(layer => layer?.Name == name);
 
-    /// <summary>Clicks a row's cell (the name cell unless told) with the primary button, with Ctrl or Shift when
-    /// told: the tree is focused, then pressed and released there. The host is pumped after.</summary>
-    public static void Click(PluginHost host, ObjectOutlinerPanel panel, string row, GridColumn column = null, Keys modifiers = Keys.None)
+    /// <summary>Clicks a row's cell (the name cell unless told) with the primary button unless told, with Ctrl or Shift
+    /// when told: the tree is focused, then pressed and released there. The host is pumped after.</summary>
+    public static void Click(PluginHost host, ObjectOutlinerPanel panel, string row, GridColumn column = null, Keys modifiers = Keys.None, MouseButtons button = MouseButtons.Primary)
     {
-        PluginHost.Tree(panel).ClickCell(RowIndex(panel, row), column ?? NameColumn(panel), MouseButtons.Primary, modifiers);
+        PluginHost.Tree(panel).ClickCell(RowIndex(panel, row), column ?? NameColumn(panel), button, modifiers);
         host.Pump();
     }
 }
