@@ -251,7 +251,8 @@ internal static class HostCommands
         return Result.Success;
     }
 
-    /// <summary>Duplicates the objects in place; copies of a group's members form a new group.</summary>
+    /// <summary>Duplicates the objects in place; the copies arrive in their sources' groups, then the copies of a group's
+    /// members leave it for a new group.</summary>
     static Result Copy(RhinoDoc doc, RhinoObject[] sources)
     {
         uint transform = ++s_transformSerial;
@@ -261,14 +262,16 @@ internal static class HostCommands
         {
             var attributes = source.Attributes;
             attributes.ObjectId = Guid.Empty;
-            var memberOf = attributes.GetGroupList() ?? Array.Empty<int>();
-            attributes.RemoveFromAllGroups();
             var copy = doc.Objects.AddObject(source.Geometry, attributes, null);
-            foreach (int group in memberOf)
+            foreach (int group in attributes.GetGroupList() ?? Array.Empty<int>())
                 (groups.TryGetValue(group, out var copies) ? copies : groups[group] = new List<Guid>()).Add(copy.Id);
         }
-        foreach (var copies in groups.Values)
+        foreach (var (group, copies) in groups)
+        {
+            foreach (var id in copies)
+                doc.Objects.Edit(doc.Objects.FindId(id), a => a.RemoveFromGroup(group));
             doc.Groups.Add(copies);
+        }
         doc.RaiseAfterTransform(transform);
         return Result.Success;
     }

@@ -246,10 +246,18 @@ public sealed class LayerTable
     public int CurrentLayerIndex => _current;
     public Layer CurrentLayer => this[_current];
 
+    /// <summary>The current layer is never hidden or locked: a layer made current is turned on and unlocked.</summary>
     public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
     {
-        if (Live(layerIndex) == null)
+        if (Live(layerIndex) is not { } live)
             return false;
+        if (!live.IsVisible || live.IsLocked)
+        {
+            var layer = this[layerIndex];
+            layer.IsVisible = true;
+            layer.IsLocked = false;
+            Apply(layerIndex, layer);
+        }
         if (layerIndex != _current)
         {
             _current = layerIndex;

@@ -1,3 +1,4 @@
+using Eto.Forms;
 using ObjectManager.Outliner;
 using Rhino;
 using Rhino.DocObjects;
@@ -49,6 +50,22 @@ public class BackgroundTests
         host.Run("Copy");
         Assert.Equal(2, doc.Groups.ActiveCount);
         Assert.Contains("  Circle.005", PluginHost.Rows(panel));
+    }
+
+    [Fact]
+    public void CopiesOfGroupedAndUngroupedCurvesTogetherAreNamedAfterTheirOwnSources()
+    {
+        using var host = new PluginHost();
+        var doc = host.Open(Models.Sample());
+        var panel = host.OpenPanel(doc);
+        PanelGestures.Click(host, panel, "Housing");
+        foreach (var row in new[] { "Polysurface.001", "Rectangle.001", "Group 01" })
+            PanelGestures.Click(host, panel, row, modifiers: Keys.Control);
+        host.Run("Copy");
+
+        var rows = PluginHost.Rows(panel);
+        Assert.Equal(new[] { "    Circle.003", "    Circle.004" }, rows.Skip(rows.IndexOf("  Group 01 Copy.001") + 1).Take(2).Order());
+        Assert.Equal(new[] { "    Rectangle.001", "    Rectangle.002" }, rows.Skip(rows.IndexOf("  Details") + 1).Take(2).Order());
     }
 
     [Fact]
