@@ -450,6 +450,9 @@ namespace ObjectManager
                         .ToList()
                 };
                 _historyCache[merged.ObjectId] = merged;
+                // The record's parents gained a child, so a "no History" remembered for them is
+                // dropped and their History is read again.
+                _resolvedHistoryObjectIds.ExceptWith(observed.ParentIds);
                 // Merged ids are recorded as protected, so history seen this way is marked apart
                 // from plain cached history.
                 _protectedHistoryObjectIds.Add(merged.ObjectId);

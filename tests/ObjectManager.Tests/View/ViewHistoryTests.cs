@@ -50,4 +50,24 @@ public class ViewHistoryTests
         PanelGestures.Click(host, panel, "Rectangle.001");
         Assert.True(PluginHost.Row(panel, "Rectangle.001").Expandable);
     }
+
+    [Fact]
+    public void AnInputSelectedBeforeALaterExtrusionShowsItsChildren()
+    {
+        using var host = new PluginHost();
+        var model = Models.Sample();
+        model.Objects.AddLine(new Rhino.Geometry.Line(Rhino.Geometry.Point3d.Origin, new Rhino.Geometry.Point3d(0, 10, 0)), new Rhino.DocObjects.ObjectAttributes { Name = "Rail" });
+        var doc = host.Open(model);
+        var panel = host.OpenPanel(doc);
+        panel.Find<ToggleButton>().UserClick();
+        PanelGestures.Click(host, panel, "Rail");
+        Assert.True(host.Run("ExtrudeCrv"));
+        PanelGestures.Click(host, panel, "Rectangle.001");
+        Assert.True(host.Run("ExtrudeCrv"));
+
+        PanelGestures.Click(host, panel, "Rectangle.001");
+        PluginHost.Tree(panel).Expand(PluginHost.Row(panel, "Rectangle.001"));
+        var rows = PluginHost.Rows(panel);
+        Assert.Equal(new[] { "      Children (1)", "        ExtrudeCrv.001  [Parts]" }, rows.Skip(rows.IndexOf("    Rectangle.001") + 1).Take(2));
+    }
 }
