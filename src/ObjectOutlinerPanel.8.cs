@@ -76,10 +76,12 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
     List<OutlinerNodeReference?> selectedNodes = [.. selectedItems.Select(item => item.Tag as OutlinerNodeReference)
       .Where(item => item is not null)];
     // Read-only relationship rows and deferred-object placeholders have no model selection of
-    // their own, so any selection that includes them is discarded by resyncing.
+    // their own, so any selection that includes them is discarded by resyncing; the rows rendered
+    // last no longer match the tree, so the resync writes it again.
     if (selectedNodes.Any(item => item!.IsReadOnlyRelationship
         || item.Kind == OutlinerNodeKind.DeferredLayerObjects))
     {
+      _renderedSelectedRowsValid = false;
       QueueSelectionRefresh();
       return;
     }
@@ -117,9 +119,10 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
       _primaryLayerId = primaryLayer.Id;
 
     // Selecting only layers records the layer choice but must not clear the model selection, so
-    // only the tree is refreshed.
+    // only the tree is refreshed, written again in full.
     if (selectedObjectIds.Count == 0 && selectedNodes.Any(item => item!.Kind == OutlinerNodeKind.Layer))
     {
+      _renderedSelectedRowsValid = false;
       QueueSelectionRefresh();
       return;
     }

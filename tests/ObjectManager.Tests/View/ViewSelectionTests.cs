@@ -1,3 +1,4 @@
+using Eto.Headless;
 using Rhino;
 using Xunit;
 
@@ -42,5 +43,23 @@ public class ViewSelectionTests
             Assert.Empty(ViewUser.SelectedRows(panel));
             Assert.Empty(ViewUser.SelectedIds(doc));
         }
+    }
+
+    [Fact]
+    public void LayerAndHeadingClicksLeaveTheTreeShowingTheDocumentsSelection()
+    {
+        using var host = new PluginHost();
+        var panel = ViewHistoryTests.Extruded(host, out var doc);
+        PanelGestures.Click(host, panel, "Housing");
+        PanelGestures.Click(host, panel, "Frame");
+        Assert.Equal(new[] { "Frame", "Housing" }, ViewUser.SelectedRows(panel).Order());
+        Assert.Equal(new[] { ViewUser.Find(doc, "Housing").Id }, ViewUser.SelectedIds(doc));
+
+        // A History heading has no selection of its own: the tree goes back to the document's.
+        PanelGestures.Click(host, panel, "ExtrudeCrv.001");
+        PluginHost.Tree(panel).Expand(PluginHost.Row(panel, "ExtrudeCrv.001"));
+        host.Pump();
+        PanelGestures.Click(host, panel, "Parents (1)");
+        Assert.Equal(new[] { "ExtrudeCrv.001" }, ViewUser.SelectedRows(panel));
     }
 }
