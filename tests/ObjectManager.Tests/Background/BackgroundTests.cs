@@ -11,7 +11,7 @@ namespace ObjectManager.Tests;
 
 public class BackgroundTests
 {
-    private static File3dm SampleWithNamedCurve()
+    internal static File3dm SampleWithNamedCurve()
     {
         var model = Models.Sample();
         model.Objects.AddLine(new Line(Point3d.Origin, new Point3d(0, 10, 0)), new ObjectAttributes { Name = "Part" });

@@ -55,12 +55,10 @@ public class ViewHistoryTests
     public void AnInputSelectedBeforeALaterExtrusionShowsItsChildren()
     {
         using var host = new PluginHost();
-        var model = Models.Sample();
-        model.Objects.AddLine(new Rhino.Geometry.Line(Rhino.Geometry.Point3d.Origin, new Rhino.Geometry.Point3d(0, 10, 0)), new Rhino.DocObjects.ObjectAttributes { Name = "Rail" });
-        var doc = host.Open(model);
+        var doc = host.Open(BackgroundTests.SampleWithNamedCurve());
         var panel = host.OpenPanel(doc);
         panel.Find<ToggleButton>().UserClick();
-        PanelGestures.Click(host, panel, "Rail");
+        PanelGestures.Click(host, panel, "Part");
         Assert.True(host.Run("ExtrudeCrv"));
         PanelGestures.Click(host, panel, "Rectangle.001");
         Assert.True(host.Run("ExtrudeCrv"));
