@@ -439,8 +439,8 @@ namespace ObjectManager
         }
 
         var parentGroupId = _snapshot?.GroupHierarchy.GetParentGroupId(source.Id);
-        // A missing parent id still passes this check, but a parent id of Guid.Empty does not.
-        return !parentGroupId.HasValue || parentGroupId.Value != Guid.Empty;
+        // A missing parent id or a parent id of Guid.Empty fails this check.
+        return parentGroupId.HasValue && parentGroupId.Value != Guid.Empty;
       }
 
       if (target.Placement is OutlinerDropPlacement.Before or OutlinerDropPlacement.After)

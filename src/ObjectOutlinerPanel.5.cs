@@ -330,7 +330,33 @@ namespace ObjectManager {
 
         public void PanelShown(uint documentSerialNumber, ShowPanelReason reason) {
             // A panel shown again after a close must stop counting as closing. Otherwise
-            // OnDocumentReady would ignore every later ready event.
+            // OnDocumentReady would ignore every later ready event. It also gets back the pan
+            // adapter and the handlers that PanelClosing disposed and detached.
+            if (_isClosing) {
+                _treePanAdapter = TreePanAdapterFactory.Create(_tree, OnNativeTreePanStarted, OnNativeTreePanEnded);
+                if (_relationshipHub != null) {
+                    _relationshipHub.GroupsCopied += OnGroupsCopied;
+                    _relationshipHub.HistoryObserved += OnHistoryObserved;
+                }
+                _treeRefreshTimer.Elapsed += OnTreeRefreshTimerElapsed;
+                _stateRefreshTimer.Elapsed += OnStateRefreshTimerElapsed;
+                _searchRefreshTimer.Elapsed += OnSearchRefreshTimerElapsed;
+                if (_documentLoadMonitor != null) {
+                    _documentLoadMonitor.DocumentOpening += OnDocumentOpening;
+                    _documentLoadMonitor.DocumentReady += OnDocumentReady;
+                }
+                if (_favoriteStore != null) {
+                    _favoriteStore.Changed += OnFavoriteGroupsChanged;
+                }
+                if (_nameStore != null) {
+                    _nameStore.Changed += OnOutlinerNamesChanged;
+                }
+                if (_groupOrderStore != null) {
+                    _groupOrderStore.Changed += OnGroupOrderChanged;
+                }
+                RhinoApp.AppSettingsChanged += OnAppSettingsChanged;
+                InitializeIsolationLifecycle();
+            }
             _isClosing = false;
             _isPanelVisible = true;
             AttachDocument(documentSerialNumber);
@@ -401,8 +427,7 @@ namespace ObjectManager {
             EndStateGesture();
             CancelReferencePointer();
             EndTreePan();
-            // The pan adapter is disposed here and nowhere else in this file. Reopening relies on
-            // PanelShown, which does not recreate it.
+            // The pan adapter is disposed here; PanelShown creates a new one on reopening.
             _treePanAdapter.Dispose();
             if (_relationshipHub != null) {
                 _relationshipHub.GroupsCopied -= OnGroupsCopied;

@@ -35,7 +35,7 @@ namespace ObjectManager
     private const int BulkSelectionWriteThreshold = 128;
     private uint _documentSerialNumber;
     private readonly TreeGridView _tree;
-    private readonly ITreePanAdapter _treePanAdapter;
+    private ITreePanAdapter _treePanAdapter;
     private Button _addLayerButton;
     private Button _addSublayerButton;
     private Button _deleteButton;

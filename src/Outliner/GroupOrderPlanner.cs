@@ -19,11 +19,12 @@ namespace ObjectManager.Outliner
             // Ids that are not in currentOrder are ignored.
             HashSet<Guid> movedSet = new((movedIds ?? Enumerable.Empty<Guid>())
                 .Where(working.Contains));
-            // Moving an item relative to itself is rejected; the cleaned list is returned
-            // unchanged.
+            // Moving an item relative to itself, or to a target absent from currentOrder, is
+            // rejected; the cleaned list is returned unchanged.
             if (movedSet.Count == 0 ||
                 targetId == Guid.Empty ||
-                movedSet.Contains(targetId))
+                movedSet.Contains(targetId) ||
+                !working.Contains(targetId))
             {
                 return working;
             }
@@ -31,8 +32,7 @@ namespace ObjectManager.Outliner
             List<Guid> movedInOrder = working.Where(movedSet.Contains).ToList();
             working.RemoveAll(movedSet.Contains);
             int insertAt = working.IndexOf(targetId);
-            // The target was absent from the list. At this point the moved ids have already been
-            // removed, so they are missing from the result.
+            // The target was checked above, so it is still in the list.
             if (insertAt < 0)
                 return working;
             if (after)

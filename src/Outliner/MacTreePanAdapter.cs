@@ -412,8 +412,9 @@ internal sealed class MacTreePanAdapter : ITreePanAdapter
                         out var y))
                     {
                         // Translation is cumulative from the gesture start, matching Pan's
-                        // origin-relative contract.
-                        Pan((float)x, (float)y);
+                        // origin-relative contract. It is read in the unflipped scroll view, whose
+                        // y grows upward, so it is negated for the flipped clip view.
+                        Pan((float)x, (float)-y);
                     }
                     // Reapplied on every change because the table can reset the cursor during the
                     // drag.

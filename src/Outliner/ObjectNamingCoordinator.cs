@@ -100,6 +100,7 @@ internal sealed partial class ObjectNamingCoordinator : IDisposable
         _disposed = true;
         _inputTimer.Stop();
         _inputTimer.Elapsed -= OnInputTimerElapsed;
+        _inputTimer.Dispose();
         Command.BeginCommand -= OnBeginCommand;
         Command.EndCommand -= OnEndCommand;
         Command.UndoRedo -= OnUndoRedo;

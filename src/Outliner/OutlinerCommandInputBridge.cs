@@ -280,9 +280,9 @@ namespace ObjectManager.Outliner
             }
 
             detail = DescribeObject(rhinoObject);
-            // Passing false for each flag asks about plain availability, without requiring the
-            // object to be selected already.
-            if (!rhinoObject.IsSelectable(false, false, false, false))
+            // The selection state is ignored, so an object that is already selected can still be
+            // picked; the other flags ask about plain availability.
+            if (!rhinoObject.IsSelectable(true, false, false, false))
             {
                 rejectionReason = "unavailable-object";
                 return false;

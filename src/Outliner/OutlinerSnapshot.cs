@@ -106,18 +106,10 @@ namespace ObjectManager.Outliner
             AddItems(parent.Children, destination);
             foreach (var item in destination)
             {
-                // Items already indexed are skipped so their reference entries are not duplicated.
-                if (!Items.Add(item))
-                    continue;
-                var node = item.Tag as OutlinerNodeReference;
-                if (node == null || !node.IsObjectReference)
-                    continue;
-                if (!ObjectReferenceItems.TryGetValue(node.Id, out var references))
-                {
-                    references = new List<TreeGridItem>();
-                    ObjectReferenceItems[node.Id] = references;
-                }
-                references.Add(item);
+                // Items already indexed are skipped so their entries are not duplicated. Objects,
+                // group slices and references are indexed as RegisterItem does for new content.
+                if (!Items.Contains(item))
+                    RegisterItem(item);
             }
         }
 

@@ -453,6 +453,9 @@ namespace ObjectManager.Outliner
             item.SetValue(ColumnVisibility, OutlinerTreeProjector.GetLayerVisibilityIcon(layer, icons, isolateState));
             item.SetValue(ColumnLock, OutlinerTreeProjector.GetLayerLockIcon(layer, icons, isolateState));
             item.SetValue(ColumnUnavailable, layer.IsUnavailable);
+            // The model-visibility icon is dimmed by the layer's own or a parent's hidden state,
+            // so it follows a state change too.
+            item.SetValue(ColumnModelVisibility, icons.GetModelVisibilityIcon(layer.ModelVisible, !layer.OwnVisible || layer.InheritedHidden));
         }
 
         private static void ApplyObjectState(TreeGridItem item, OutlinerObjectModel objectModel, OutlinerIconFactory icons, OutlinerIsolateState isolateState, bool canonical)

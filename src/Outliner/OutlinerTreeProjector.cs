@@ -312,7 +312,8 @@ namespace ObjectManager.Outliner
 							historyExpansionState,
 							canonicalGroupId,
 							isolateState,
-							historyStackPlan);
+							historyStackPlan,
+							visibleObjectIds);
 						// When compact history is on, an input whose result is also visible is
 						// kept out of the parent's child list. It is still recorded in ObjectItems
 						// so that AttachHistoryStackItems can move it under its result row.
@@ -338,7 +339,7 @@ namespace ObjectManager.Outliner
 				groupHierarchy.GetCanonicalContainerId(item.Id) == Guid.Empty
 					|| !projection.GroupSliceItems.ContainsKey(new OutlinerGroupSliceKey(groupHierarchy.GetCanonicalContainerId(item.Id), layer.Id))))
 			{
-				var item = CreateObjectItem(model, objectEntry, model.ObjectsById, model.LayersByIndex, icons, historyExpansionState, Guid.Empty, isolateState, historyStackPlan);
+				var item = CreateObjectItem(model, objectEntry, model.ObjectsById, model.LayersByIndex, icons, historyExpansionState, Guid.Empty, isolateState, historyStackPlan, visibleObjectIds);
 				if (!ShouldStackObject(objectEntry.Id, visibleObjectIds, historyStackPlan))
 					projection.Roots.Add(item);
 				projection.ObjectItems[objectEntry.Id] = item;
@@ -390,7 +391,8 @@ namespace ObjectManager.Outliner
 			IDictionary<Guid, bool> historyExpansionState,
 			Guid containerId,
 			OutlinerIsolateState isolateState,
-			OutlinerHistoryStackPlan historyStackPlan)
+			OutlinerHistoryStackPlan historyStackPlan,
+			ISet<Guid> visibleObjectIds)
 		{
 			var item = CreateTreeItem(
 				icons.GetObjectIcon(entry.IconKind, entry.IsUnavailable),
@@ -416,7 +418,9 @@ namespace ObjectManager.Outliner
 				model,
 				icons,
 				historyExpansionState,
-				historyStackPlan == null ? null : new HashSet<Guid>(historyStackPlan.GetInputs(entry.Id)),
+				// Only inputs that are shown get stacked under this row; a filtered-out input stays
+				// in the parents section.
+				historyStackPlan == null ? null : new HashSet<Guid>(historyStackPlan.GetInputs(entry.Id).Where(visibleObjectIds.Contains)),
 				historyStackPlan != null);
 			return item;
 		}

@@ -44,11 +44,17 @@ public class CommandInputTests
         {
             Assert.True(host.Run("ExtrudeCrv"));
             Click(host, panel, "Rectangle.001");
-            // Picked, it is selected: a second pick is refused.
+            // Picked, it is selected: a second pick is still handed on.
             Click(host, panel, "Rectangle.001");
-            Assert.Contains("command input: unavailable-object", Status(panel));
+            Assert.DoesNotContain("command input:", Status(panel));
 
-            // The object or the group goes between the press and the release.
+            // The object is locked, or the object or the group goes, between the press and the release.
+            tree.Press(DragUser.At(panel, "Housing"));
+            Assert.True(doc.Objects.Lock(Id(panel, "Housing"), true));
+            tree.Release(DragUser.At(panel, "Housing"));
+            Assert.Contains("command input: unavailable-object", Status(panel));
+            host.Pump();
+
             tree.Press(DragUser.At(panel, "Circle.001"));
             doc.Objects.Delete(Id(panel, "Circle.001"), true);
             tree.Release(DragUser.At(panel, "Circle.001"));

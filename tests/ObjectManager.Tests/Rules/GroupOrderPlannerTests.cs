@@ -27,5 +27,6 @@ public class GroupOrderPlannerTests
         Assert.Equal(cleaned, GroupOrderPlanner.MoveBeforeOrAfter(order, new[] { A, B }, B, after: true));
         Assert.Equal(cleaned, GroupOrderPlanner.MoveBeforeOrAfter(order, new[] { D }, B, after: true));
         Assert.Equal(cleaned, GroupOrderPlanner.MoveBeforeOrAfter(order, new[] { A }, Guid.Empty, after: true));
+        Assert.Equal(cleaned, GroupOrderPlanner.MoveBeforeOrAfter(order, new[] { A }, D, after: true));
     }
 }

@@ -3,6 +3,7 @@ using Eto.Headless;
 using Rhino;
 using Rhino.FileIO;
 using Rhino.Runtime;
+using Rhino.UI;
 using Xunit;
 
 namespace ObjectManager.Tests;
@@ -32,6 +33,14 @@ public class StartTests
                 "Frame", "  Housing", "  Polysurface.001", "  Bolt.001"
             },
             PluginHost.Rows(panel));
+
+        // The host closes the panel and later shows the same one again: the tree still follows the document.
+        IPanel hosted = panel;
+        hosted.PanelHidden(doc.RuntimeSerialNumber, ShowPanelReason.Hide);
+        hosted.PanelClosing(doc.RuntimeSerialNumber, false);
+        hosted.PanelShown(doc.RuntimeSerialNumber, ShowPanelReason.Show);
+        host.Run("Box");
+        Assert.Contains("  Box.001", PluginHost.Rows(panel));
     }
 
     [Fact]

@@ -61,6 +61,13 @@ public class ViewDisplayTests
         PluginHost.Tree(panel).Expand(PluginHost.Row(panel, "ExtrudeCrv.001"));
         Assert.Contains("    Circle.001", PluginHost.Rows(panel));
 
+        // A search that leaves the input out keeps it in the result's parents.
+        panel.Find<SearchBox>().Text = "extrude";
+        host.Pump();
+        Assert.Equal(new[] { "Sketch", "  ExtrudeCrv.001", "    Parents (1)", "      Circle.001  [Sketch]" }, PluginHost.Rows(panel));
+        panel.Find<SearchBox>().Text = "";
+        host.Pump();
+
         panel.Find<ToggleButton>().UserClick();
         host.Pump();
         Assert.Equal(new[] { "Sketch", "  Circle.001", "  ExtrudeCrv.001", "    Parents (1)", "      Circle.001  [Sketch]" }, PluginHost.Rows(panel));
