@@ -32,9 +32,6 @@ namespace ObjectManager.Outliner
             List<Guid> movedInOrder = working.Where(movedSet.Contains).ToList();
             working.RemoveAll(movedSet.Contains);
             int insertAt = working.IndexOf(targetId);
-            // The target was checked above, so it is still in the list.
-            if (insertAt < 0)
-                return working;
             if (after)
                 insertAt++;
             working.InsertRange(insertAt, movedInOrder);
