@@ -1,4 +1,0 @@
-namespace ObjectManager.Outliner;
-
-using Rhino.DocObjects;
-using System.Runtime.CompilerServices;

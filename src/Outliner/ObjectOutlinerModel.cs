@@ -1,5 +1,0 @@
-namespace ObjectManager.Outliner;
-
-using Rhino;
-using Rhino.DocObjects;
-using Rhino.Geometry;
