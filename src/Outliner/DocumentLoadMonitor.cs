@@ -31,7 +31,7 @@ namespace ObjectManager.Outliner
             }
 
             RhinoDoc.BeginOpenDocument += OnBeginOpenDocument;
-            RhinoDoc.EndOpenDocumentInitialViewUpdate += OnEndOpenDocument;
+            RhinoDoc.EndOpenDocumentInitialViewUpdate += OnEndOpenDocumentInitialViewUpdate;
             RhinoDoc.NewDocument += OnNewDocument;
             RhinoDoc.CloseDocument += OnCloseDocument;
         }
@@ -59,7 +59,7 @@ namespace ObjectManager.Outliner
 
             _disposed = true;
             RhinoDoc.BeginOpenDocument -= OnBeginOpenDocument;
-            RhinoDoc.EndOpenDocumentInitialViewUpdate -= OnEndOpenDocument;
+            RhinoDoc.EndOpenDocumentInitialViewUpdate -= OnEndOpenDocumentInitialViewUpdate;
             RhinoDoc.NewDocument -= OnNewDocument;
             RhinoDoc.CloseDocument -= OnCloseDocument;
             lock (_sync)
@@ -86,7 +86,7 @@ namespace ObjectManager.Outliner
             DocumentOpening?.Invoke(this, new DocumentLoadStateEventArgs(serialNumber));
         }
 
-        private void OnEndOpenDocument(object sender, DocumentOpenEventArgs e)
+        private void OnEndOpenDocumentInitialViewUpdate(object sender, DocumentOpenEventArgs e)
         {
             if (e.Merge)
             {

@@ -162,14 +162,14 @@ internal sealed partial class ObjectNamingCoordinator : IDisposable
             return;
         }
 
-        string id = isCopy || capturesClipboard ? e.CommandEnglishName : commandName;
-        bool tracksInputs = DerivedNamingPolicy.TracksInputs(id);
+        string sessionCommandName = isCopy || capturesClipboard ? e.CommandEnglishName : commandName;
+        bool tracksInputs = DerivedNamingPolicy.TracksInputs(sessionCommandName);
         List<Guid> preselectedObjectIds = document.Objects
             .GetSelectedObjects(false, false)
             .Where(item => item != null)
             .Select(item => item.Id)
             .ToList();
-        var session = new NamingCommandSession(e.DocumentRuntimeSerialNumber, id, isCopy, capturesClipboard, tracksInputs, preselectedObjectIds);
+        var session = new NamingCommandSession(e.DocumentRuntimeSerialNumber, sessionCommandName, isCopy, capturesClipboard, tracksInputs, preselectedObjectIds);
         if (tracksInputs)
         {
             CaptureInputObjects(session, document, preselectedObjectIds);
@@ -177,19 +177,19 @@ internal sealed partial class ObjectNamingCoordinator : IDisposable
 
         if (capturesClipboard)
         {
-            session.CopyOperation = CreateCopyOperation(document, id, preselectedObjectIds);
+            session.CopyOperation = CreateCopyOperation(document, sessionCommandName, preselectedObjectIds);
         }
         else if (isCopy)
         {
-            bool isPaste = string.Equals(id, "Paste", StringComparison.OrdinalIgnoreCase);
+            bool isPaste = string.Equals(sessionCommandName, "Paste", StringComparison.OrdinalIgnoreCase);
             // A paste reuses the snapshot taken by the last successful CopyToClipboard and must
             // match stored names; with no snapshot it starts with no sources because nothing
             // pasted is selected beforehand.
             session.CopyOperation = isPaste && _clipboardSnapshot != null
-                ? CloneCopyOperation(_clipboardSnapshot, document.RuntimeSerialNumber, id, requiresStoredNameMatch: true)
+                ? CloneCopyOperation(_clipboardSnapshot, document.RuntimeSerialNumber, sessionCommandName, requiresStoredNameMatch: true)
                 : CreateCopyOperation(
                     document,
-                    id,
+                    sessionCommandName,
                     isPaste ? Enumerable.Empty<Guid>() : preselectedObjectIds);
         }
 

@@ -93,8 +93,7 @@ namespace ObjectManager.Outliner
         public static bool TryResolveName(RhinoObject rhinoObject, out OutlinerResolvedName resolved)
         {
             OutlinerNameRecord stored = null;
-            ObjectManagerPlugin plugin = ObjectManagerPlugin.Instance;
-            ObjectAliasDocumentStore store = plugin?.NameStore;
+            ObjectAliasDocumentStore store = ObjectManagerPlugin.Instance?.NameStore;
             if (store != null)
             {
                 store.TryGetObject(rhinoObject?.Document?.RuntimeSerialNumber ?? 0, rhinoObject?.Id ?? Guid.Empty, out stored);
@@ -218,9 +217,9 @@ namespace ObjectManager.Outliner
 
             bool wasManaged = TryGetManagedName(rhinoObject, out ManagedObjectName previous);
             bool hadName = !string.IsNullOrWhiteSpace(rhinoObject.Attributes.Name);
-            ObjectAliasDocumentStore identityStore = ObjectManagerPlugin.Instance?.NameStore;
+            ObjectAliasDocumentStore nameStore = ObjectManagerPlugin.Instance?.NameStore;
             OutlinerNameRecord existingRecord = null;
-            identityStore?.TryGetObject(doc.RuntimeSerialNumber, objectId, out existingRecord);
+            nameStore?.TryGetObject(doc.RuntimeSerialNumber, objectId, out existingRecord);
             // A name the user typed is never replaced by an automatic one, unless a lineage root
             // marks this name as derived from a user name.
             if (hadName && !wasManaged && string.IsNullOrWhiteSpace(lineageRoot)) return false;
@@ -232,9 +231,9 @@ namespace ObjectManager.Outliner
                 return false;
             }
 
-            if (identityStore == null) return false;
+            if (nameStore == null) return false;
             OutlinerNameOwnership ownership = OutlinerNameOwnershipPolicy.ResolveAutomaticName(lineageRoot);
-            bool cleared = false;
+            bool attributesChanged = false;
             // Moves a managed name out of the attributes and into the store. It empties the native
             // name and drops the managed keys before the record is written.
             if (ownership != OutlinerNameOwnership.UserDerivedNative && wasManaged && allowExistingName)
@@ -242,8 +241,8 @@ namespace ObjectManager.Outliner
                 ObjectAttributes clearedAttributes = rhinoObject.Attributes.Duplicate();
                 clearedAttributes.Name = string.Empty;
                 ClearManagedName(clearedAttributes);
-                cleared = doc.Objects.ModifyAttributes(objectId, clearedAttributes, quiet: true);
-                if (!cleared) return false;
+                attributesChanged = doc.Objects.ModifyAttributes(objectId, clearedAttributes, quiet: true);
+                if (!attributesChanged) return false;
             }
             else if (ownership == OutlinerNameOwnership.UserDerivedNative &&
                      !string.Equals(rhinoObject.Attributes.Name, name, StringComparison.Ordinal))
@@ -251,11 +250,11 @@ namespace ObjectManager.Outliner
                 ObjectAttributes nativeAttributes = rhinoObject.Attributes.Duplicate();
                 nativeAttributes.Name = name;
                 ClearManagedName(nativeAttributes);
-                cleared = doc.Objects.ModifyAttributes(objectId, nativeAttributes, quiet: true);
-                if (!cleared) return false;
+                attributesChanged = doc.Objects.ModifyAttributes(objectId, nativeAttributes, quiet: true);
+                if (!attributesChanged) return false;
             }
 
-            bool sidecarChanged = identityStore.SetObject(
+            bool sidecarChanged = nameStore.SetObject(
                 doc,
                 objectId,
                 name,
@@ -266,7 +265,7 @@ namespace ObjectManager.Outliner
                 lineageRoot);
             // True when the attributes or the store record changed. An unchanged re-apply returns
             // false.
-            return cleared || sidecarChanged;
+            return attributesChanged || sidecarChanged;
         }
 
         /// <summary>

@@ -188,7 +188,7 @@ internal static class OutlinerDocumentReader
             return false;
         }
 
-        var dirtyLayersById = new Dictionary<int, OutlinerLayerModel>();
+        var dirtyLayersByIndex = new Dictionary<int, OutlinerLayerModel>();
         foreach (var layerIndex in dirtyIndices)
         {
             if (!model.LayersByIndex.TryGetValue(layerIndex, out var existingLayer))
@@ -206,7 +206,7 @@ internal static class OutlinerDocumentReader
                 return false;
             }
 
-            dirtyLayersById[layerIndex] = existingLayer;
+            dirtyLayersByIndex[layerIndex] = existingLayer;
             objectsByLayerId[existingLayer.Id] = new List<OutlinerObjectModel>();
         }
 
@@ -235,7 +235,7 @@ internal static class OutlinerDocumentReader
         {
             // An object reported by the per-layer query must lie on a requested layer. If it does
             // not, the layer table has changed and the partial result is rejected.
-            if (!dirtyLayersById.TryGetValue(rhinoObject.Attributes.LayerIndex, out var layerModel))
+            if (!dirtyLayersByIndex.TryGetValue(rhinoObject.Attributes.LayerIndex, out var layerModel))
             {
                 failureReason = "object-outside-dirty-layers";
                 return false;

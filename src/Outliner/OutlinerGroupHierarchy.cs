@@ -28,7 +28,7 @@ internal sealed class OutlinerGroupHierarchy
         var memberSets = model.Groups.ToDictionary(
             group => group.Id,
             group => new HashSet<Guid>(group.MemberIds.Where(objectsById.ContainsKey)));
-        var sameLayerParents = model.Groups
+        var singleLayerGroupsByLayer = model.Groups
             .Select(group =>
             {
                 var members = memberSets[group.Id];
@@ -48,7 +48,7 @@ internal sealed class OutlinerGroupHierarchy
             .GroupBy(item => item.LayerIds[0]);
 
         var parentByGroupId = new Dictionary<Guid, Guid>();
-        foreach (var layerGroup in sameLayerParents)
+        foreach (var layerGroup in singleLayerGroupsByLayer)
         {
             var candidates = layerGroup.ToList();
             foreach (var child in candidates)

@@ -70,7 +70,7 @@ internal sealed class OutlinerIsolateState
 {
   private readonly HashSet<Guid> _targetNodeIds = new();
   private readonly HashSet<Guid> _targetObjectIds = new();
-  private readonly HashSet<Guid> _stateBeforeCommand = new();
+  private readonly HashSet<Guid> _affectedObjectIdsBeforeCommand = new();
   private readonly HashSet<Guid> _suppressedObjectIds = new();
   private readonly HashSet<Guid> _targetLayerContext = new();
   private readonly HashSet<Guid> _suppressedLayerContext = new();
@@ -185,7 +185,7 @@ internal sealed class OutlinerIsolateState
 
     // Snapshot of objects already hidden (Visibility) or locked (Lock) before the command runs;
     // any other mode captures nothing.
-    _stateBeforeCommand.UnionWith(GetAffectedStateObjectIds(doc, mode));
+    _affectedObjectIdsBeforeCommand.UnionWith(GetAffectedStateObjectIds(doc, mode));
   }
 
   public void CompleteNativeIsolation(RhinoDoc? doc, bool succeeded)
@@ -207,7 +207,7 @@ internal sealed class OutlinerIsolateState
     _suppressedObjectIds.UnionWith(GetAffectedStateObjectIds(doc, Mode));
     // Only ids that changed state during the command count as suppressed; objects already hidden
     // or locked beforehand are excluded so a restore never touches them.
-    _suppressedObjectIds.ExceptWith(_stateBeforeCommand);
+    _suppressedObjectIds.ExceptWith(_affectedObjectIdsBeforeCommand);
     IsActive = true;
   }
 
@@ -355,7 +355,7 @@ internal sealed class OutlinerIsolateState
     Mode = OutlinerIsolationMode.None;
     _targetNodeIds.Clear();
     _targetObjectIds.Clear();
-    _stateBeforeCommand.Clear();
+    _affectedObjectIdsBeforeCommand.Clear();
     _suppressedObjectIds.Clear();
     _targetLayerContext.Clear();
     _suppressedLayerContext.Clear();

@@ -14,9 +14,9 @@ namespace ObjectManager.Outliner
     internal static class OutlinerTextCompositionAdapter
     {
         /// <summary>
-        /// Index for ImmGetCompositionString, as named here.
+        /// Index for ImmGetCompositionString that asks for the composition string (imm.h).
         /// </summary>
-        private const int CompositionString = 0x0008;
+        private const int GCS_COMPSTR = 0x0008;
 
         [DllImport("imm32.dll", EntryPoint = "ImmGetContext")]
         private static extern IntPtr ImmGetContext(IntPtr windowHandle);
@@ -33,7 +33,7 @@ namespace ObjectManager.Outliner
 
         public static bool IsComposing(TextBox textBox)
         {
-            var handler = (textBox as Widget)?.Handler;
+            var handler = textBox?.Handler;
             if (handler == null)
                 return false;
             // The back end is told apart by its handler's assembly name, so no platform assembly
@@ -77,7 +77,7 @@ namespace ObjectManager.Outliner
                 // With a null buffer and zero length the call returns the composition size, so a
                 // positive value means text is pending.
                 return inputContext != IntPtr.Zero &&
-                    ImmGetCompositionString(inputContext, CompositionString, IntPtr.Zero, 0) > 0;
+                    ImmGetCompositionString(inputContext, GCS_COMPSTR, IntPtr.Zero, 0) > 0;
             }
             catch
             {

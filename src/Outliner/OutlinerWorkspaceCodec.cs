@@ -157,10 +157,10 @@ namespace ObjectManager.Outliner
     {
       // Duplicates and Guid.Empty are removed before the count is written, so the count always
       // matches the number of ids that follow.
-      var ordered = new HashSet<Guid>(values ?? Enumerable.Empty<Guid>());
-      ordered.Remove(Guid.Empty);
-      archive.WriteInt(ordered.Count);
-      foreach (var value in ordered.OrderBy(value => value)) archive.WriteGuid(value);
+      var distinct = new HashSet<Guid>(values ?? Enumerable.Empty<Guid>());
+      distinct.Remove(Guid.Empty);
+      archive.WriteInt(distinct.Count);
+      foreach (var value in distinct.OrderBy(value => value)) archive.WriteGuid(value);
     }
 
     static void ReadGuids(Rhino.FileIO.BinaryArchiveReader archive, ISet<Guid> destination)
@@ -177,9 +177,9 @@ namespace ObjectManager.Outliner
       Rhino.FileIO.BinaryArchiveWriter archive,
       IEnumerable<OutlinerIconKind> values)
     {
-      var ordered = new HashSet<OutlinerIconKind>(values ?? Enumerable.Empty<OutlinerIconKind>());
-      archive.WriteInt(ordered.Count);
-      foreach (var value in ordered.OrderBy(item => (int)item)) archive.WriteInt((int)value);
+      var distinct = new HashSet<OutlinerIconKind>(values ?? Enumerable.Empty<OutlinerIconKind>());
+      archive.WriteInt(distinct.Count);
+      foreach (var value in distinct.OrderBy(item => (int)item)) archive.WriteInt((int)value);
     }
 
     static void ReadEnums(
