@@ -160,9 +160,9 @@ namespace ObjectManager.Outliner
                 return;
             }
 
-            // Addition is recognised by the enum name as text, or by a missing old state with a
-            // live new state.
-            if (string.Equals(e.EventType.ToString(), "Added", StringComparison.OrdinalIgnoreCase)
+            // Addition is recognised by its event type, or by a missing old state with a live new
+            // state.
+            if (e.EventType == LayerTableEventType.Added
                 || (oldLayer is null && newLayer is not null && !newLayer.IsDeleted))
             {
                 NotifyStructureChanged(e.Document, new OutlinerStructureChange().AddLayerAddition(e.LayerIndex));

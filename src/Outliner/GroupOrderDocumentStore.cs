@@ -166,13 +166,7 @@ namespace ObjectManager.Outliner
             IDictionary<OutlinerGroupSliceKey, int?> before = Capture(doc.RuntimeSerialNumber, desired.Keys);
             // Compares nullable values including HasValue, so "no order" and order 0 count as
             // different. The call is a no-op only if every key already matches.
-            if (desired.All(entry =>
-            {
-                int? current = before[entry.Key];
-                int? wanted = entry.Value;
-                return current.GetValueOrDefault() == wanted.GetValueOrDefault() &&
-                       current.HasValue == wanted.HasValue;
-            }))
+            if (desired.All(entry => before[entry.Key] == entry.Value))
             {
                 return false;
             }

@@ -528,8 +528,7 @@ internal sealed class MacTreePanAdapter : ITreePanAdapter
             return false;
         try
         {
-            var requested = CreatePoint(requestedX, requestedY);
-            _singleArgument[0] = requested;
+            _singleArgument[0] = CreatePoint(requestedX, requestedY);
             // The request is clamped first so dragging past the content edge stops at the limit;
             // the clamped X also drives the header.
             var actual = _constrainScrollPoint!.Invoke(_clipView, _singleArgument);
@@ -555,8 +554,7 @@ internal sealed class MacTreePanAdapter : ITreePanAdapter
     {
         if (_headerClipView == null || _headerScrollToPoint == null)
             return;
-        var point = CreatePoint(x, _headerOriginY);
-        _singleArgument[0] = point;
+        _singleArgument[0] = CreatePoint(x, _headerOriginY);
         _headerScrollToPoint.Invoke(_headerClipView, _singleArgument);
     }
 

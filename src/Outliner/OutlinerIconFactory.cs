@@ -332,8 +332,7 @@ internal sealed class OutlinerIconFactory
 
     private static Image CreateInheritedLockIcon()
     {
-        var persist = LoadOfficialIcon("locked_gray");
-        return persist ?? CreateLockIcon(true);
+        return LoadOfficialIcon("locked_gray") ?? CreateLockIcon(true);
     }
 
     private static Image CreateLayerIcon(Color color)

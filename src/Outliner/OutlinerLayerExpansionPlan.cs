@@ -14,7 +14,7 @@ internal sealed class OutlinerLayerExpansionPlan
 /// <summary>
 /// Plans exactly one layer of derived content. It never walks below direct
 /// child layers and deliberately excludes nested group slices and all
-/// non-directional canonical group/column members.
+/// objects held in a canonical group container.
 /// </summary>
 internal static class OutlinerLayerExpansionPlanner
 {
@@ -69,8 +69,8 @@ internal static class OutlinerLayerExpansionPlanner
         continue;
       }
 
-      // Children collections and previous members are user history. The
-      // canonical container of a non-directional Column/Group must stay out.
+      // Only History objects outside any canonical group container are
+      // planned; a container's objects are left to its group's expansion.
       if (model.GroupHierarchy.GetCanonicalContainerId(objectId) == Guid.Empty)
       {
         plan.HistoryObjectIds.Add(objectId);

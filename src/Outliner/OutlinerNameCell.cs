@@ -71,7 +71,7 @@ internal sealed class OutlinerNameCell : CustomCell
   }
 
   /// <summary>
-  /// Opens the sole existing owner-drawn view for this worksheet item.
+  /// Opens the sole existing owner-drawn view for this tree item.
   /// Eto's delayed Edit command therefore cannot spawn a competing
   /// inherited-renderer overlay beside the owner-drawn label.
   /// </summary>
@@ -134,7 +134,7 @@ internal sealed class OutlinerNameCell : CustomCell
   }
 
   /// <summary>
-  /// Refreshes only currently visible worksheet views.
+  /// Refreshes only currently visible tree row views.
   /// </summary>
   public int RefreshItems(IEnumerable<TreeGridItem>? items)
   {

@@ -15,7 +15,7 @@ internal sealed class OutlinerRefreshMetrics
     /// Indexed by the OutlinerRefreshStage value, so every stage must cast to 0..12 or Measure
     /// throws IndexOutOfRangeException.
     /// </summary>
-    private readonly long[] _elapsedTicks = new long[13];
+    private readonly long[] _elapsedTicks = new long[(int)OutlinerRefreshStage.Count];
     /// <summary>
     /// Starts at construction, so the total includes any time spent before the first measured
     /// stage.
@@ -92,7 +92,7 @@ internal sealed class OutlinerRefreshMetrics
         }
         _reported = true;
         _total.Stop();
-        var milliseconds = new long[13];
+        var milliseconds = new long[(int)OutlinerRefreshStage.Count];
         for (var index = 0; index < milliseconds.Length; index++)
         {
             // Ticks become whole milliseconds by integer division, so each stage rounds down; with

@@ -160,7 +160,7 @@ namespace ObjectManager.Outliner
 				icons.GetNewDetailVisibilityIcon(layer.NewDetailVisible),
 				icons.GetModelVisibilityIcon(layer.ModelVisible, !layer.OwnVisible || layer.InheritedHidden),
 				layer.IsUnavailable);
-			item.SetValue(16, icons.GetFavoriteIcon(layer.IsFavorite, !layer.CanEditFavorite));
+			item.SetValue(OutlinerValueIndex.Favorite, icons.GetFavoriteIcon(layer.IsFavorite, !layer.CanEditFavorite));
 			// Negative counts are clamped to 0.
 			item.SetValue(17, Math.Max(0, visibleObjectCount));
 			item.Expanded = expanded;
@@ -250,9 +250,9 @@ namespace ObjectManager.Outliner
 					? string.Format("{0} ({1}/{2})", group.Name, sliceMemberCount, members.Count)
 					: group.Name;
 				var groupItem = CreateRelationshipItem(icons.GetGroupIcon(), groupLabel, false);
-				groupItem.SetValue(4, GetGroupVisibilityIcon(members, icons, isolateState, group.Id));
-				groupItem.SetValue(5, GetGroupLockIcon(members, icons, isolateState, group.Id));
-				groupItem.SetValue(16, icons.GetFavoriteIcon(group.IsFavorite, !group.CanEditFavorite));
+				groupItem.SetValue(OutlinerValueIndex.Visibility, GetGroupVisibilityIcon(members, icons, isolateState, group.Id));
+				groupItem.SetValue(OutlinerValueIndex.Lock, GetGroupLockIcon(members, icons, isolateState, group.Id));
+				groupItem.SetValue(OutlinerValueIndex.Favorite, icons.GetFavoriteIcon(group.IsFavorite, !group.CanEditFavorite));
 				// This counts every member of the group that is visible on this layer, including
 				// members whose own rows sit in a nested group.
 				groupItem.SetValue(17, group.MemberIds.Count(visibleObjectIds.Contains));
@@ -410,7 +410,7 @@ namespace ObjectManager.Outliner
 				null,
 				null,
 				entry.IsUnavailable);
-			item.SetValue(16, icons.GetFavoriteIcon(entry.IsFavorite, !entry.CanEditFavorite));
+			item.SetValue(OutlinerValueIndex.Favorite, icons.GetFavoriteIcon(entry.IsFavorite, !entry.CanEditFavorite));
 			item.Tag = OutlinerNodeReference.ForObject(entry.Id, entry.LayerIndex, containerId);
 			ApplyObjectRelationships(
 				item,
@@ -564,33 +564,33 @@ namespace ObjectManager.Outliner
 		{
 			// Isolate state overrides the normal icon. The current layer shows no visibility or
 			// lock icon, presumably because it cannot be hidden or locked.
-			var isolateState2 = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetLayerState(layer.Id, OutlinerIsolationMode.Visibility);
-			if (isolateState2 != OutlinerIsolateVisualState.None)
-				return GetIsolateIcon(isolateState2, icons);
+			var visualState = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetLayerState(layer.Id, OutlinerIsolationMode.Visibility);
+			if (visualState != OutlinerIsolateVisualState.None)
+				return GetIsolateIcon(visualState, icons);
 			return layer.IsCurrent ? null : icons.GetVisibilityIcon(layer.OwnVisible, layer.InheritedHidden);
 		}
 
 		internal static object GetLayerLockIcon(OutlinerLayerModel layer, OutlinerIconFactory icons, OutlinerIsolateState isolateState)
 		{
-			var isolateState2 = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetLayerState(layer.Id, OutlinerIsolationMode.Lock);
-			if (isolateState2 != OutlinerIsolateVisualState.None)
-				return GetIsolateLockIcon(isolateState2, icons);
+			var visualState = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetLayerState(layer.Id, OutlinerIsolationMode.Lock);
+			if (visualState != OutlinerIsolateVisualState.None)
+				return GetIsolateLockIcon(visualState, icons);
 			return layer.IsCurrent ? null : icons.GetLockIcon(layer.OwnLocked, layer.InheritedLocked);
 		}
 
 		internal static Image GetObjectVisibilityIcon(OutlinerObjectModel item, OutlinerIconFactory icons, OutlinerIsolateState isolateState)
 		{
-			var isolateState2 = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetObjectState(item.Id, OutlinerIsolationMode.Visibility);
-			if (isolateState2 != OutlinerIsolateVisualState.None)
-				return GetIsolateIcon(isolateState2, icons);
+			var visualState = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetObjectState(item.Id, OutlinerIsolationMode.Visibility);
+			if (visualState != OutlinerIsolateVisualState.None)
+				return GetIsolateIcon(visualState, icons);
 			return icons.GetVisibilityIcon(!item.IsHidden, item.InheritedHidden);
 		}
 
 		internal static Image GetObjectLockIcon(OutlinerObjectModel item, OutlinerIconFactory icons, OutlinerIsolateState isolateState)
 		{
-			var isolateState2 = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetObjectState(item.Id, OutlinerIsolationMode.Lock);
-			if (isolateState2 != OutlinerIsolateVisualState.None)
-				return GetIsolateLockIcon(isolateState2, icons);
+			var visualState = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetObjectState(item.Id, OutlinerIsolationMode.Lock);
+			if (visualState != OutlinerIsolateVisualState.None)
+				return GetIsolateLockIcon(visualState, icons);
 			return icons.GetLockIcon(item.IsLocked, item.InheritedLocked);
 		}
 
@@ -611,9 +611,9 @@ namespace ObjectManager.Outliner
 
 		internal static Image GetGroupVisibilityIcon(IList<OutlinerObjectModel> members, OutlinerIconFactory icons, OutlinerIsolateState isolateState, Guid groupId)
 		{
-			var isolateState2 = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetGroupState(groupId, OutlinerIsolationMode.Visibility);
-			if (isolateState2 != OutlinerIsolateVisualState.None)
-				return GetIsolateIcon(isolateState2, icons);
+			var visualState = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetGroupState(groupId, OutlinerIsolationMode.Visibility);
+			if (visualState != OutlinerIsolateVisualState.None)
+				return GetIsolateIcon(visualState, icons);
 			return GetGroupVisibilityIcon(members, icons);
 		}
 
@@ -633,9 +633,9 @@ namespace ObjectManager.Outliner
 
 		internal static Image GetGroupLockIcon(IList<OutlinerObjectModel> members, OutlinerIconFactory icons, OutlinerIsolateState isolateState, Guid groupId)
 		{
-			var isolateState2 = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetGroupState(groupId, OutlinerIsolationMode.Lock);
-			if (isolateState2 != OutlinerIsolateVisualState.None)
-				return GetIsolateLockIcon(isolateState2, icons);
+			var visualState = isolateState == null ? OutlinerIsolateVisualState.None : isolateState.GetGroupState(groupId, OutlinerIsolationMode.Lock);
+			if (visualState != OutlinerIsolateVisualState.None)
+				return GetIsolateLockIcon(visualState, icons);
 			return GetGroupLockIcon(members, icons);
 		}
 
@@ -1029,7 +1029,7 @@ namespace ObjectManager.Outliner
 			// nulls. Cell 15 is always overwritten with false, whatever was passed in.
 			var vals = new object[Math.Max(values.Length, 18)];
 			Array.Copy(values, vals, values.Length);
-			vals[15] = false;
+			vals[OutlinerValueIndex.ContainsSelectedDescendant] = false;
 			return new TreeGridItem(vals);
 		}
 	}

@@ -497,7 +497,7 @@ namespace ObjectManager.Outliner
             SaveSuspension suspension;
             lock (_sync)
             {
-                if (!_saveSuspensions.TryGetValue(serialNumber, out suspension!))
+                if (!_saveSuspensions.TryGetValue(serialNumber, out suspension))
                     return;
             }
 
