@@ -195,8 +195,8 @@ namespace ObjectManager
         return false;
       }
 
-      var indicesByGroupId = new Dictionary<Guid, IList<int>>();
-      var inheritedIds = new List<Guid>();
+      var groupIndicesByObjectId = new Dictionary<Guid, IList<int>>();
+      var joiningIds = new List<Guid>();
       foreach (var id in _draggedNodeIds.Distinct())
       {
         var item = doc.Objects.FindId(id);
@@ -211,14 +211,14 @@ namespace ObjectManager
         var rhinoMemberships = item.Attributes.GetGroupList() ?? Array.Empty<int>();
         var presentationPath = _snapshot?.GroupHierarchy.GetCanonicalGroupPath(id)
           ?? Array.Empty<Guid>();
-        var groupIndex = presentationPath.IndexOf(groupNode.Id);
+        var pathIndex = presentationPath.IndexOf(groupNode.Id);
         // When the target group is not on the object's presentation path, or is its innermost
         // group, the object joins the target group directly, unless it is already a native member.
-        if (groupIndex < 0 || groupIndex == presentationPath.Count - 1)
+        if (pathIndex < 0 || pathIndex == presentationPath.Count - 1)
         {
           if (!rhinoMemberships.Contains(groupNode.NativeIndex))
           {
-            inheritedIds.Add(id);
+            joiningIds.Add(id);
           }
           continue;
         }
@@ -226,7 +226,7 @@ namespace ObjectManager
         // Otherwise the object sits in groups nested below the target; leaving those nested groups
         // lifts it up into the target. Nested groups with no model entry are dropped.
         var nestedGroupIndices = presentationPath
-          .Skip(groupIndex + 1)
+          .Skip(pathIndex + 1)
           .Select(FindGroupModel)
           .Where(candidate => candidate != null)
           .Select(candidate => candidate.Index)
@@ -234,19 +234,19 @@ namespace ObjectManager
           .ToList();
         if (nestedGroupIndices.Count > 0)
         {
-          indicesByGroupId[id] = nestedGroupIndices;
+          groupIndicesByObjectId[id] = nestedGroupIndices;
         }
       }
-      if (inheritedIds.Count == 0 && indicesByGroupId.Count == 0)
+      if (joiningIds.Count == 0 && groupIndicesByObjectId.Count == 0)
       {
         return false;
       }
 
       return ChangeObjectGroupMemberships(
         doc,
-        indicesByGroupId,
+        groupIndicesByObjectId,
         new List<int> { groupNode.NativeIndex },
-        inheritedIds,
+        joiningIds,
         OutlinerStrings.UndoMoveObjectsToGroup);
     }
 
@@ -271,7 +271,7 @@ namespace ObjectManager
     }
     private bool RemoveDraggedObjectsFromImmediateGroups(RhinoDoc doc)
     {
-      var indicesByGroupId = new Dictionary<Guid, IList<int>>();
+      var groupIndicesByObjectId = new Dictionary<Guid, IList<int>>();
       // Each object is removed only from its innermost presentation group; objects outside any
       // group are skipped.
       foreach (var id in _draggedNodeIds.Distinct())
@@ -280,13 +280,13 @@ namespace ObjectManager
         var group = _documentModel?.Groups.FirstOrDefault(candidate => candidate.Id == containerId);
         if (group != null)
         {
-          indicesByGroupId[id] = new List<int> { group.Index };
+          groupIndicesByObjectId[id] = new List<int> { group.Index };
         }
       }
 
       return RemoveObjectsFromGroups(
         doc,
-        indicesByGroupId,
+        groupIndicesByObjectId,
         OutlinerStrings.UndoRemoveObjectsFromGroup);
     }
 
@@ -333,15 +333,15 @@ namespace ObjectManager
         {
           foreach (var entry in removals)
           {
-            var objectRef = doc.Objects.FindId(entry.Key);
-            if (objectRef == null || objectRef.IsReference)
+            var rhinoObject = doc.Objects.FindId(entry.Key);
+            if (rhinoObject == null || rhinoObject.IsReference)
             {
               continue;
             }
 
             // Attributes are changed on a copy and written back through ModifyAttributes, so the
             // change goes through the document.
-            var attributes = objectRef.Attributes.Duplicate();
+            var attributes = rhinoObject.Attributes.Duplicate();
             foreach (var index in entry.Value.Distinct())
             {
               attributes.RemoveFromGroup(index);
@@ -387,7 +387,7 @@ namespace ObjectManager
       IEnumerable<Guid> layerIds)
     {
       var ids = layerIds.Distinct().ToList();
-      var selected = new HashSet<Guid>(ids);
+      var draggedIds = new HashSet<Guid>(ids);
       // Layers are kept in their first-seen order. A layer whose ancestor is also dragged is left
       // out because it moves along with that ancestor. Unknown ids are dropped.
       return ids.Where(layerId =>
@@ -402,7 +402,7 @@ namespace ObjectManager
         // The visited set ends the walk on a parent cycle, and a missing ancestor ends it as well.
         while (ancestorId != Guid.Empty && visited.Add(ancestorId))
         {
-          if (selected.Contains(ancestorId))
+          if (draggedIds.Contains(ancestorId))
             return false;
           var ancestor = doc.Layers.FindId(ancestorId);
           if (ancestor == null)

@@ -123,12 +123,12 @@ namespace ObjectManager
       // row, if it is a layer, then becomes an Over drop on that layer.
       if (targetNode == null)
       {
-        var rootLayer = dragInfo.Parent as TreeGridItem;
-        if (rootLayer?.Tag is OutlinerNodeReference rootLayerNode && rootLayerNode.Kind == OutlinerNodeKind.Layer)
+        var parentItem = dragInfo.Parent as TreeGridItem;
+        if (parentItem?.Tag is OutlinerNodeReference parentNode && parentNode.Kind == OutlinerNodeKind.Layer)
         {
-          dragInfo.Item = rootLayer;
+          dragInfo.Item = parentItem;
           dragInfo.RestrictToOver();
-          return new OutlinerDropTarget(rootLayerNode, OutlinerDropPlacement.Over);
+          return new OutlinerDropTarget(parentNode, OutlinerDropPlacement.Over);
         }
 
         if (_draggedNodeKind == OutlinerNodeKind.Layer)
@@ -339,10 +339,10 @@ namespace ObjectManager
           }
 
           IList<Guid> sliceChain = _snapshot?.GroupHierarchy.GetCanonicalGroupPath(objectId) ?? Array.Empty<Guid>();
-          var sourceSliceIndex = sliceChain.IndexOf(target.TargetNode.Id);
+          var targetPathIndex = sliceChain.IndexOf(target.TargetNode.Id);
           // An index below Count - 1 means the object sits in a deeper subgroup of the target. For
           // example, the chain [A, B] with target A gives index 0 < 1, which is a valid move.
-          return sourceSliceIndex >= 0 && sourceSliceIndex < sliceChain.Count - 1;
+          return targetPathIndex >= 0 && targetPathIndex < sliceChain.Count - 1;
         });
       }
 
@@ -359,10 +359,10 @@ namespace ObjectManager
           return false;
         }
 
-        var owningObject = doc.Objects.FindId(target.TargetNode.Id);
-        targetLayer = owningObject is null
+        var targetObject = doc.Objects.FindId(target.TargetNode.Id);
+        targetLayer = targetObject is null
           ? null
-          : doc.Layers[owningObject.Attributes.LayerIndex];
+          : doc.Layers[targetObject.Attributes.LayerIndex];
       }
 
       if (targetLayer == null || targetLayer.IsDeleted || targetLayer.IsReference)
@@ -554,7 +554,7 @@ namespace ObjectManager
         }
 
         var memberIds = sourceGroup.MemberIds.Distinct().ToList();
-        var groupMemberships = new Dictionary<Guid, IList<int>>();
+        var removalsByMemberId = new Dictionary<Guid, IList<int>>();
         var sourceAncestorIds = GetGroupAncestorIds(source.Id);
         var newAncestorIds = new[] { target.TargetNode.Id }
           .Concat(GetGroupAncestorIds(target.TargetNode.Id))
@@ -579,7 +579,7 @@ namespace ObjectManager
             // The same index list is shared by every member. It is handed to
             // ChangeObjectGroupMemberships together with the additions, so removals and additions
             // land in one undo step.
-            groupMemberships[memberId] = removedAncestorGroupIndices;
+            removalsByMemberId[memberId] = removedAncestorGroupIndices;
           }
         }
 
@@ -593,7 +593,7 @@ namespace ObjectManager
           .ToList();
         return ChangeObjectGroupMemberships(
           doc,
-          groupMemberships,
+          removalsByMemberId,
           newAncestorGroupIndices,
           memberIds,
           OutlinerStrings.UndoMoveGroup);
