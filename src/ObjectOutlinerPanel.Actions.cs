@@ -23,7 +23,6 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
             .Where(node => node.Kind == OutlinerNodeKind.Layer)
             .Select(node => doc.Layers.FindId(node.Id))
             .Where(layer => layer != null && !layer.IsDeleted && !layer.IsReference)
-            .Cast<Rhino.DocObjects.Layer>()
             .GroupBy(layer => layer.Id)
             .Select(group => group.First())
             .ToList();
@@ -105,7 +104,6 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
             .Select(node => doc.Layers.FindId(node.Id))
             .Where(layer => layer != null && !layer.IsDeleted && !layer.IsReference)
             .Where(layer => layer.Index != doc.Layers.CurrentLayerIndex)
-            .Cast<Rhino.DocObjects.Layer>()
             .GroupBy(layer => layer.Id)
             .Select(group => group.First());
 
@@ -131,12 +129,12 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
         var objectIds = new HashSet<Guid>(targets.Objects.Select(item => item.Id));
         var changed = ModifyDocument(doc, OutlinerStrings.UndoDeleteSelectedItems, () =>
         {
-            var flag = false;
+            var deleted = false;
             foreach (var item in targets.Objects)
             {
-                // Each delete result is ORed into the flag, so one success marks the undo step as
+                // Each delete result is ORed into deleted, so one success marks the undo step as
                 // changed even if others fail.
-                flag |= doc.Objects.Delete(item, true, true);
+                deleted |= doc.Objects.Delete(item, true, true);
             }
 
             foreach (var group in targets.Groups)
@@ -149,13 +147,13 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
                     return rhinoObject == null || rhinoObject.IsDeleted;
                 }))
                 {
-                    flag |= doc.Groups.Delete(group.Index);
+                    deleted |= doc.Groups.Delete(group.Index);
                 }
             }
 
             // Layers go last, after their objects have been removed in this same undo step.
-            flag |= DeleteLayersCore(doc, targets.Layers) > 0;
-            return flag;
+            deleted |= DeleteLayersCore(doc, targets.Layers) > 0;
+            return deleted;
         }, queueFullRefresh: true);
 
         // When nothing changed, the panel selection state and the delete button are left as they

@@ -246,15 +246,14 @@ namespace ObjectManager {
 
             foreach (var entry in entries) {
                 // Each handler captures its own entry and box for its column.
-                var currentEntry = entry;
-                var checkBox = checkBoxes[currentEntry];
+                var checkBox = checkBoxes[entry];
                 checkBox.CheckedChanged += delegate {
                     if (updating) {
                         return;
                     }
 
                     // Checked is nullable, so a null state counts as hidden.
-                    currentEntry.Column.Visible = checkBox.Checked == true;
+                    entry.Column.Visible = checkBox.Checked == true;
                     SaveColumnOrderAndVisibility();
                     FlushColumnSettings();
                 };

@@ -80,7 +80,7 @@ namespace ObjectManager
                 ShowHeader = true
             };
             // The editable custom name cell is used only where the platform supports control
-            // views. Otherwise an ImageTextCell bound to value indices 0 and 1 is used, and the
+            // views. Otherwise an ImageTextCell bound to the icon and name values is used, and the
             // column's own Editable flag enables in-place editing instead.
             _nameCell = CustomCell.SupportsControlView ? new OutlinerNameCell() : null;
             if (_nameCell != null)
@@ -92,7 +92,7 @@ namespace ObjectManager
             {
                 DataCell = _nameCell != null
                     ? _nameCell
-                    : new ImageTextCell(0, 1),
+                    : new ImageTextCell(OutlinerValueIndex.Icon, OutlinerValueIndex.Name),
                 Editable = _nameCell == null,
                 Expand = true,
                 HeaderText = OutlinerStrings.Name,
@@ -109,36 +109,36 @@ namespace ObjectManager
                 OutlinerStrings.Count,
                 52);
             _favoriteColumn = CreateStateColumn(
-                16,
+                OutlinerValueIndex.Favorite,
                 OutlinerStrings.Favorite,
                 20,
                 string.Empty);
-            _currentColumn = CreateStateColumn(3, OutlinerStrings.CurrentLayer, 20, string.Empty);
-            _visibilityColumn = CreateStateColumn(4, OutlinerStrings.Visibility, 20, string.Empty);
-            _lockColumn = CreateStateColumn(5, OutlinerStrings.Lock, 20, string.Empty);
-            _colorColumn = CreateStateColumn(6, OutlinerStrings.LayerColor, 22, string.Empty);
+            _currentColumn = CreateStateColumn(OutlinerValueIndex.Current, OutlinerStrings.CurrentLayer, 20, string.Empty);
+            _visibilityColumn = CreateStateColumn(OutlinerValueIndex.Visibility, OutlinerStrings.Visibility, 20, string.Empty);
+            _lockColumn = CreateStateColumn(OutlinerValueIndex.Lock, OutlinerStrings.Lock, 20, string.Empty);
+            _colorColumn = CreateStateColumn(OutlinerValueIndex.Color, OutlinerStrings.LayerColor, 22, string.Empty);
             _materialColumn = CreateStateColumn(
-                7,
+                OutlinerValueIndex.Material,
                 OutlinerStrings.Material,
                 24,
                 OutlinerStrings.Material);
-            _linetypeColumn = CreateTextColumn(8, OutlinerStrings.Linetype, 72);
-            _plotColorColumn = CreateStateColumn(9, OutlinerStrings.PrintColor, 22, string.Empty);
+            _linetypeColumn = CreateTextColumn(OutlinerValueIndex.Linetype, OutlinerStrings.Linetype, 72);
+            _plotColorColumn = CreateStateColumn(OutlinerValueIndex.PlotColor, OutlinerStrings.PrintColor, 22, string.Empty);
             _plotWeightColumn = CreateTextColumn(
-                10,
+                OutlinerValueIndex.PlotWeight,
                 OutlinerStrings.PrintWidth,
                 72);
             _sectionStyleColumn = CreateTextColumn(
-                11,
+                OutlinerValueIndex.SectionStyle,
                 OutlinerStrings.SectionStyle,
                 82);
             _newDetailColumn = CreateStateColumn(
-                12,
+                OutlinerValueIndex.NewDetailVisibility,
                 OutlinerStrings.NewDetailOn,
                 20,
                 string.Empty);
             _modelVisibilityColumn = CreateStateColumn(
-                13,
+                OutlinerValueIndex.ModelVisibility,
                 OutlinerStrings.ModelOn,
                 20,
                 string.Empty);

@@ -63,9 +63,11 @@ namespace ObjectManager
                 cell?.Column == _visibilityColumn ? ObjectManager.Outliner.OutlinerIsolationMode.Visibility
                     : cell?.Column == _lockColumn ? ObjectManager.Outliner.OutlinerIsolationMode.Lock
                     : ObjectManager.Outliner.OutlinerIsolationMode.None;
-            // Index 4 holds the visibility glyph and 5 the lock glyph; when the mode is None this
-            // falls to 5, but the mode check below already rejects that case.
-            int columnValueIndex = requestedMode == ObjectManager.Outliner.OutlinerIsolationMode.Visibility ? 4 : 5;
+            // One slot holds the visibility glyph and the other the lock glyph; when the mode is None
+            // this falls to the lock slot, but the mode check below already rejects that case.
+            int columnValueIndex = requestedMode == ObjectManager.Outliner.OutlinerIsolationMode.Visibility
+                ? ObjectManager.Outliner.OutlinerValueIndex.Visibility
+                : ObjectManager.Outliner.OutlinerValueIndex.Lock;
             // A null glyph value means the row shows no glyph in that column, so the click counts
             // as an ordinary right-click.
             bool isolateGlyphClick = cell != null && clickedItem != null && clickedNode != null &&
@@ -134,16 +136,15 @@ namespace ObjectManager
                     .ToList();
             }
 
-            List<ObjectManager.Outliner.OutlinerNodeReference> effectiveNodes = nodes;
             // Read-only relationship nodes never act on the wider selection; the list is cleared
             // in place, which is safe because it was built fresh above.
             if (clickedNode.IsReadOnlyRelationship)
             {
-                effectiveNodes.Clear();
-                effectiveNodes.Add(clickedNode);
+                nodes.Clear();
+                nodes.Add(clickedNode);
             }
 
-            return new OutlinerContextTarget { ClickedItem = clickedItem, ClickedNode = clickedNode, Nodes = effectiveNodes };
+            return new OutlinerContextTarget { ClickedItem = clickedItem, ClickedNode = clickedNode, Nodes = nodes };
         }
 
         private void ShowNodeContextMenu(OutlinerContextTarget target, PointF location)

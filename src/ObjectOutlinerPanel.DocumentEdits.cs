@@ -48,7 +48,7 @@ namespace ObjectManager
       // A blank name is rejected by restoring the current name in the cell rather than renaming.
       if (string.IsNullOrWhiteSpace(newName))
       {
-        item.SetValue(1, layer.Name);
+        item.SetValue(OutlinerValueIndex.Name, layer.Name);
         return;
       }
 
@@ -65,7 +65,7 @@ namespace ObjectManager
       // reverted to the unchanged layer name.
       if (!renamed)
       {
-        item.SetValue(1, layer.Name);
+        item.SetValue(OutlinerValueIndex.Name, layer.Name);
         MessageBox.Show(this, OutlinerStrings.InvalidLayerName, MessageBoxType.Information);
       }
     }
@@ -82,7 +82,7 @@ namespace ObjectManager
 
       if (string.IsNullOrWhiteSpace(newName))
       {
-        item.SetValue(1, GetObjectDisplayName(rhinoObject));
+        item.SetValue(OutlinerValueIndex.Name, GetObjectDisplayName(rhinoObject));
         return;
       }
 
@@ -101,7 +101,7 @@ namespace ObjectManager
         false);
 
       if (!renamed)
-        item.SetValue(1, GetObjectDisplayName(rhinoObject));
+        item.SetValue(OutlinerValueIndex.Name, GetObjectDisplayName(rhinoObject));
     }
 
     private void RenameGroup(
@@ -124,7 +124,7 @@ namespace ObjectManager
       {
         // Each early exit queues a refresh because the edited cell may no longer match the
         // document.
-        item.SetValue(1, modelGroup?.Name ?? string.Empty);
+        item.SetValue(OutlinerValueIndex.Name, modelGroup?.Name ?? string.Empty);
         QueueTreeRefresh();
         return;
       }
@@ -144,7 +144,7 @@ namespace ObjectManager
 
       // Falls back from the model name to the document name to an empty string when neither is
       // available.
-      item.SetValue(1, modelGroup?.Name ?? currentName ?? string.Empty);
+      item.SetValue(OutlinerValueIndex.Name, modelGroup?.Name ?? currentName ?? string.Empty);
       MessageBox.Show(this, OutlinerStrings.InvalidGroupName, MessageBoxType.Information);
       QueueTreeRefresh();
     }
@@ -269,16 +269,16 @@ namespace ObjectManager
       result.Name = source.Name;
       result.ParentLayerId = source.ParentLayerId;
 
-      var keys = source.GetUserStrings();
-      if (keys == null)
+      var userStrings = source.GetUserStrings();
+      if (userStrings == null)
         return result;
 
-      foreach (string key in keys.AllKeys)
+      foreach (string key in userStrings.AllKeys)
       {
         if (string.IsNullOrEmpty(key))
           continue;
 
-        result.SetUserString(key, keys[key]);
+        result.SetUserString(key, userStrings[key]);
       }
 
       return result;
@@ -383,16 +383,15 @@ namespace ObjectManager
 
     private void OnCellFormatting(object sender, GridCellFormatEventArgs e)
     {
-      // Column 14 holds the reference flag; rows with fewer values are left with default
-      // formatting.
+      // Rows without the unavailable value are left with default formatting.
       if (e.Item is not TreeGridItem item
         || item.Values == null
-        || item.Values.Length <= 14)
+        || item.Values.Length <= OutlinerValueIndex.IsUnavailable)
         return;
 
-      // Reference rows get the dimmed text color in every column, and that takes precedence over
+      // Unavailable rows get the dimmed text color in every column, and that takes precedence over
       // link coloring.
-      if (item.Values[14] is bool isReference && isReference)
+      if (item.Values[OutlinerValueIndex.IsUnavailable] is bool isUnavailable && isUnavailable)
       {
         e.ForegroundColor = OutlinerTextColors.GetText(true);
         return;
@@ -409,9 +408,9 @@ namespace ObjectManager
     private static bool IsUnavailable(GridItem item)
     {
       return item is { Values: { } values }
-        && values.Length > 14
-        && values[14] is bool isReference
-        && isReference;
+        && values.Length > OutlinerValueIndex.IsUnavailable
+        && values[OutlinerValueIndex.IsUnavailable] is bool isUnavailable
+        && isUnavailable;
     }
 
     private Control CreateSearchAndFilterArea()
@@ -487,10 +486,8 @@ namespace ObjectManager
       var objectTypeDefinitions = GetObjectTypeFilterDefinitions();
       foreach (var definition in objectTypeDefinitions)
       {
-        // checkBox is declared before assignment so the handler reads the box's own Checked state.
-        CheckBox checkBox = null;
         var kind = definition.Key;
-        checkBox = new CheckBox { Text = definition.Value };
+        var checkBox = new CheckBox { Text = definition.Value };
         checkBox.CheckedChanged += (sender, e) => OnObjectTypeChanged(kind, checkBox.Checked == true);
         _objectTypeFilters[kind] = checkBox;
       }
@@ -529,7 +526,7 @@ namespace ObjectManager
       _userNamedOnlyFilter = new CheckBox { Text = OutlinerStrings.UserNamedOnly };
       _userNamedOnlyFilter.CheckedChanged += OnUserNamedOnlyChanged;
 
-      var separatorBeforeShowOnly = new Panel
+      var objectTypeSeparator = new Panel
       {
         BackgroundColor = SystemColors.Control,
         Height = 1,
@@ -547,7 +544,7 @@ namespace ObjectManager
             Text = OutlinerStrings.ObjectType, 
             Font = SystemFonts.Bold(9) 
           }),
-          separatorBeforeShowOnly,
+          objectTypeSeparator,
           objectTypeRows,
           new StackLayoutItem(new Panel 
           { 

@@ -108,7 +108,7 @@ namespace ObjectManager
           return;
         // A disabled box can still raise CheckedChanged from code; such an event is undone rather
         // than applied.
-        if (selectedTrees.Enabled != true)
+        if (!selectedTrees.Enabled)
         {
           updateChecks();
           return;
@@ -403,7 +403,7 @@ namespace ObjectManager
           selectedTypes.Add(kind);
         else
           selectedTypes.Remove(kind);
-      }, countBeforeChange > 0 && !isChecked && countBeforeChange == 1);
+      }, !isChecked && countBeforeChange == 1);
     }
 
     private void OnFavoritesOnlyChanged(object sender, EventArgs e)

@@ -499,8 +499,6 @@ namespace ObjectManager
                 IDictionary<Outliner.OutlinerGroupSliceKey, int> groupOrders =
                     _groupOrderStore?.GetOrders(_documentSerialNumber);
 
-                // Project all dirty layers before mutating a row.
-                var projectionGroupOrders = groupOrders;
                 // Every layer is projected before any row changes. A projection exception then
                 // leaves the tree untouched, although the model has already been updated.
                 var layerProjections = metrics.Measure(
@@ -521,7 +519,7 @@ namespace ObjectManager
                                 temporaryExpandedGroupIds: null,
                                 historyStackPlan: historyStackPlan,
                                 includeObjectRows: _viewState.DisplayMode == Outliner.OutlinerDisplayMode.All,
-                                groupOrders: projectionGroupOrders)));
+                                groupOrders: groupOrders)));
 
                 _snapshot.SetGroupHierarchy(_documentModel.GroupHierarchy);
                 var replacedAllLayers = true;

@@ -33,12 +33,12 @@ namespace ObjectManager
                 // A request queued by this panel is used only when its mode matches the command
                 // that actually started; otherwise the stored request for that mode is used, and
                 // the pending one is always consumed.
-                var selection = _pendingIsolationRequest is { } pending &&
+                var request = _pendingIsolationRequest is { } pending &&
                                  pending.Mode == mode
                     ? pending.Request
                     : _workspaceStore?.PeekIsolationRequest(_documentSerialNumber, mode);
                 _pendingIsolationRequest = null;
-                _isolateState.BeginNativeIsolation(doc, selection, mode);
+                _isolateState.BeginNativeIsolation(doc, request, mode);
             }
             else if (_pendingIsolationRequest is not null)
             {
@@ -63,7 +63,7 @@ namespace ObjectManager
                     UpdateToolbarButtonState();
             });
 
-            if (TryGetStartIsolationMode(e, out var startMode))
+            if (TryGetStartIsolationMode(e, out _))
             {
                 var doc = RhinoDoc.FromRuntimeSerialNumber(_documentSerialNumber);
                 // The end of an isolate command is handled before the unisolate checks, and the
@@ -273,8 +273,7 @@ namespace ObjectManager
             if (doc is null || doc.IsCommandRunning)
                 return;
 
-            var ids = GetSelectableObjectIds(doc, objectIds);
-            ApplyDocumentSelection(doc, ids);
+            ApplyDocumentSelection(doc, GetSelectableObjectIds(doc, objectIds));
             SynchronizeSelectionFromDocument();
         }
 

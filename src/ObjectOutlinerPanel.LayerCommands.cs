@@ -264,7 +264,7 @@ public sealed partial class ObjectOutlinerPanel
         var copiedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The generic name allocator is created on the first object that needs it and then reused,
         // so generic names given in this batch do not clash with each other.
-        var genericNameAllocator = (GenericObjectNameAllocator)null;
+        GenericObjectNameAllocator genericNameAllocator = null;
         var copiesByGroupIndex = new Dictionary<int, List<Guid>>();
         var groupNames = new Dictionary<int, string>();
         var namedGroupFlags = new Dictionary<int, bool>();
@@ -389,13 +389,13 @@ public sealed partial class ObjectOutlinerPanel
 
     void MatchLayerProperties(RhinoDoc doc, IEnumerable<Guid> targetLayerIds)
     {
-        var currentIndex = doc.Layers.CurrentLayerIndex;
+        var sourceLayerIndex = doc.Layers.CurrentLayerIndex;
         var includeSublayers = false;
-        if (!Dialogs.ShowSelectLayerDialog(ref currentIndex, OutlinerStrings.SelectLayerToMatch, false, false, ref includeSublayers))
+        if (!Dialogs.ShowSelectLayerDialog(ref sourceLayerIndex, OutlinerStrings.SelectLayerToMatch, false, false, ref includeSublayers))
             return;
 
-        var source = currentIndex >= 0 && currentIndex < doc.Layers.Count
-            ? doc.Layers[currentIndex]
+        var source = sourceLayerIndex >= 0 && sourceLayerIndex < doc.Layers.Count
+            ? doc.Layers[sourceLayerIndex]
             : null;
         if (source == null || source.IsDeleted)
             return;

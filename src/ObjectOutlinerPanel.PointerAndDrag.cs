@@ -109,8 +109,8 @@ namespace ObjectManager
                     var commandInput = _commandInputBridge.Inspect(doc);
                     if (commandInput.ShouldTrace)
                     {
-                        var name = ((item.Values as object[])?.Length ?? 0) > 1
-                            ? Convert.ToString(((object[])item.Values)[1])
+                        var name = (item.Values?.Length ?? 0) > OutlinerValueIndex.Name
+                            ? Convert.ToString(item.Values[OutlinerValueIndex.Name])
                             : string.Empty;
                         var traceId = _commandInputBridge.TracePointer(
                             doc,
@@ -535,7 +535,7 @@ namespace ObjectManager
             // This is read before the gesture state is cleared. It is true when a row was pressed,
             // no expansion occurred and a selection change was held back, so the finally block
             // still pushes that selection to the document.
-            var potentialExpansionOccurred = _potentialExpansionItem != null
+            var applyDeferredSelection = _potentialExpansionItem != null
                 && !_potentialExpansionOccurred
                 && _deferredPointerSelectionChange;
             ClearPotentialExpansionGesture();
@@ -595,7 +595,7 @@ namespace ObjectManager
             }
             finally
             {
-                if (potentialExpansionOccurred)
+                if (applyDeferredSelection)
                 {
                     ApplyTreeSelectionToDocument();
                 }
@@ -706,8 +706,8 @@ namespace ObjectManager
 
             // Items that are not the same instance still count as the same node when Kind, Id and
             // OwnerId match, which holds even after the tree is rebuilt.
-            var firstNode = (first as GridItem)?.Tag as OutlinerNodeReference;
-            var secondNode = (second as GridItem)?.Tag as OutlinerNodeReference;
+            var firstNode = first?.Tag as OutlinerNodeReference;
+            var secondNode = second?.Tag as OutlinerNodeReference;
             return firstNode != null
                 && secondNode != null
                 && firstNode.Kind == secondNode.Kind
@@ -719,8 +719,8 @@ namespace ObjectManager
         {
             // Movement of less than 4 px on both axes counts as a click. A move of (3, 3) stays a
             // click, while (4, 0) starts a drag.
-            return Math.Abs(location.X - _dragStartPoint.X) < 4
-                && Math.Abs(location.Y - _dragStartPoint.Y) < 4;
+            return Math.Abs(location.X - _dragStartPoint.X) < DragThreshold
+                && Math.Abs(location.Y - _dragStartPoint.Y) < DragThreshold;
         }
 
         private void OnTreeDragOver(object sender, DragEventArgs e)

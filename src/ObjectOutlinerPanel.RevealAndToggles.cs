@@ -87,11 +87,11 @@ public sealed partial class ObjectOutlinerPanel
     _visibleRows.Clear();
     _renderedSelectedRows.Clear();
     _renderedSelectedRowsValid = false;
-    // Clears column 15 on items that were flagged as holding collapsed selection, before the row
+    // Clears the collapsed-selection value on items that were flagged as holding it, before the row
     // maps are rebuilt.
     foreach (var item in _collapsedSelectionIndicatorItems)
     {
-      item.SetValue(15, false);
+      item.SetValue(OutlinerValueIndex.ContainsSelectedDescendant, false);
     }
     _collapsedSelectionIndicatorItems.Clear();
   }
@@ -169,14 +169,14 @@ public sealed partial class ObjectOutlinerPanel
     ApplyRevealSelection(doc, objectId, toggleSelection);
     _viewState.RevealedObjectId = objectId;
 
-    var sortedLayers = _documentModel.Layers.ToDictionary(item => item.Id);
+    var layersById = _documentModel.Layers.ToDictionary(item => item.Id);
     var layerId = objectModel.LayerId;
     var visitedLayers = new HashSet<Guid>();
     // Marks every ancestor layer as expanded; the visited set stops at a cyclic parent chain.
     while (layerId != Guid.Empty && visitedLayers.Add(layerId))
     {
       _layerExpansionState[layerId] = true;
-      if (!sortedLayers.TryGetValue(layerId, out var layer))
+      if (!layersById.TryGetValue(layerId, out var layer))
       {
         break;
       }
@@ -273,7 +273,7 @@ public sealed partial class ObjectOutlinerPanel
       return;
     }
 
-    var sortedLayers = _documentModel.Layers.ToDictionary(item => item.Id);
+    var layersById = _documentModel.Layers.ToDictionary(item => item.Id);
     var layerId = objectModel.LayerId;
     var visitedLayers = new HashSet<Guid>();
     while (layerId != Guid.Empty && visitedLayers.Add(layerId))
@@ -282,7 +282,7 @@ public sealed partial class ObjectOutlinerPanel
       {
         treeLayer.Expanded = true;
       }
-      if (!sortedLayers.TryGetValue(layerId, out var layer))
+      if (!layersById.TryGetValue(layerId, out var layer))
       {
         break;
       }

@@ -640,7 +640,7 @@ namespace ObjectManager
             var boundaryItems = new HashSet<TreeGridItem>();
             foreach (Guid groupId in logicalGroupIds)
             {
-                // When the group has no slice items, in display modes other than List each
+                // When the group has no slice items, in display modes other than All each
                 // selected member is marked through its layer or group slice instead.
                 if (!_snapshot.GroupSliceItemsByGroupId.TryGetValue(groupId, out IList<TreeGridItem> groupSliceItems))
                 {
@@ -674,7 +674,7 @@ namespace ObjectManager
             {
                 if (!boundaryItems.Contains(item))
                 {
-                    item.SetValue(15, false);
+                    item.SetValue(OutlinerValueIndex.ContainsSelectedDescendant, false);
                     changedItems.Add(item);
                 }
             }
@@ -682,7 +682,7 @@ namespace ObjectManager
             {
                 if (!_collapsedSelectionIndicatorItems.Contains(item))
                 {
-                    item.SetValue(15, true);
+                    item.SetValue(OutlinerValueIndex.ContainsSelectedDescendant, true);
                     changedItems.Add(item);
                 }
             }

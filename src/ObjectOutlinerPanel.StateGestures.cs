@@ -60,8 +60,8 @@ namespace ObjectManager
 
       // Moving 4 or more pixels on either axis turns the press into a drag and abandons the
       // reveal.
-      if (Math.Abs(location.X - _referencePointerStartPoint.X) < 4f &&
-          Math.Abs(location.Y - _referencePointerStartPoint.Y) < 4f)
+      if (Math.Abs(location.X - _referencePointerStartPoint.X) < DragThreshold &&
+          Math.Abs(location.Y - _referencePointerStartPoint.Y) < DragThreshold)
         return;
 
       CancelReferencePointer();
@@ -73,8 +73,8 @@ namespace ObjectManager
       var start = _referencePointerStartPoint;
       CancelReferencePointer();
       if (node is null ||
-          Math.Abs(location.X - start.X) >= 4f ||
-          Math.Abs(location.Y - start.Y) >= 4f)
+          Math.Abs(location.X - start.X) >= DragThreshold ||
+          Math.Abs(location.Y - start.Y) >= DragThreshold)
         return;
 
       var cell = _tree.GetCellAt(location);
@@ -164,8 +164,8 @@ namespace ObjectManager
     {
       var session = _stateGesture;
       if (session is null ||
-          Math.Abs(location.Y - session.StartPoint.Y) < 4f &&
-          Math.Abs(location.X - session.StartPoint.X) < 4f)
+          Math.Abs(location.Y - session.StartPoint.Y) < DragThreshold &&
+          Math.Abs(location.X - session.StartPoint.X) < DragThreshold)
         return;
 
       // Fast drags can skip rows between mouse events, so the vertical travel since the last paint
@@ -769,14 +769,14 @@ namespace ObjectManager
 
     private void CreateSublayer(RhinoDoc doc, Guid parentLayerId, bool randomColor)
     {
-      var selectedLayer = doc?.Layers.FindId(parentLayerId);
-      if (selectedLayer is null || selectedLayer.IsDeleted || selectedLayer.IsReference)
+      var parentLayer = doc?.Layers.FindId(parentLayerId);
+      if (parentLayer is null || parentLayer.IsDeleted || parentLayer.IsReference)
         return;
 
       CreateLayer(
         doc,
-        selectedLayer.Id,
-        selectedLayer.Color,
+        parentLayer.Id,
+        parentLayer.Color,
         randomColor,
         OutlinerStrings.UndoNewSublayer);
     }

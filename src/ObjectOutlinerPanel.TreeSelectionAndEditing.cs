@@ -279,7 +279,7 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
       return;
 
     TreeGridItem? item = e.Item as TreeGridItem;
-    CommitNameEdit(item, item is null ? null : Convert.ToString(item.Values[1]));
+    CommitNameEdit(item, item is null ? null : Convert.ToString(item.Values[OutlinerValueIndex.Name]));
   }
 
   private void OnNameCellEditCommitted(object sender, OutlinerNameEditEventArgs e)
@@ -364,7 +364,7 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
     // name.
     string? value = node.Kind == OutlinerNodeKind.GroupSlice
       ? _documentModel?.Groups.FirstOrDefault(candidate => candidate.Id == node.Id)?.Name
-      : Convert.ToString(item.Values[1]);
+      : Convert.ToString(item.Values[OutlinerValueIndex.Name]);
     if (_nameCell is not null)
     {
       bool began = _nameCell.TryBeginEdit(item, value ?? string.Empty);
@@ -421,7 +421,7 @@ public sealed partial class ObjectOutlinerPanel : Panel, IPanel
     // edit starts from the real value.
     OutlinerGroupModel? group = _documentModel?.Groups.FirstOrDefault(candidate => candidate.Id == node.Id);
     if (group is not null)
-      item.SetValue(1, group.Name);
+      item.SetValue(OutlinerValueIndex.Name, group.Name);
   }
 
   private void OnTreeExpansionStarting(object sender, TreeGridViewItemCancelEventArgs e)

@@ -183,7 +183,7 @@ namespace ObjectManager
       if (doc == null || targets.Count < 2)
         return;
       BatchRenameDialog dialog = new BatchRenameDialog(targets.Select(item => item.Name));
-      if (!dialog.ShowModal((Control) _tree.ParentWindow))
+      if (!dialog.ShowModal(_tree.ParentWindow))
         return;
       IList<BatchRenamePreview> preview = BatchRenamePlanner.CreatePreview(
         targets.Select(item => item.Name),
