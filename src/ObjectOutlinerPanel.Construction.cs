@@ -105,7 +105,7 @@ namespace ObjectManager
             // must keep these indices in step with the values stored on each tree item, whatever
             // order the columns are added in.
             _countColumn = CreateTextColumn(
-                17,
+                OutlinerValueIndex.Count,
                 OutlinerStrings.Count,
                 52);
             _favoriteColumn = CreateStateColumn(

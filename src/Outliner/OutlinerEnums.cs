@@ -214,7 +214,7 @@ internal static class OutlinerValueIndex
     public const int ContainsSelectedDescendant = 15;
     public const int Favorite = 16;
     /// <summary>
-    /// Number of per-row value slots; new columns must take the next index and raise this.
+    /// Visible object count, shown in the Count column.
     /// </summary>
     public const int Count = 17;
 }

@@ -162,7 +162,7 @@ namespace ObjectManager.Outliner
 				layer.IsUnavailable);
 			item.SetValue(OutlinerValueIndex.Favorite, icons.GetFavoriteIcon(layer.IsFavorite, !layer.CanEditFavorite));
 			// Negative counts are clamped to 0.
-			item.SetValue(17, Math.Max(0, visibleObjectCount));
+			item.SetValue(OutlinerValueIndex.Count, Math.Max(0, visibleObjectCount));
 			item.Expanded = expanded;
 			item.Tag = OutlinerNodeReference.ForLayer(layer.Id, layer.Index);
 			return item;
@@ -255,7 +255,7 @@ namespace ObjectManager.Outliner
 				groupItem.SetValue(OutlinerValueIndex.Favorite, icons.GetFavoriteIcon(group.IsFavorite, !group.CanEditFavorite));
 				// This counts every member of the group that is visible on this layer, including
 				// members whose own rows sit in a nested group.
-				groupItem.SetValue(17, group.MemberIds.Count(visibleObjectIds.Contains));
+				groupItem.SetValue(OutlinerValueIndex.Count, group.MemberIds.Count(visibleObjectIds.Contains));
 				var sliceKey = new OutlinerGroupSliceKey(group.Id, layer.Id);
 				bool groupExpanded;
 				// Groups reveal as expanded when search or reveal put them on the temporary list.
