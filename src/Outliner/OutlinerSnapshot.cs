@@ -38,7 +38,7 @@ namespace ObjectManager.Outliner
         /// <summary>
         /// Column that shows a layer's visible object count.
         /// </summary>
-        private const int CountColumnIndex = 17;
+        private const int CountColumnIndex = OutlinerValueIndex.Count;
 
         public OutlinerSnapshot(
             TreeGridItemCollection roots,

@@ -10,26 +10,26 @@ namespace ObjectManager.Outliner
 {
     /// <summary>
     /// Brings existing tree rows in line with model changes without rebuilding the tree. The column
-    /// constants must match the column order used when the tree is built.
+    /// constants are the row value slots the tree is built with.
     /// </summary>
     internal static class OutlinerStateSynchronizer
     {
         private const string FavoriteKey = "ba8474ea-4eb6-43e4-adcd-8f685386c163:favorite";
 
-        private const int ColumnType = 0;
-        private const int ColumnCurrentLayer = 3;
-        private const int ColumnVisibility = 4;
-        private const int ColumnLock = 5;
-        private const int ColumnLayerColor = 6;
-        private const int ColumnMaterial = 7;
-        private const int ColumnLinetype = 8;
-        private const int ColumnPlotColor = 9;
-        private const int ColumnPlotWeight = 10;
-        private const int ColumnSectionStyle = 11;
-        private const int ColumnNewDetail = 12;
-        private const int ColumnModelVisibility = 13;
-        private const int ColumnUnavailable = 14;
-        private const int ColumnFavorite = 16;
+        private const int ColumnType = OutlinerValueIndex.Icon;
+        private const int ColumnCurrentLayer = OutlinerValueIndex.Current;
+        private const int ColumnVisibility = OutlinerValueIndex.Visibility;
+        private const int ColumnLock = OutlinerValueIndex.Lock;
+        private const int ColumnLayerColor = OutlinerValueIndex.Color;
+        private const int ColumnMaterial = OutlinerValueIndex.Material;
+        private const int ColumnLinetype = OutlinerValueIndex.Linetype;
+        private const int ColumnPlotColor = OutlinerValueIndex.PlotColor;
+        private const int ColumnPlotWeight = OutlinerValueIndex.PlotWeight;
+        private const int ColumnSectionStyle = OutlinerValueIndex.SectionStyle;
+        private const int ColumnNewDetail = OutlinerValueIndex.NewDetailVisibility;
+        private const int ColumnModelVisibility = OutlinerValueIndex.ModelVisibility;
+        private const int ColumnUnavailable = OutlinerValueIndex.IsUnavailable;
+        private const int ColumnFavorite = OutlinerValueIndex.Favorite;
 
         /// <summary>
         /// Patches rows for the given change and returns true. It returns false when a model entry,
